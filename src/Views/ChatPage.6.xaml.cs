@@ -1,0 +1,7 @@
+using Microsoft.UI.Xaml.Controls;
+
+namespace RenteZo.Views;
+
+public sealed partial class ChatPage : Page
+{
+}
