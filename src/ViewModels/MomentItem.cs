@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RenteZo.Data;
-using RenteZo.Data.BridgeApi;
 using Microsoft.UI.Xaml.Media;
 using Post = RenteZo.Data.BridgeApi.MomentPost;
 
