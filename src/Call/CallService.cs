@@ -187,12 +187,14 @@ namespace RenteZo.Call
         // 对方接听并启用端到端加密时，先推导通话密钥再进入通话
         private async Task ActivateWithKeyAsync(CallSession s, Credentials me)
         {
-            string key = await E2E.E2E.CallKeyAsync(me.ImToken, me.UserId, s.PeerId, s.RoomId);
+            string? key = await E2E.E2E.CallKeyAsync(me.ImToken, me.UserId, s.PeerId, s.RoomId);
             _dq?.TryEnqueue(() =>
             {
                 // The call may have ended, or a different call may have started, while the key was
                 // being derived. The reference check drops the stale result.
                 if (_session != s || s.RoomId == "") return;
+                // The peer encrypts; without a key of our own the call is cancelled, not joined in the clear.
+                if (key == null) { End(); return; }
                 s.E2eeKey = key;
                 s.Status = CallStatus.Active;
                 s.ActiveAt = DateTimeOffset.UtcNow;

@@ -13,7 +13,7 @@ public sealed class CallSession
     public required string PeerId { get; init; }
     public string PeerName { get; set; } = "";
     public string PeerFace { get; set; } = "";
-    public required string CallType { get; init; }              // AUDIO / VIDEO
+    public required string CallType { get; init; }              // video, or voice (1:1) / audio (group)
     public CallStatus Status { get; set; }
     public string RoomId { get; set; } = "";
     public string LkToken { get; set; } = "";
