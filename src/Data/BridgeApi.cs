@@ -16,10 +16,12 @@ public static class BridgeApi
     private static readonly JsonSerializerOptions DecodeOpts =
         new() { PropertyNameCaseInsensitive = true };
 
+    static string BaseUrl => Environment.GetEnvironmentVariable("RENTEZO_BRIDGE_URL") ?? "https://app.chatbridge.example/bridge";
+
     /// <summary>POST 到 /bridge/* ，返回原始 JSON 对象。</summary>
     private static async Task<JsonObject> PostAsync(string path, object body)
     {
-        var json = await Net.PostJsonAsync("https://app.chatbridge.example/bridge" + path, body);
+        var json = await Net.PostJsonAsync(BaseUrl + path, body);
         // Every /bridge call routed through here fails as ApiException only when "error" is a
         // non-empty string. A missing, null or empty "error" counts as success, and the raw object
         // is returned with no other check.
@@ -54,7 +56,7 @@ public static class BridgeApi
     public static async Task<int> EmailSendCodeAsync(string email, string purpose)
     {
         var b = ThrowIfAuthError(await Net.PostJsonAsync(
-            "https://app.chatbridge.example/bridge/auth/email/send",
+            BaseUrl + "/auth/email/send",
             new { email = email.Trim().ToLowerInvariant(), purpose }));
         // When the server leaves out ttl, the caller gets 600 seconds rather than an error.
         return (int?)b["ttl"] ?? 600;
@@ -74,8 +76,17 @@ public static class BridgeApi
     public static async Task<EmailAuthResult> EmailRegisterAsync(string email, string code, string passwordMd5, string nickname)
     {
         var b = ThrowIfAuthError(await Net.PostJsonAsync(
-            "https://app.chatbridge.example/bridge/auth/email/register",
+            BaseUrl + "/auth/email/register",
             new { email = email.Trim().ToLowerInvariant(), code, password = passwordMd5, nickname, platformID = 3 }));
+        return ParseEmailAuth(b);
+    }
+
+    /// <summary>邮箱账号 + MD5 密码登录。</summary>
+    public static async Task<EmailAuthResult> EmailLoginAsync(string email, string passwordMd5)
+    {
+        var b = ThrowIfAuthError(await Net.PostJsonAsync(
+            BaseUrl + "/auth/email/login",
+            new { email = email.Trim().ToLowerInvariant(), password = passwordMd5, platformID = 3 }));
         return ParseEmailAuth(b);
     }
 
@@ -83,7 +94,7 @@ public static class BridgeApi
     public static async Task<EmailAuthResult> EmailResetAsync(string email, string code, string passwordMd5)
     {
         var b = ThrowIfAuthError(await Net.PostJsonAsync(
-            "https://app.chatbridge.example/bridge/auth/email/reset",
+            BaseUrl + "/auth/email/reset",
             new { email = email.Trim().ToLowerInvariant(), code, password = passwordMd5, platformID = 3 }));
         return ParseEmailAuth(b);
     }
@@ -407,7 +418,7 @@ public static class BridgeApi
     }
 
     /// <summary>二维码图 URL。</summary>
-    public static string QrUrl(string data) => "https://app.chatbridge.example/bridge/qr?data=" + Uri.EscapeDataString(data);
+    public static string QrUrl(string data) => BaseUrl + "/qr?data=" + Uri.EscapeDataString(data);
 
     /* ---------------- 阅后即焚（/viewonce/burn） ---------------- */
 
@@ -581,7 +592,7 @@ public static class BridgeApi
         // crash. The server's "error" field is not checked here either.
         try
         {
-            await Net.PostJsonAsync("https://app.chatbridge.example/bridge/crash/report",
+            await Net.PostJsonAsync(BaseUrl + "/crash/report",
                 new { platform, version, userId, error, stack, extra });
         }
         catch { /* 上报本身失败不再记录，避免自递归 */ }

@@ -117,10 +117,11 @@ public static class Net
         // which ImApiAsync then reports as errCode -1.
         try { return JsonNode.Parse(txt)?.AsObject() ?? new JsonObject(); } catch { return new JsonObject(); }
     }
+    static string ImApiUrl => Environment.GetEnvironmentVariable("RENTEZO_IM_API_URL") ?? "https://im-server.example/api";
     public sealed class ApiException : Exception { public ApiException(string message) : base(message) { } }
     static async Task<JsonObject> ImApiAsync(string path, JsonObject body, string imToken, CancellationToken ct)
     {
-        var b = await PostJsonAsync("https://im-server.example/api".TrimEnd('/') + path, body, new Dictionary<string, string>
+        var b = await PostJsonAsync(ImApiUrl.TrimEnd('/') + path, body, new Dictionary<string, string>
         { ["operationID"] = Guid.NewGuid().ToString(), ["token"] = imToken }, ct).ConfigureAwait(false);
         // A missing errCode counts as failure.
         var code = (int?)b["errCode"] ?? -1;

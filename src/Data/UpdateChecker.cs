@@ -15,7 +15,7 @@ namespace RenteZo.Data;
 /// </summary>
 public static class UpdateChecker
 {
-    const string ManifestUrl = "https://zallevia.com/downloads/windows.json";
+    static string ManifestUrl => Environment.GetEnvironmentVariable("RENTEZO_UPDATE_URL") ?? "https://zallevia.com/downloads/windows.json";
 
     public sealed record UpdateInfo(string Version, string Url, string Notes, bool Force);
 
