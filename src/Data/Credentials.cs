@@ -48,8 +48,9 @@ internal static class ApplicationDataCompat
     {
         get
         {
-            // Throws outside a packaged app, which drops to the per-user folder below.
-            try { return Windows.Storage.ApplicationData.Current.LocalFolder.Path; }
+            // Throws outside a packaged app, which drops to the per-user folder below. Off Windows WinRT is not touched:
+            // the failed activation leaves an object whose finalizer would crash the process.
+            try { return OperatingSystem.IsWindows() ? Windows.Storage.ApplicationData.Current.LocalFolder.Path : throw new PlatformNotSupportedException(); }
             catch
             {
                 var p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenteZo");

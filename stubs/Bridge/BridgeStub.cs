@@ -174,7 +174,7 @@ public sealed class BridgeServer : IAsyncDisposable
             reply = new JsonObject { ["error"] = e.Message, ["code"] = e.Code };
             if (e.RetryAfter > 0) reply["retryAfter"] = e.RetryAfter;
         }
-        catch (Exception e) when (e is System.Text.Json.JsonException or HttpRequestException or TaskCanceledException)
+        catch (Exception e)
         {
             reply = new JsonObject { ["error"] = e.Message, ["code"] = "bad_request" };
         }
@@ -257,7 +257,7 @@ public sealed class BridgeServer : IAsyncDisposable
             var post = new JsonObject
             {
                 ["_id"] = NewId("m"), ["userID"] = uid, ["nickname"] = Nick(uid), ["faceURL"] = "", ["content"] = Str(r, "content"),
-                ["images"] = Arr(images.Select(i => (JsonNode?)i)), ["likes"] = new JsonArray(), ["comments"] = new JsonArray(), ["createdAt"] = NowMs(),
+                ["images"] = Arr(images.Select(i => (JsonNode?)i)), ["likes"] = new JsonArray(), ["comments"] = new JsonArray(), ["createdAt"] = (double)NowMs(),
             };
             _posts.Add(post);
             return new JsonObject { ["post"] = post.DeepClone() };
@@ -273,7 +273,7 @@ public sealed class BridgeServer : IAsyncDisposable
         {
             var post = Post(r); var text = Str(r, "text").Trim();
             if (text == "") throw new StubError("empty comment");
-            post["comments"]!.AsArray().Add(new JsonObject { ["_id"] = NewId("c"), ["userID"] = uid, ["nickname"] = Nick(uid), ["text"] = text, ["createdAt"] = NowMs() });
+            post["comments"]!.AsArray().Add(new JsonObject { ["_id"] = NewId("c"), ["userID"] = uid, ["nickname"] = Nick(uid), ["text"] = text, ["createdAt"] = (double)NowMs() });
             return new JsonObject { ["post"] = post.DeepClone() };
         };
         b["/moments/delete"] = (uid, r) =>
@@ -316,7 +316,7 @@ public sealed class BridgeServer : IAsyncDisposable
             if (r["message"] is not JsonObject m || Str(m, "clientMsgID") == "") throw new StubError("message.clientMsgID required");
             var list = _stars.TryGetValue(uid, out var l) ? l : _stars[uid] = [];
             list.RemoveAll(x => Str(x, "clientMsgID") == Str(m, "clientMsgID"));
-            var item = (JsonObject)m.DeepClone(); item["starredAt"] = NowMs();
+            var item = (JsonObject)m.DeepClone(); item["starredAt"] = (double)NowMs();
             list.Add(item);
             return [];
         };
@@ -593,7 +593,7 @@ public sealed class BridgeServer : IAsyncDisposable
             };
             env = new JsonObject { ["errCode"] = 0, ["errMsg"] = "", ["errDlt"] = "", ["data"] = data };
         }
-        catch (Exception e) when (e is StubError or System.Text.Json.JsonException)
+        catch (Exception e)
         {
             env = new JsonObject { ["errCode"] = int.TryParse((e as StubError)?.Code, out var c) ? c : 1001, ["errMsg"] = e.Message, ["errDlt"] = "" };
         }
