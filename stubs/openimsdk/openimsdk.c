@@ -1806,8 +1806,8 @@ EXPORT void create_group(CB_S_I_S_S cb, char *op, char *req)
             }
     if (code) { fail(cb, op, code, "%s", err); cJSON_Delete(r); LEAVE(); return; }
 
-    char gid[32];
-    if (*js(info, "groupID")) snprintf(gid, sizeof gid, "%.31s", js(info, "groupID"));
+    char gid[128];
+    if (*js(info, "groupID")) snprintf(gid, sizeof gid, "%.127s", js(info, "groupID"));
     else do snprintf(gid, sizeof gid, "%010llu", (unsigned long long)(next_rand() % 10000000000ULL)); while (group_get(gid));
     cJSON *g = cJSON_CreateObject();
     puts_(g, "groupID", gid);
