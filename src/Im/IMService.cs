@@ -26,7 +26,7 @@ using RenteZo.Data;
 //   pictureElem{sourcePicture{url,width,height,size,type},bigPicture,snapshotPicture}, 103 sound
 //   soundElem{sourceUrl,duration,dataSize}, 104 video videoElem{videoUrl,duration,snapshotUrl}, 105 file
 //   fileElem{sourceUrl,fileName,fileSize}, 107 merger, 110 custom customElem{data,extension,description},
-//   111 revoked, 113 typing typingElem{msgTips}, 114 quote quoteElem{text,quoteMessage}), sendTime (ms),
+//   2101 revoked (notificationElem{detail}), 113 typing typingElem{msgTips}, 114 quote quoteElem{text,quoteMessage}), sendTime (ms),
 //   seq, status (1 sending, 2 ok, 3 failed), isRead.
 // - Conversation JSON: conversationID ("si_<a>_<b>" with the two user ids sorted, "sg_<groupID>"),
 //   conversationType, userID, groupID, showName, faceURL, latestMsg (a message JSON as a string),

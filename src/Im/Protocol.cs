@@ -44,7 +44,7 @@ public static class Protocol
                 var name = (string?)msg["fileElem"]?["fileName"];
                 return string.IsNullOrEmpty(name) ? Localization.Localize("previewFile") : Localization.FormatText("previewFileNamed", name);
             case 110: return BriefOfCustom((string?)msg["customElem"]?["data"] ?? "");
-            case 111: return Localization.Localize("msgRevoked");
+            case 111 or 2101: return Localization.Localize("msgRevoked");
             case 114:
                 var text = (string?)msg["quoteElem"]?["text"];
                 return string.IsNullOrEmpty(text) ? Localization.Localize("previewQuote") : text;
