@@ -79,6 +79,9 @@ public sealed partial class ChatMessage : ObservableObject
     public long ExpireAt { get; set; }
     /// <summary>The clientMsgID an edit or reaction message points at.</summary>
     public string Target { get; set; } = "";
+    public bool ReactionOn { get; set; } = true;
+    /// <summary>A bot message's form (action {id, title, prompt, params}) for the composer's bot button.</summary>
+    public JsonObject? BotForm { get; set; }
     /// <summary>The decrypted secret envelope (key, iv, fileName ... of secret media).</summary>
     public JsonObject? Envelope { get; set; }
     public List<BotButton> Buttons { get; set; } = [];
@@ -179,6 +182,7 @@ public sealed partial class ChatMessage : ObservableObject
                 try { p = JsonNode.Parse((string?)o["customElem"]?["data"] ?? "") as JsonObject; } catch { }
                 m.ApplyPayload(p ?? new JsonObject(), false);
                 break;
+            case 111: m._revoked = true; break;
             default:
                 m._kind = "system";
                 m._text = Protocol.BriefOf(o);
@@ -207,7 +211,7 @@ public sealed partial class ChatMessage : ObservableObject
             case "text" or "edit" or "reaction" or "sticker" or "image" or "voice" or "video" or "file" or "roundvideo":
                 _kind = type;
                 if (type == "sticker") _text = (string?)p["sticker"] ?? _text;
-                if (type == "reaction") _text = (string?)p["emoji"] ?? "";
+                if (type == "reaction") { _text = (string?)p["emoji"] ?? ""; ReactionOn = (bool?)p["on"] ?? true; }
                 break;
             case "quote":
                 _kind = "quote";
@@ -232,6 +236,7 @@ public sealed partial class ChatMessage : ObservableObject
                 _kind = "text";
                 Buttons = (p["buttons"] as JsonArray ?? []).OfType<JsonObject>()
                     .Select(b => new BotButton((string?)b["text"] ?? "", (string?)b["data"] ?? "", SenderId)).ToList();
+                BotForm = p["action"] as JsonObject;
                 break;
             case "" when !envelope && ((string?)p["rentezoSignal"] ?? (string?)p["klyroSignal"]) is { } sig:
                 _kind = CallEnds.Contains(sig) ? "call" : "signal";
@@ -366,9 +371,9 @@ public sealed record ReactionChip(ChatMessage Owner, string Emoji, int Count, bo
 /// <summary>What a failed bubble needs to be sent again (the Tag of its resend button).</summary>
 public sealed class RetryPayload
 {
-    public const int KindText = 0, KindImage = 1, KindVoice = 2, KindFile = 3, KindVideo = 4;
+    public const int KindText = 0, KindImage = 1, KindVoice = 2, KindFile = 3, KindVideo = 4, KindCustom = 5;
     public string? MsgId { get; init; }
-    public required ChatMessage Bubble { get; init; }
+    public ChatMessage Bubble { get; init; } = null!;
     public int Kind { get; init; }
     /// <summary>The local file of an image, voice, video or file message.</summary>
     public string? TempFile { get; init; }
