@@ -158,13 +158,13 @@ public sealed partial class ChatMessage : ObservableObject
             case CtVoice:
                 m._kind = "voice";
                 m._mediaUrl = (string?)o["soundElem"]?["sourceUrl"] ?? "";
-                m.Duration = (long?)o["soundElem"]?["duration"] ?? 0;
+                m.Duration = ((long?)o["soundElem"]?["duration"] ?? 0) / 1000;
                 break;
             case CtVideo:
                 m._kind = "video";
                 m._mediaUrl = (string?)o["videoElem"]?["videoUrl"] ?? "";
                 m.Thumb = (string?)o["videoElem"]?["snapshotUrl"] ?? "";
-                m.Duration = (long?)o["videoElem"]?["duration"] ?? 0;
+                m.Duration = ((long?)o["videoElem"]?["duration"] ?? 0) / 1000;
                 break;
             case CtFile:
                 m._kind = "file";
@@ -182,7 +182,7 @@ public sealed partial class ChatMessage : ObservableObject
                 try { p = JsonNode.Parse((string?)o["customElem"]?["data"] ?? "") as JsonObject; } catch { }
                 m.ApplyPayload(p ?? new JsonObject(), false);
                 break;
-            case 111: m._revoked = true; break;
+            case 111 or 2101: m._revoked = true; break;
             default:
                 m._kind = "system";
                 m._text = Protocol.BriefOf(o);
