@@ -86,7 +86,7 @@ public sealed partial class ChatMessage : ObservableObject
     public JsonObject? Envelope { get; set; }
     public List<BotButton> Buttons { get; set; } = [];
     /// <summary>Emoji -> users who reacted with it, in first-reaction order.</summary>
-    public Dictionary<string, List<string>> Reactions { get; } = [];
+    public Dictionary<string, List<string>> ReactionUsers { get; } = [];
     public string MyUserId { get; set; } = "";
     public string LinkTitle { get; set; } = "";
     public string LinkDesc { get; set; } = "";
@@ -251,14 +251,14 @@ public sealed partial class ChatMessage : ObservableObject
     /// <summary>Adds or removes one user's reaction with an emoji.</summary>
     public void React(string userId, string emoji, bool on)
     {
-        if (!Reactions.TryGetValue(emoji, out var who)) Reactions[emoji] = who = [];
+        if (!ReactionUsers.TryGetValue(emoji, out var who)) ReactionUsers[emoji] = who = [];
         who.Remove(userId);
         if (on) who.Add(userId);
-        else if (who.Count == 0) Reactions.Remove(emoji);
+        else if (who.Count == 0) ReactionUsers.Remove(emoji);
         Refresh();
     }
 
-    public bool ReactedBy(string userId, string emoji) => Reactions.TryGetValue(emoji, out var w) && w.Contains(userId);
+    public bool ReactedBy(string userId, string emoji) => ReactionUsers.TryGetValue(emoji, out var w) && w.Contains(userId);
 
     // ---------- what the bubble template binds ----------
     static Brush Res(string key) => (Brush)Application.Current.Resources[key];
@@ -354,8 +354,8 @@ public sealed partial class ChatMessage : ObservableObject
     public string ReadCheckGlyph => "\uE916";
     public Visibility SentVis => UiHelper.Vis(IsMine && Status == 2 && !IsRead && !IsRevoked);
     public Visibility ReadVis => UiHelper.Vis(IsMine && Status == 2 && IsRead && !IsRevoked);
-    public List<ReactionChip> ReactionChips => Reactions.Select(r => new ReactionChip(this, r.Key, r.Value.Count, r.Value.Contains(MyUserId))).ToList();
-    public Visibility ReactVis => UiHelper.Vis(Reactions.Count > 0 && !IsRevoked);
+    public List<ReactionChip> ReactionChips => ReactionUsers.Select(r => new ReactionChip(this, r.Key, r.Value.Count, r.Value.Contains(MyUserId))).ToList();
+    public Visibility ReactVis => UiHelper.Vis(ReactionUsers.Count > 0 && !IsRevoked);
     public Visibility OuterMetaVis => UiHelper.Vis(IsFailed || !Bubble);
     public Visibility FailedVis => UiHelper.Vis(IsFailed);
     public bool CanOpenAttach => !ViewOnceExpiredBox && !IsRevoked && !IsBurned;

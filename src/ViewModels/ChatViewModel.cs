@@ -271,7 +271,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     {
         var mine = _effects.Where(e => e.Target == m.ClientMsgId).OrderBy(e => e.SendTime).ToList();
         if (mine.Count == 0) return;
-        m.Reactions.Clear();
+        m.ReactionUsers.Clear();
         foreach (var e in mine)
         {
             // Only the author of a message may edit it.
@@ -286,7 +286,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>Sends an edit or reaction of <paramref name="target"/>: secret when the target is.</summary>
-    async Task<bool> SendEffectAsync(ChatMessage target, JsonObject payload)
+    async Task<bool> SendChangeAsync(ChatMessage target, JsonObject payload)
     {
         string? data;
         if (target.IsSecret)
@@ -327,7 +327,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
         if (m.IsRevoked || emoji.Length == 0) return;
         try
         {
-            await SendEffectAsync(m, new JsonObject
+            await SendChangeAsync(m, new JsonObject
             {
                 ["rentezoType"] = "reaction", ["target"] = m.ClientMsgId, ["emoji"] = emoji, ["on"] = !m.ReactedBy(MyUserId, emoji),
             });
@@ -355,7 +355,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
             {
                 CancelEdit();
                 if (t != target.Text)
-                    await SendEffectAsync(target, new JsonObject { ["rentezoType"] = "edit", ["target"] = target.ClientMsgId, ["text"] = t });
+                    await SendChangeAsync(target, new JsonObject { ["rentezoType"] = "edit", ["target"] = target.ClientMsgId, ["text"] = t });
                 return;
             }
             var quote = _quoted;
@@ -628,25 +628,19 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     // ===== block =====
 
     [RelayCommand]
-    private async Task BlockPeerAsync()
-    {
-        try
-        {
-            await IMService.Shared.AddBlackAsync(PeerId);
-            PeerBlocked = true;
-            Toast = Localization.Localize("blockedToast");
-        }
-        catch (Exception ex) { Toast = Localization.FormatText("opFailed", ex.Message); }
-    }
+    private Task BlockPeerAsync() => SetBlockedAsync(true);
 
     [RelayCommand]
-    private async Task UnblockPeerAsync()
+    private Task UnblockPeerAsync() => SetBlockedAsync(false);
+
+    async Task SetBlockedAsync(bool block)
     {
         try
         {
-            await IMService.Shared.RemoveBlackAsync(PeerId);
-            PeerBlocked = false;
-            Toast = Localization.Localize("unblockedToast");
+            if (block) await IMService.Shared.AddBlackAsync(PeerId);
+            else await IMService.Shared.RemoveBlackAsync(PeerId);
+            PeerBlocked = block;
+            Toast = Localization.Localize(block ? "blockedToast" : "unblockedToast");
         }
         catch (Exception ex) { Toast = Localization.FormatText("opFailed", ex.Message); }
     }
