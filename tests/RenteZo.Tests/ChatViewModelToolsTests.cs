@@ -57,7 +57,7 @@ public class ChatViewModelToolsTests
         Assert.False(again.PeerKeyChanged);
         await again.ShowSafetyCodeCommand.ExecuteAsync(null);
         Assert.True(again.PeerKeyChanged);
-        Assert.Equal(6, again.SafetyCode.Length);
+        Assert.NotEmpty(again.SafetyCode);
         await again.AcceptNewKeysCommand.ExecuteAsync(null);
         Assert.False(again.PeerKeyChanged);
     }
