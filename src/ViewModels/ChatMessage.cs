@@ -369,7 +369,7 @@ public sealed record ReactionChip(ChatMessage Owner, string Emoji, int Count, bo
 }
 
 /// <summary>What a failed bubble needs to be sent again (the Tag of its resend button).</summary>
-public sealed class RetryPayload
+public sealed record RetryPayload
 {
     public const int KindText = 0, KindImage = 1, KindVoice = 2, KindFile = 3, KindVideo = 4, KindCustom = 5;
     public string? MsgId { get; init; }
@@ -379,4 +379,6 @@ public sealed class RetryPayload
     public string? TempFile { get; init; }
     public string? Text { get; init; }
     public long Duration { get; init; }
+    /// <summary>The payload of a custom message (rentezoType ...), for KindCustom.</summary>
+    public string? Custom { get; init; }
 }

@@ -77,8 +77,8 @@ public sealed partial class ChatViewModel
     [RelayCommand]
     public Task SendFileAsync(string path) => SendMediaAsync(path, "file", RetryPayload.KindFile, 0);
 
-    public Task SendVoiceAsync(string path, TimeSpan duration = default) =>
-        SendMediaAsync(path, "voice", RetryPayload.KindVoice, (long)Math.Round(duration.TotalSeconds));
+    /// <summary>A recording of <paramref name="seconds"/> seconds (VoiceRecorder.StopAsync gives both).</summary>
+    public Task SendVoiceAsync(string path, int seconds = 0) => SendMediaAsync(path, "voice", RetryPayload.KindVoice, seconds);
 
     /// <summary>Uploads a file (encrypted in secret mode) under a bubble showing the progress, then sends it by URL.</summary>
     async Task SendMediaAsync(string path, string kind, int retryKind, long seconds)
@@ -107,7 +107,7 @@ public sealed partial class ChatViewModel
         catch (Exception ex)
         {
             m.Progress = null;
-            m.Retry = new RetryPayload { MsgId = null, Bubble = m, Kind = retryKind, TempFile = path, Duration = seconds };
+            m.Retry = retry with { Bubble = m };
             m.Status = 3;
             Toast = Localization.FormatText("sendFailed", ex.Message);
             return;

@@ -404,10 +404,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
             if (m.Kind == "effect") EffectRequested?.Invoke(m.Effect);
             return true;
         }
-        m.Retry = new RetryPayload
-        {
-            MsgId = m.ClientMsgId, Bubble = m, Kind = retry.Kind, TempFile = retry.TempFile, Text = retry.Text, Duration = retry.Duration,
-        };
+        m.Retry = retry with { MsgId = m.ClientMsgId, Bubble = m };
         m.Status = 3;
         Toast = Localization.FormatText("sendFailed", msg);
         return false;
@@ -416,7 +413,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     /// <summary>Sends a custom message of the app's own (rentezoType ...), or its envelope in secret mode.</summary>
     async Task<bool> SendCustomAsync(JsonObject payload, RetryPayload? retry = null)
     {
-        retry ??= new RetryPayload { Kind = RetryPayload.KindCustom, Text = payload.ToJsonString() };
+        retry ??= new RetryPayload { Kind = RetryPayload.KindCustom, Custom = payload.ToJsonString() };
         if (SecretMode && !IsGroup)
         {
             payload["kind"] = (string?)payload["rentezoType"];
@@ -454,10 +451,10 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
         switch (p.Kind)
         {
             case RetryPayload.KindImage: await SendImageAsync(p.TempFile!); break;
-            case RetryPayload.KindVoice: await SendVoiceAsync(p.TempFile!, TimeSpan.FromSeconds(p.Duration)); break;
+            case RetryPayload.KindVoice: await SendVoiceAsync(p.TempFile!, (int)p.Duration); break;
             case RetryPayload.KindVideo: await SendVideoAsync(p.TempFile!); break;
             case RetryPayload.KindFile: await SendFileAsync(p.TempFile!); break;
-            case RetryPayload.KindCustom: if (JsonNode.Parse(p.Text ?? "") is JsonObject c) await SendCustomAsync(c); break;
+            case RetryPayload.KindCustom: if (JsonNode.Parse(p.Custom ?? "") is JsonObject c) await SendCustomAsync(c); break;
             default: await SendTextAsync(p.Text, false); break;
         }
     }
