@@ -130,11 +130,14 @@ public sealed partial class ChatViewModel
         catch { return []; }
     }
 
+    /// <summary>Reads the group's ex: its pins and its slow mode.</summary>
     async Task LoadPinsAsync()
     {
         try
         {
-            var pins = ((await GroupExAsync())["pinned"] as JsonArray ?? []).OfType<JsonObject>()
+            var ex = await GroupExAsync();
+            _slowModeSec = (int?)ex["slowModeSec"] ?? 0;
+            var pins = (ex["pinned"] as JsonArray ?? []).OfType<JsonObject>()
                 .Select(p => new PinnedMessage((string?)p["clientMsgID"] ?? "", (string?)p["author"] ?? "", (string?)p["text"] ?? "")).ToList();
             PinnedList.Clear();
             foreach (var p in pins) PinnedList.Add(p);

@@ -30,7 +30,8 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     string _oldestId = "";
     bool _historyEnd, _disposed;
     ChatMessage? _quoted, _editing;
-    int _typingGen, _peerTypingGen;
+    int _typingGen, _peerTypingGen, _slowModeSec;
+    long _lastSentAt;
 
     public ChatViewModel(string peerId, Credentials me, string? groupId, string? conversationId)
     {
@@ -348,6 +349,13 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     {
         var t = (text ?? DraftText ?? "").Trim();
         if (t.Length == 0) return;
+        // Slow mode (the group's ex slowModeSec) spaces out the messages of members who are not admins.
+        long wait = _lastSentAt + _slowModeSec * 1000L - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        if (IsGroup && !AmGroupAdmin && _editing is null && wait > 0)
+        {
+            Toast = Localization.FormatText("slowModeWait", (wait + 999) / 1000);
+            return;
+        }
         if (text is null) DraftText = "";
         try
         {
@@ -370,7 +378,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
             }
             var json = quote?.RawJson is { } q && !quote.IsSecret
                 ? IMService.Shared.CreateQuoteMessage(t, q) : IMService.Shared.CreateTextMessage(t);
-            await SendBuiltAsync(json, retry, silent: silent);
+            if (await SendBuiltAsync(json, retry, silent: silent)) _lastSentAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
         catch (Exception ex) { Toast = Localization.FormatText("sendFailed", ex.Message); }
     }

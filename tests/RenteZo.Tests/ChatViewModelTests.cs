@@ -158,6 +158,26 @@ public class ChatViewModelTests
     }
 
     [Fact]
+    public async Task Slow_mode_holds_back_a_member_but_not_an_admin()
+    {
+        var (a, b) = await PairAsync();
+        var gid = (string)(await IMService.Shared.CreateGroupAsync("slow", [b]))["groupID"]!;
+        await IMService.Shared.SetGroupExAsync(gid, "{\"slowModeSec\":30}");
+        using var owner = await OpenAsync(a, "", gid);
+        owner.AmGroupAdmin = true;
+        await SendAsync(owner, "one");
+        await SendAsync(owner, "two");
+        Assert.Equal(2, owner.Messages.Count);
+
+        using var member = await OpenAsync(b, "", gid);
+        await SendAsync(member, "three");
+        await SendAsync(member, "four");
+        Assert.Equal(new[] { "one", "two", "three" }, member.Messages.Select(m => m.Text));
+        Assert.Equal("four", member.DraftText);
+        Assert.Equal(Localization.FormatText("slowModeWait", 30), member.Toast);
+    }
+
+    [Fact]
     public async Task A_refused_send_leaves_a_failed_bubble_that_resends()
     {
         var (a, b) = await PairAsync();
