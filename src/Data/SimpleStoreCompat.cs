@@ -117,7 +117,7 @@ public static class Net
         // which ImApiAsync then reports as errCode -1.
         try { return JsonNode.Parse(txt)?.AsObject() ?? new JsonObject(); } catch { return new JsonObject(); }
     }
-    static string ImApiUrl => Environment.GetEnvironmentVariable("RENTEZO_IM_API_URL") ?? "https://im-server.example/api";
+    internal static string ImApiUrl => Environment.GetEnvironmentVariable("RENTEZO_IM_API_URL") ?? "https://im-server.example/api";
     public sealed class ApiException : Exception { public ApiException(string message) : base(message) { } }
     static async Task<JsonObject> ImApiAsync(string path, JsonObject body, string imToken, CancellationToken ct)
     {

@@ -77,9 +77,6 @@ public sealed class IMService
 
     private IMService() { }
 
-    /// <summary>The IM REST address the SDK talks to (RENTEZO_IM_API_URL).</summary>
-    internal static string ImApiUrl => "https://im-server.example/api";
-
     /// <summary>The signed-in user's id, "" when signed out.</summary>
     public string UserId { get; private set; } = "";
 
@@ -248,8 +245,8 @@ public sealed class IMService
             var config = new JsonObject
             {
                 ["platformID"] = 3,
-                ["apiAddr"] = ImApiUrl,
-                ["wsAddr"] = WsAddrOf(ImApiUrl),
+                ["apiAddr"] = Net.ImApiUrl,
+                ["wsAddr"] = WsAddrOf(Net.ImApiUrl),
                 ["dataDir"] = dir,
                 ["logFilePath"] = dir,
                 ["logLevel"] = 3,
