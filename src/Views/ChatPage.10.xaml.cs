@@ -1,4 +1,3 @@
-using RenteZo.Core;
 using RenteZo.Data;
 using RenteZo.Im;
 using RenteZo.ViewModels;

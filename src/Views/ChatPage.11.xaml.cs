@@ -11,7 +11,7 @@ namespace RenteZo.Views;
 public sealed partial class ChatPage : Page
 {
     // —— 群成员管理 ——
-    private async void ShowGroupMembers(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+    private async void ShowGroupMembers(object sender, RoutedEventArgs e)
     {
         if (!ViewModel.IsGroup) return;
         var arr = await IMService.Shared.GetGroupMemberListAsync(ViewModel.GroupId, 0, 200);
@@ -129,7 +129,7 @@ public sealed partial class ChatPage : Page
     }
 
     // —— 群设置（全员禁言 + 慢速模式） ——
-    private async void ShowGroupSettings(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+    private async void ShowGroupSettings(object sender, RoutedEventArgs e)
     {
         if (!ViewModel.IsGroup) return;
         var muteAll = new ToggleSwitch { Header = Localization.Localize("muteAll"), IsEnabled = false };
@@ -191,6 +191,20 @@ public sealed partial class ChatPage : Page
             ViewModel.Toast = Localization.Localize("groupSettingsSaved");
         }
         catch (Exception ex2) { ViewModel.Toast = Localization.FormatText("saveFailed", ex2.Message); }
+    }
+
+    // A member row's menu item, run through MemberListItem's (piece 8) toast and header reload.
+    private void AddMenuItem(MenuFlyout menu, string text, Func<Task> action, string done)
+    {
+        var ctx = new MemberMenuContext { menu = menu };
+        new MemberListItem { Page = this }.AddMenuItem(text, action, done, ref ctx);
+    }
+
+    // The member list is a ContentDialog and only one may be open, so it closes before the card opens.
+    private void OpenUserCard(string uid, string nick, string face)
+    {
+        foreach (var p in VisualTreeHelper.GetOpenPopupsForXamlRoot(XamlRoot)) if (p.Child is ContentDialog d) d.Hide();
+        _ = UserProfileDialog.ShowAsync(XamlRoot, uid, nick, face);
     }
 
 }

@@ -101,7 +101,7 @@ public sealed partial class ChatPage : Page
         var dialog = new ContentDialog { XamlRoot = XamlRoot, Title = RenteZo.Data.Localization.Localize("stickerTitle"), Content = grid, CloseButtonText = RenteZo.Data.Localization.Localize("close") };
         // Each item is the TextBlock itself, so its text is appended to the draft and focus
         // returns to the composer.
-        grid.ItemClick += (_, ev) => { if (ev.ClickedItem is TextBlock tb) { ViewModel.DraftText += tb.Text; dialog.Hide(); Composer.Focus(Microsoft.UI.Xaml.FocusState.Programmatic); } };
+        grid.ItemClick += (_, ev) => { if (ev.ClickedItem is TextBlock tb) { ViewModel.DraftText += tb.Text; dialog.Hide(); DraftBox.Focus(Microsoft.UI.Xaml.FocusState.Programmatic); } };
         await dialog.ShowAsync();
     }
 }

@@ -172,7 +172,22 @@ public sealed partial class ChatPage : Page
         await open;
     }
 
-    private async Task OpenImageAsync(ChatMessage m)
+    // The shared-media grid opens its images in the viewer window, which can step through them.
+    private Task OpenImageSequenceAsync(List<string> urls, int index)
+    {
+        new ImageViewerWindow(urls, index).Activate();
+        return Task.CompletedTask;
+    }
+
+    // A shared file: a remote one opens in the browser, a local (decrypted) one in its app.
+    private async Task LaunchOpenMediaAsync(string src)
+    {
+        if (src.StartsWith("http", StringComparison.OrdinalIgnoreCase)) await Windows.System.Launcher.LaunchUriAsync(new Uri(src));
+        else await Windows.System.Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(src));
+    }
+
+    // An image in a dialog with a save button; OpenImageAsync (ChatPage.cs) opens the viewer window instead.
+    private async Task PreviewImageAsync(ChatMessage m)
     {
         var local = await ResolveMediaAsync(m);
         // A null result means the media could not be resolved locally, so no preview is shown.

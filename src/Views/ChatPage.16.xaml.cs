@@ -51,12 +51,12 @@ public sealed partial class ChatPage : Page
 
     // MARK: - forward
 
-    private async Task<(string text, string peer)?> pickForwardTargetAsync()
+    private async Task<(string convId, string name)?> PickForwardTargetAsync()
     {
         var friends = await IMService.Shared.GetFriendListAsync();
         var groups = await IMService.Shared.GetJoinedGroupsAsync();
         var panel = new StackPanel { Spacing = 2, Width = 380 };
-        (string text, string peer)? picked = null;
+        (string convId, string name)? picked = null;
         var dialog = new ContentDialog
         {
             XamlRoot = this.XamlRoot,
@@ -65,8 +65,7 @@ public sealed partial class ChatPage : Page
             CloseButtonText = Localization.Localize("cancel"),
         };
 
-        // The returned first item is the conversation id and the second is the shown name,
-        // whatever the tuple's names say.
+        // The returned first item is the conversation id and the second is the shown name.
         void AddContactButton(string nm, string face, string uid, string gid)
         {
             var aid = !string.IsNullOrEmpty(gid) ? Conversations.GroupId(gid) :

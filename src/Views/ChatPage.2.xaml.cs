@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using RenteZo.Call;
 using RenteZo.Data;
 using RenteZo.Im;
-using RenteZo.Protocol;
 using RenteZo.ViewModels;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;

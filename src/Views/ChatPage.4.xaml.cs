@@ -1,6 +1,5 @@
 // Chat view with messages and compose bar.
 
-using RenteZo.Services;
 using RenteZo.ViewModels;
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -19,7 +18,6 @@ using Windows.UI;
 using Windows.UI.Input;
 using Windows.System;
 using Ellipse = Microsoft.UI.Xaml.Shapes.Ellipse;
-using RenteZo.Helpers;
 using StorageFile = Windows.Storage.StorageFile;
 using Colors = Microsoft.UI.Colors;
 using Thickness = Microsoft.UI.Xaml.Thickness;

@@ -36,5 +36,5 @@ public sealed partial class ChatPage : Page
     /// Messages without sendTime count as 0 and sort last; the stable sort keeps equal times in
     /// group order. Entries of groups that are not objects are skipped.
     /// </summary>
-    internal static List<JsonObject> OrderMessagesNewestFirst(JsonArray groups) => groups.OfType<JsonObject>().SelectMany(GetMessageListOrEmpty).OrderByDescending(o => (long?)o["sendTime"] ?? 0).ToList();
+    internal static List<JsonObject> OrderMessagesNewestFirst(JsonArray groups) => groups.OfType<JsonObject>().SelectMany(CallbackCache.Instance.GetMessageListOrEmpty).OrderByDescending(o => (long?)o["sendTime"] ?? 0).ToList();
 }

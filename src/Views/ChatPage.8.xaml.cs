@@ -17,7 +17,7 @@ namespace RenteZo.Views;
 public sealed partial class ChatPage : Page {
     // ---------- 搜索（搜索输入 + 类型 ComboBox）----------
     private sealed partial class MessageSearchDialog {
-        internal async Task DoSearchAsync() {
+        internal async Task SearchAsync() {
             string kw = box.Text.Trim();
             // SelectedIndex is -1 when nothing is selected, so it is clamped to the first entry.
             var (_, typeKeys, hasLink) = typeDefs[Math.Max(0, typeCombo.SelectedIndex)];
@@ -157,11 +157,11 @@ public sealed partial class ChatPage : Page {
             await UserProfileDialog.ShowAsync(Owner.Page.XamlRoot, uid, nick, face);
         }
 
-        internal Task GrantAdminRoleAsync() => IMService.Shared.SetGroupMemberRoleAsync(Owner.Page.ViewModel.GroupId, uid, 20);
+        internal Task GrantAdminRoleAsync() => IMService.Shared.SetGroupMemberRoleAsync(Owner.Page.ViewModel.GroupId, uid, 60);
 
-        internal Task GrantMemberRoleAsync() => IMService.Shared.SetGroupMemberRoleAsync(Owner.Page.ViewModel.GroupId, uid, 60);
+        internal Task GrantMemberRoleAsync() => IMService.Shared.SetGroupMemberRoleAsync(Owner.Page.ViewModel.GroupId, uid, 20);
 
-        internal Task MuteForeverAsync() => IMService.Shared.MuteGroupMemberAsync(Owner.Page.ViewModel.GroupId, uid, 0);
+        internal Task MuteForeverAsync() => IMService.Shared.MuteGroupMemberAsync(Owner.Page.ViewModel.GroupId, uid, int.MaxValue);
 
         /// <summary>
         /// 600 seconds = 10 × 60, ten minutes.

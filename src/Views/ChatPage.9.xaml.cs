@@ -59,7 +59,7 @@ public sealed partial class ChatPage : Page
         ContentDialog dlg = null;
         // type options: All / Photo / Video / File / Voice / Link.
         // msgType codes (default chat): 101 text,102 image,103 voice,104 video,105 file,114 rich(link/min-program).
-        var typeDefs = new (string name, int[] codes, bool useKeyword)[]
+        var typeDefs = new (string name, int[] codes, bool hasLink)[]
         {
             (Localization.Localize("searchTypeAll"), new[] { 101, 114 }, false),
             (Localization.Localize("photo"), new[] { 102 }, false),
@@ -81,7 +81,7 @@ public sealed partial class ChatPage : Page
             // SelectedIndex can be -1 when nothing is selected, so it is clamped to the first
             // entry ("All").
             var def = typeDefs[Math.Max(0, typeCombo.SelectedIndex)];
-            var raw = await ViewModel.SearchMessagesAsync(def.name, box.Text.Trim(), def.codes, def.useKeyword);
+            var raw = await ViewModel.SearchMessagesAsync(def.name, box.Text.Trim(), def.codes, def.hasLink);
             // Cleared again after the await to remove the "searching" placeholder before results
             // or the empty notice are added.
             results.Children.Clear();

@@ -87,33 +87,32 @@ namespace RenteZo.Views
             void Render()
             {
                 panel.Children.Clear();
-                if (bots.Count == 0) { panel.Children.Add(new TextBlock { Text = Localization.Localize("noGroupBots") }); return; }
-                foreach (var b in bots)
+                if (!bots.Any(b => b.InGroup)) { panel.Children.Add(new TextBlock { Text = Localization.Localize("noGroupBots") }); return; }
+                foreach (var b in bots.Where(b => b.InGroup))
                 {
-                    // An empty SuiteId marks a built-in bot. Any other value is labelled as a
-                    // third-party app.
-                    var kind = string.IsNullOrEmpty(b.SuiteId) ? Localization.Localize("builtinBot") : Localization.Localize("thirdPartyApp");
+                    // The group bots are the app's own: "bot_ai" is the AI assistant, any other the group butler.
+                    var kind = Localization.Localize("builtinBot");
+                    var name = Localization.Localize(b.BotID == "bot_ai" ? "aiAssistant" : "groupButler");
                     var row = new Grid();
                     row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                     row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                     row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                    var ico = new Image { Width = 26, Height = 26, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
-                    using (var rac = Services.UIRenderer.Renderer.GetBotAvatar(b.Uid)) ico.Source = rac.Image;
+                    var ico = new FontIcon { Glyph = "\uE99A", FontSize = 22, Width = 26, Height = 26, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
                     Grid.SetColumn(ico, 0); row.Children.Add(ico);
                     var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-                    info.Children.Add(new TextBlock { Text = b.Name, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+                    info.Children.Add(new TextBlock { Text = name, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
                     info.Children.Add(new TextBlock { Text = kind, Opacity = 0.6, FontSize = 12 });
                     Grid.SetColumn(info, 1); row.Children.Add(info);
                     var del = new Button { Content = Localization.Localize("delete") };
                     del.Click += async (s, e) =>
                     {
                         var cd = new ContentDialog { XamlRoot = XamlRoot, Title = Localization.Localize("confirmRemoveBotTitle"),
-                            Content = Localization.FormatText("confirmRemoveBotBody", b.Name), PrimaryButtonText = Localization.Localize("delete"),
+                            Content = Localization.FormatText("confirmRemoveBotBody", name), PrimaryButtonText = Localization.Localize("delete"),
                             CloseButtonText = Localization.Localize("cancel"), DefaultButton = ContentDialogButton.Close };
                         if (await cd.ShowAsync() != ContentDialogResult.Primary) return;
-                        // The bot is dropped from the local list only after the server call
-                        // succeeds. Render then rebuilds the panel while the dialog stays open.
-                        try { await BridgeApi.QuitGroupBotAsync(me.ImToken, me.UserId, ViewModel.GroupId, b.Uid); bots.Remove(b); Render(); }
+                        // The server's list replaces the local one only after the call succeeds.
+                        // Render then rebuilds the panel while the dialog stays open.
+                        try { bots = await BridgeApi.GroupBotSetAsync(me.ImToken, me.UserId, ViewModel.GroupId, b.BotID, false); Render(); }
                         catch (Exception ex) { _ = new ContentDialog { XamlRoot = XamlRoot, Title = Localization.Localize("failed"), Content = ex.Message, CloseButtonText = Localization.Localize("ok") }.ShowAsync(); }
                     };
                     Grid.SetColumn(del, 2); row.Children.Add(del);

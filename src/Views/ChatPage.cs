@@ -613,12 +613,14 @@ public sealed partial class ChatPage : Page
 
     async void OnGroupBots(object sender, RoutedEventArgs e)
     {
-        // A user id that is not numeric returns silently.
-        if (!int.TryParse(_args?.Me.UserId, out var uid)) return;
-        var cats = await Net.GetBotsAsync(uid);
-        if (cats == null) { ViewModel.Toast = "Server unreachable"; return; }
-        var p = new BotsGalleryPage(cats) { InviteGroupId = ViewModel.GroupId, DefaultText = $"{Localization.Localize("groupBotHelloPrefix")}{uid}" };
-        EmbeddedHost.NavigateTo(FindHost(this), "Bots", p);
+        // The group's bots, each with an add or remove button (BotsDialogContext).
+        var me = _args?.Me; if (me == null || string.IsNullOrEmpty(ViewModel.GroupId)) return;
+        List<BridgeApi.GroupBot> bots;
+        try { bots = await BridgeApi.GroupBotsAsync(me.ImToken, me.UserId, ViewModel.GroupId); }
+        catch (Exception ex) { ViewModel.Toast = Localization.FormatText("getBotsFailed", ex.Message); return; }
+        var p = new BotsDialogContext { panel = new StackPanel { Spacing = 8, Width = 360 }, bots = bots, Me = me, Page = this };
+        p.RebuildBotList();
+        await new ContentDialog { XamlRoot = XamlRoot, Title = Localization.Localize("groupBotsTitle"), Content = p.panel, CloseButtonText = Localization.Localize("close") }.ShowAsync();
     }
 
     async void OnGroupPublish(object sender, RoutedEventArgs e)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RenteZo.Comms;
 using RenteZo.Data;
 using RenteZo.Media;
 using RenteZo.ViewModels;
