@@ -11,6 +11,13 @@ namespace RenteZo;
 /// <summary>XAML {x:Bind} 转换辅助。</summary>
 public static class UiHelper
 {
+    private static int _picking;
+
+    /// <summary>True while a file picker opened between BeginPick and EndPick is showing.</summary>
+    public static bool Picking => _picking > 0;
+    public static void BeginPick() => System.Threading.Interlocked.Increment(ref _picking);
+    public static void EndPick() => System.Threading.Interlocked.Decrement(ref _picking);
+
     public static Visibility Vis(bool b) => b ? Visibility.Visible : Visibility.Collapsed;
     public static Visibility VisNot(bool b) => b ? Visibility.Collapsed : Visibility.Visible;
     public static Visibility VisText(string s) => string.IsNullOrEmpty(s) ? Visibility.Collapsed : Visibility.Visible;

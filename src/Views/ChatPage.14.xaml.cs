@@ -163,7 +163,7 @@ public sealed partial class ChatPage : Page
                     // The list dialog is hidden before the file opens, because WinUI allows only
                     // one ContentDialog open at a time.
                     dlg.Hide();
-                    var local = await ResolveMediaAsync(new ChatMessage { MsgType = 3, RawJson = raw, FileUrl = url });
+                    var local = await ResolveMediaAsync(new ChatMessage { Kind = "file", RawJson = raw, MediaUrl = url });
                     if (local != null) await LaunchOpenMediaAsync(local);
                 };
                 panel.Children.Add(btn);

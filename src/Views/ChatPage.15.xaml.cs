@@ -139,9 +139,9 @@ namespace RenteZo.Views
             {
                 RunOnUiThread(() =>
                 {
-                    m.Type = 548;
+                    m.ContentType = 548;
                     m.ViewOnceExpiredBox = true;
-                    m.ContentText = Localization.Localize(m.IsMine ? "viewOnceMineExpired" : "viewOnceTimedExpired");
+                    m.Text = Localization.Localize(m.IsMine ? "viewOnceMineExpired" : "viewOnceTimedExpired");
                     m.OnPropertyChanged(nameof(m.CanOpenAttach));
                     m.OnPropertyChanged(nameof(m.AttachDim));
                 });

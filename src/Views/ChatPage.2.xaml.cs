@@ -555,10 +555,10 @@ namespace RenteZo.Views
             if (m.IsMine || m.IsSystem) return;
             e.Handled = true;   // don't fall through to the bubble's context flyout
             // In a group, a sender without a nickname passes null rather than the chat title.
-            string? showName = m.SenderNickname.Length > 0 ? m.SenderNickname
+            string? showName = m.SenderName.Length > 0 ? m.SenderName
                 : (ViewModel.IsGroup ? null : _args?.ShowName);
             string faceUrl = ViewModel.IsGroup ? "" : (_args?.FaceUrl ?? "");
-            await UserProfileDialog.ShowAsync(XamlRoot, m.SenderUserId, showName, faceUrl, ViewModel);
+            await UserProfileDialog.ShowAsync(XamlRoot, m.SenderId, showName, faceUrl, ViewModel);
         }
 
         private async void OnVoiceCall(object sender, RoutedEventArgs e)

@@ -572,8 +572,9 @@ public sealed partial class ChatPage : Page
             Localization.Localize("btnSend"), InputScopeNameValue.Text,
             async f =>
             {
-                // The insight text is added only for a free-text bot with no action id.
-                if (!string.IsNullOrEmpty(actId)) return;
+                // An action bot gets one box per parameter, read back below as "_i"; the insight text is added
+                // only for a free-text bot with no action id.
+                if (!string.IsNullOrEmpty(actId)) { foreach (var p in ViewModel.BotParams) f.Children.Add(new Microsoft.UI.Xaml.Controls.TextBox { Header = p }); return; }
                 var insight = new Microsoft.UI.Xaml.Controls.TextBlock
                 {
                     Text = Localization.Localize("botInsightMagicLoading"),

@@ -100,7 +100,7 @@ namespace RenteZo.Views
                 {
                     flyout.Hide();
                     if (_menuTarget is not null)
-                        await ViewModel.ReactCommand.ExecuteAsync(_menuTarget.Id + "|" + reaction);
+                        await ViewModel.ReactCommand.ExecuteAsync(_menuTarget.ClientMsgId + "|" + reaction);
                 };
                 flyout.PrimaryCommands.Add(chip);
             }
@@ -136,7 +136,7 @@ namespace RenteZo.Views
             var emoji = fe.Tag?.ToString();
             if (string.IsNullOrEmpty(emoji)) return;
             // Same "id|emoji" payload as the flyout's quick reactions.
-            await ViewModel.ReactCommand.ExecuteAsync(msg.Id + "|" + emoji);
+            await ViewModel.ReactCommand.ExecuteAsync(msg.ClientMsgId + "|" + emoji);
         }
 
         /// <summary>窄屏收紧输入区</summary>
@@ -265,7 +265,7 @@ namespace RenteZo.Views
             {
                 case RetryPayload.KindImage: if (p.TempFile is not null) _ = ViewModel.SendImageAsync(p.TempFile); break;
                 case RetryPayload.KindVoice: if (p.TempFile is not null) _ = ViewModel.SendVoiceAsync(p.TempFile); break;
-                case RetryPayload.KindFile: if (p.Text is not null) _ = ViewModel.SendFileAsync(p.Text); break;
+                case RetryPayload.KindFile: if (p.TempFile is not null) _ = ViewModel.SendFileAsync(p.TempFile); break;
                 default: if (p.Text is not null) ViewModel.SendCommand.Execute(p.Text); break;
             }
         }

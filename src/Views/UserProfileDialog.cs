@@ -18,8 +18,10 @@ namespace RenteZo.Views;
 /// <para>异步补全昵称和头像（从服务器取最新），不阻塞弹窗打开。</para></summary>
 public static class UserProfileDialog
 {
+    /// <param name="chat">The chat the card was opened from: its message button then only closes the card when that
+    /// chat is already the one-to-one chat with this user.</param>
     public static async System.Threading.Tasks.Task ShowAsync(
-        Microsoft.UI.Xaml.XamlRoot xamlRoot, string userId, string name = "", string faceUrl = "")
+        Microsoft.UI.Xaml.XamlRoot xamlRoot, string userId, string name = "", string faceUrl = "", RenteZo.ViewModels.ChatViewModel? chat = null)
     {
         if (string.IsNullOrEmpty(userId)) return;
         var me = SessionStore.Load();
@@ -93,7 +95,7 @@ public static class UserProfileDialog
                 Margin = new Thickness(0, 12, 0, 2)
             };
             var msgBtn = CreateActionButton("\uE8BD", Localization.Localize("friendUser"));
-            msgBtn.Click += (_, _) => { dialog.Hide(); ShellPage.Current?.OpenChat(userId, nameText.Text, "", "", faceUrl, ""); };
+            msgBtn.Click += (_, _) => { dialog.Hide(); if (chat is { IsGroup: false } && chat.PeerId == userId) return; ShellPage.Current?.OpenChat(userId, nameText.Text, "", "", faceUrl, ""); };
             actions.Children.Add(msgBtn);
             // 机器人不能打电话
             if (!isBot)
