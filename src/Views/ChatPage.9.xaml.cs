@@ -205,5 +205,7 @@ public sealed partial class ChatPage : Page
         // Ignored unless the sender is a Button whose Tag holds a BotButton.
         if ((sender as Button)?.Tag is BotButton btn)
             await ViewModel.BotClickAsync(btn);
+        // A button that asks for input leaves its action set (BotAction): the form takes it from there.
+        if (ViewModel.BotAction is not null) await OpenBotFormAsync();
     }
 }

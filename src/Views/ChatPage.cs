@@ -557,8 +557,8 @@ public sealed partial class ChatPage : Page
         finally { UiHelper.EndPick(); }
     }
 
-    // ---- 自定义 Bot（底栏 「/」）----
-    async void OnBotButtonClick(object sender, RoutedEventArgs e)
+    // ---- 自定义 Bot（底栏 「/」）: the form a bot action asks for, opened from OnBotButtonClick (ChatPage.9) ----
+    async Task OpenBotFormAsync()
     {
         // This action opens the emoticon manager instead of a form.
         if (ViewModel.BotAction == "emoticon-mgr")

@@ -227,7 +227,7 @@ namespace RenteZo.Views
         private void OnJumpBottom(object sender, RoutedEventArgs e)
         {
             _allowLoadOlder = false;   // 回底不触发上滑载旧
-            ScrollToBottom(hard: true);
+            ScrollToBottom(animated: false);
             _ = EnableLoadOlderAfterSettleAsync();
         }
 
@@ -286,10 +286,10 @@ namespace RenteZo.Views
             switch (await StickerPanelControl.EnsureAllowedAsync())
             {
                 case StickerPanelControl.DrmResult.Blocked:
-                    ViewModel.Error = Localization.Localize("featureBlocked");
+                    ViewModel.Toast = Localization.Localize("featureBlocked");
                     return;
                 case StickerPanelControl.DrmResult.NeedsSetup:
-                    ViewModel.Error = Localization.Localize("featureNeedsKeySetup");
+                    ViewModel.Toast = Localization.Localize("featureNeedsKeySetup");
                     return;
             }
 
@@ -297,7 +297,7 @@ namespace RenteZo.Views
             // An empty cache gives an error message instead of an empty panel.
             if (StickerPanelControl.Cached.Count == 0)
             {
-                ViewModel.Error = RenteZo.Data.Localization.Localize("stickerCacheEmpty");
+                ViewModel.Toast = RenteZo.Data.Localization.Localize("stickerCacheEmpty");
                 return;
             }
 
