@@ -2,24 +2,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
-using WinRT.Interop;
 
 namespace RenteZo.Views;
-
-/// <summary>File pickers of a desktop app need the owner window's handle before they show.</summary>
-public static class Ee2Tunnel
-{
-    /// <summary>Ties <paramref name="picker"/> (an open or save picker) to the main window; false when there is none yet.</summary>
-    public static bool TryInitializePicker(object picker)
-    {
-        try
-        {
-            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindowInstance));
-            return true;
-        }
-        catch { return false; }
-    }
-}
 
 /// <summary>The clipboard's image (a device-independent bitmap, CF_DIB) as PNG bytes, read through Win32.</summary>
 public static class Ee2PngInterop
