@@ -79,11 +79,14 @@ public sealed partial class ChatMessage : ObservableObject
     public long ExpireAt { get; set; }
     /// <summary>The clientMsgID an edit or reaction message points at.</summary>
     public string Target { get; set; } = "";
+    public bool ReactionOn { get; set; } = true;
+    /// <summary>A bot message's form (action {id, title, prompt, params}) for the composer's bot button.</summary>
+    public JsonObject? BotForm { get; set; }
     /// <summary>The decrypted secret envelope (key, iv, fileName ... of secret media).</summary>
     public JsonObject? Envelope { get; set; }
     public List<BotButton> Buttons { get; set; } = [];
     /// <summary>Emoji -> users who reacted with it, in first-reaction order.</summary>
-    public Dictionary<string, List<string>> Reactions { get; } = [];
+    public Dictionary<string, List<string>> ReactionUsers { get; } = [];
     public string MyUserId { get; set; } = "";
     public string LinkTitle { get; set; } = "";
     public string LinkDesc { get; set; } = "";
@@ -155,13 +158,13 @@ public sealed partial class ChatMessage : ObservableObject
             case CtVoice:
                 m._kind = "voice";
                 m._mediaUrl = (string?)o["soundElem"]?["sourceUrl"] ?? "";
-                m.Duration = (long?)o["soundElem"]?["duration"] ?? 0;
+                m.Duration = ((long?)o["soundElem"]?["duration"] ?? 0) / 1000;
                 break;
             case CtVideo:
                 m._kind = "video";
                 m._mediaUrl = (string?)o["videoElem"]?["videoUrl"] ?? "";
                 m.Thumb = (string?)o["videoElem"]?["snapshotUrl"] ?? "";
-                m.Duration = (long?)o["videoElem"]?["duration"] ?? 0;
+                m.Duration = ((long?)o["videoElem"]?["duration"] ?? 0) / 1000;
                 break;
             case CtFile:
                 m._kind = "file";
@@ -179,6 +182,7 @@ public sealed partial class ChatMessage : ObservableObject
                 try { p = JsonNode.Parse((string?)o["customElem"]?["data"] ?? "") as JsonObject; } catch { }
                 m.ApplyPayload(p ?? new JsonObject(), false);
                 break;
+            case 111 or 2101: m._revoked = true; break;
             default:
                 m._kind = "system";
                 m._text = Protocol.BriefOf(o);
@@ -207,7 +211,7 @@ public sealed partial class ChatMessage : ObservableObject
             case "text" or "edit" or "reaction" or "sticker" or "image" or "voice" or "video" or "file" or "roundvideo":
                 _kind = type;
                 if (type == "sticker") _text = (string?)p["sticker"] ?? _text;
-                if (type == "reaction") _text = (string?)p["emoji"] ?? "";
+                if (type == "reaction") { _text = (string?)p["emoji"] ?? ""; ReactionOn = (bool?)p["on"] ?? true; }
                 break;
             case "quote":
                 _kind = "quote";
@@ -232,6 +236,7 @@ public sealed partial class ChatMessage : ObservableObject
                 _kind = "text";
                 Buttons = (p["buttons"] as JsonArray ?? []).OfType<JsonObject>()
                     .Select(b => new BotButton((string?)b["text"] ?? "", (string?)b["data"] ?? "", SenderId)).ToList();
+                BotForm = p["action"] as JsonObject;
                 break;
             case "" when !envelope && ((string?)p["rentezoSignal"] ?? (string?)p["klyroSignal"]) is { } sig:
                 _kind = CallEnds.Contains(sig) ? "call" : "signal";
@@ -246,14 +251,14 @@ public sealed partial class ChatMessage : ObservableObject
     /// <summary>Adds or removes one user's reaction with an emoji.</summary>
     public void React(string userId, string emoji, bool on)
     {
-        if (!Reactions.TryGetValue(emoji, out var who)) Reactions[emoji] = who = [];
+        if (!ReactionUsers.TryGetValue(emoji, out var who)) ReactionUsers[emoji] = who = [];
         who.Remove(userId);
         if (on) who.Add(userId);
-        else if (who.Count == 0) Reactions.Remove(emoji);
+        else if (who.Count == 0) ReactionUsers.Remove(emoji);
         Refresh();
     }
 
-    public bool ReactedBy(string userId, string emoji) => Reactions.TryGetValue(emoji, out var w) && w.Contains(userId);
+    public bool ReactedBy(string userId, string emoji) => ReactionUsers.TryGetValue(emoji, out var w) && w.Contains(userId);
 
     // ---------- what the bubble template binds ----------
     static Brush Res(string key) => (Brush)Application.Current.Resources[key];
@@ -349,8 +354,8 @@ public sealed partial class ChatMessage : ObservableObject
     public string ReadCheckGlyph => "\uE916";
     public Visibility SentVis => UiHelper.Vis(IsMine && Status == 2 && !IsRead && !IsRevoked);
     public Visibility ReadVis => UiHelper.Vis(IsMine && Status == 2 && IsRead && !IsRevoked);
-    public List<ReactionChip> ReactionChips => Reactions.Select(r => new ReactionChip(this, r.Key, r.Value.Count, r.Value.Contains(MyUserId))).ToList();
-    public Visibility ReactVis => UiHelper.Vis(Reactions.Count > 0 && !IsRevoked);
+    public List<ReactionChip> ReactionChips => ReactionUsers.Select(r => new ReactionChip(this, r.Key, r.Value.Count, r.Value.Contains(MyUserId))).ToList();
+    public Visibility ReactVis => UiHelper.Vis(ReactionUsers.Count > 0 && !IsRevoked);
     public Visibility OuterMetaVis => UiHelper.Vis(IsFailed || !Bubble);
     public Visibility FailedVis => UiHelper.Vis(IsFailed);
     public bool CanOpenAttach => !ViewOnceExpiredBox && !IsRevoked && !IsBurned;
@@ -364,14 +369,16 @@ public sealed record ReactionChip(ChatMessage Owner, string Emoji, int Count, bo
 }
 
 /// <summary>What a failed bubble needs to be sent again (the Tag of its resend button).</summary>
-public sealed class RetryPayload
+public sealed record RetryPayload
 {
-    public const int KindText = 0, KindImage = 1, KindVoice = 2, KindFile = 3, KindVideo = 4;
+    public const int KindText = 0, KindImage = 1, KindVoice = 2, KindFile = 3, KindVideo = 4, KindCustom = 5;
     public string? MsgId { get; init; }
-    public required ChatMessage Bubble { get; init; }
+    public ChatMessage Bubble { get; init; } = null!;
     public int Kind { get; init; }
     /// <summary>The local file of an image, voice, video or file message.</summary>
     public string? TempFile { get; init; }
     public string? Text { get; init; }
     public long Duration { get; init; }
+    /// <summary>The payload of a custom message (rentezoType ...), for KindCustom.</summary>
+    public string? Custom { get; init; }
 }
