@@ -292,6 +292,8 @@ public sealed partial class ChatPage : Page
             await ViewModel.DestroyMessageEverywhereAsync(m);
 
         window.Activate();
+        // The media itself shows in the view-once dialog (ChatPage.15) beside the countdown.
+        await ShowViewOnceDialog(m);
     }
     /// <summary>阅后即焚倒计时：分钟 → "N分钟 / N小时 / N天"。</summary>
     static string FmtLeft(long minutes)

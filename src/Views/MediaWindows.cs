@@ -59,7 +59,7 @@ public sealed class VideoPlayerWindow : Window
 
 /// <summary>
 /// The view-once countdown: how long until the opened message disappears, ticking each second; at zero it raises
-/// CountdownExpired and closes.
+/// CountdownExpired and closes. A message with no time left (0) goes when the window is closed.
 /// </summary>
 public sealed class ViewOnceCountdownWindow : Window
 {
@@ -72,10 +72,12 @@ public sealed class ViewOnceCountdownWindow : Window
 
     public event Action? CountdownExpired;
 
-    /// <param name="left">Seconds until the message disappears; null counts as zero.</param>
+    /// <param name="left">Seconds until the message disappears; 0 (or null): when the window closes.</param>
     public ViewOnceCountdownWindow(int? left)
     {
         _left = Math.Max(0, left ?? 0);
+        var untimed = _left == 0;
+        _number.Visibility = untimed ? Visibility.Collapsed : Visibility.Visible;
         Content = new StackPanel { Spacing = 10, Padding = new Thickness(28), VerticalAlignment = VerticalAlignment.Center, Children = { _title, _number, _prompt } };
         AppWindow.Resize(new Windows.Graphics.SizeInt32(360, 260));
         _timer = DispatcherQueue.CreateTimer();
@@ -89,8 +91,8 @@ public sealed class ViewOnceCountdownWindow : Window
             CountdownExpired?.Invoke();
             Close();
         };
-        Closed += (_, _) => _timer.Stop();
-        _timer.Start();
+        Closed += (_, _) => { _timer.Stop(); if (untimed) CountdownExpired?.Invoke(); };
+        if (!untimed) _timer.Start();
         Render();
     }
 
