@@ -1,4 +1,3 @@
-using System;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RenteZo.Data;

@@ -178,7 +178,7 @@ public sealed partial class ContactsPage : Page
         };
         prof.Click += async (_, _) => await UserProfileDialog.ShowAsync(XamlRoot, f.UserId, f.Nickname, f.FaceUrl);
         flyout.Items.Add(prof);
-        var chat = new MenuFlyoutItem { Text = Localization.Localize("chat"), Icon = new FontIcon { Glyph = "\uE8BD" } };
+        var chat = new MenuFlyoutItem { Text = Localization.Localize("sendMsgBtn"), Icon = new FontIcon { Glyph = "\uE8BD" } };
         chat.Click += (_, _) => ShellPage.Current?.OpenChat(f.UserId, f.Nickname, "", "", f.FaceUrl);
         flyout.Items.Add(chat);
         flyout.Items.Add(new MenuFlyoutSeparator());

@@ -92,7 +92,7 @@ public static class UserProfileDialog
                 Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 12, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 12, 0, 2)
             };
-            var msgBtn = CreateActionButton("\uE8BD", Localization.Localize("friendUser"));
+            var msgBtn = CreateActionButton("\uE8BD", Localization.Localize("sendMsgBtn"));
             msgBtn.Click += (_, _) => { dialog.Hide(); ShellPage.Current?.OpenChat(userId, nameText.Text, "", "", faceUrl, ""); };
             actions.Children.Add(msgBtn);
             // 机器人不能打电话
