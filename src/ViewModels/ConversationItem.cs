@@ -38,7 +38,7 @@ public sealed partial class ConversationItem : ObservableObject
     private long latestTime;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(UnreadText), nameof(HasUnread))]
+    [NotifyPropertyChangedFor(nameof(HasUnread))]
     private int unreadCount;
 
     [ObservableProperty] private bool isPinned;
@@ -50,7 +50,6 @@ public sealed partial class ConversationItem : ObservableObject
 
     public bool IsGroup => GroupId.Length > 0;
     public bool HasUnread => UnreadCount > 0;
-    public string UnreadText => UnreadCount > 99 ? "99+" : UnreadCount.ToString();
     public string TimeText => UiHelper.TimeSmart(LatestTime);
     public ImageSource? Face => UiHelper.Img(FaceUrl);
 

@@ -25,10 +25,12 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
     public ObservableCollection<ConversationItem> Shown { get; } = new();
 
     [ObservableProperty] private int folder;
-    [ObservableProperty] private int unreadTotal;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasUnread))]
+    private int unreadTotal;
     [ObservableProperty] private string toast = "";
 
-    public bool IsEmpty => Shown.Count == 0;
+    public bool HasUnread => UnreadTotal > 0;
 
     public ConversationListViewModel()
     {
@@ -116,7 +118,6 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
             else if (at != i) Shown.Move(at, i);
         }
         UnreadTotal = Items.Where(i => !i.IsMuted).Sum(i => i.UnreadCount);
-        OnPropertyChanged(nameof(IsEmpty));
     }
 
     public Task PinAsync(ConversationItem c, bool pinned) =>
