@@ -83,11 +83,11 @@ public sealed partial class MainWindow : Window
         catch { }
     }
 
-    /// <summary>启动检查更新；若有新版就弹框让用户更新（强制更新则关闭后退出）。</summary>
-    private async Task CheckUpdateAsync()
+    /// <summary>启动检查更新；若有新版就弹框让用户更新（强制更新则关闭后退出）。The Me page asks too: false = up to date.</summary>
+    public async Task<bool> CheckUpdateAsync()
     {
         var info = await UpdateChecker.CheckAsync();
-        if (info == null) return;
+        if (info == null) return false;
         // The dialog is built and shown through the dispatcher queue, since the awaited check may
         // resume off the UI thread.
         _dq.TryEnqueue(async () =>
@@ -111,6 +111,7 @@ public sealed partial class MainWindow : Window
             // the link failed.
             if (info.Force) Application.Current.Exit();
         });
+        return true;
     }
 
     private async Task AutoLoginAsync(Credentials saved)
