@@ -137,9 +137,11 @@ public sealed partial class LoginViewModel : ObservableObject
         catch { ok = false; }
         if (!ok) { ErrorText = Localization.Localize("imLoginFailed"); return; }
 
-        string nick = Nickname.Trim();
-        try { nick = (string?)(await IMService.Shared.GetSelfUserInfoAsync())?["nickname"] is { Length: > 0 } n ? n : nick; }
-        catch { }
+        // A new account has the nickname just typed; a sign-in takes the one the IM server holds.
+        string nick = Mode == 1 ? Nickname.Trim() : "";
+        if (nick.Length == 0)
+            try { nick = (string?)(await IMService.Shared.GetSelfUserInfoAsync())?["nickname"] ?? ""; }
+            catch { }
         SessionStore.Save(new Credentials(r.UserId, r.ImToken, r.ChatToken, nick));
         E2E.E2E.SetActiveUser(r.UserId);
         // A key setup failure does not undo the sign-in, as on auto-login.
