@@ -12,10 +12,6 @@ namespace RenteZo.ViewModels;
 /// </summary>
 public sealed partial class ConversationListViewModel : ObservableObject, IDisposable
 {
-    /// <summary>The folders in the order of their keys; Folder is an index into it.</summary>
-    public static readonly string[] FolderKeys =
-        { "folderAll", "folderUnread", "folderSingle", "folderGroup", "folderChannel", "folderArchived" };
-
     readonly SynchronizationContext? _ui = SynchronizationContext.Current;
 
     /// <summary>Every conversation, sorted.</summary>
@@ -24,6 +20,7 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
     /// <summary>The conversations of the chosen folder, in the same order.</summary>
     public ObservableCollection<ConversationItem> Shown { get; } = new();
 
+    /// <summary>0 folderAll, 1 folderUnread, 2 folderSingle, 3 folderGroup, 4 folderChannel, 5 folderArchived.</summary>
     [ObservableProperty] private int folder;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasUnread))]

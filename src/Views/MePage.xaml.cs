@@ -108,13 +108,14 @@ public sealed partial class MePage : Page
 
     private void OnThemeChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!_quiet && ThemeChoice.SelectedIndex >= 0) ThemeService.Apply(ThemeModes[ThemeChoice.SelectedIndex]);
+        if (!_quiet && ThemeChoice.SelectedIndex >= 0 && ThemeModes[ThemeChoice.SelectedIndex] != ThemeService.Mode)
+            ThemeService.Apply(ThemeModes[ThemeChoice.SelectedIndex]);
     }
 
     /// <summary>The texts are read once per page, so the new language shows after a restart.</summary>
     private void OnLangChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_quiet || LangBox.SelectedIndex < 0) return;
+        if (_quiet || LangBox.SelectedIndex < 0 || Langs[LangBox.SelectedIndex] == Localization.Lang) return;
         Localization.Apply(Langs[LangBox.SelectedIndex], true);
         Toast(Localization.Localize("languageHint"));
     }

@@ -31,7 +31,6 @@ public sealed partial class ShellPage : Page
     {
         InitializeComponent();
         Current = this;
-        foreach (var key in ConversationListViewModel.FolderKeys) FolderBox.Items.Add(Localization.Localize(key));
         Nav.SelectedItem = ChatsItem;
         Loaded += async (_, _) => await List.LoadCommand.ExecuteAsync(null);
     }

@@ -73,7 +73,7 @@ public class ConversationListTests
 
         await vm.ArchiveAsync(toB, true);
         Assert.Empty(vm.Shown);
-        vm.Folder = Array.IndexOf(ConversationListViewModel.FolderKeys, "folderArchived");
+        vm.Folder = 5; // folderArchived
         Assert.Same(toB, Assert.Single(vm.Shown));
     });
 }
