@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenteZo.Data;
@@ -17,10 +12,6 @@ namespace RenteZo.ViewModels;
 /// </summary>
 public sealed partial class ConversationListViewModel : ObservableObject, IDisposable
 {
-    /// <summary>The folders in the order of their keys; Folder is an index into it.</summary>
-    public static readonly string[] FolderKeys =
-        { "folderAll", "folderUnread", "folderSingle", "folderGroup", "folderChannel", "folderArchived" };
-
     readonly SynchronizationContext? _ui = SynchronizationContext.Current;
 
     /// <summary>Every conversation, sorted.</summary>
@@ -29,11 +20,14 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
     /// <summary>The conversations of the chosen folder, in the same order.</summary>
     public ObservableCollection<ConversationItem> Shown { get; } = new();
 
+    /// <summary>0 folderAll, 1 folderUnread, 2 folderSingle, 3 folderGroup, 4 folderChannel, 5 folderArchived.</summary>
     [ObservableProperty] private int folder;
-    [ObservableProperty] private int unreadTotal;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasUnread))]
+    private int unreadTotal;
     [ObservableProperty] private string toast = "";
 
-    public bool IsEmpty => Shown.Count == 0;
+    public bool HasUnread => UnreadTotal > 0;
 
     public ConversationListViewModel()
     {
@@ -121,7 +115,6 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
             else if (at != i) Shown.Move(at, i);
         }
         UnreadTotal = Items.Where(i => !i.IsMuted).Sum(i => i.UnreadCount);
-        OnPropertyChanged(nameof(IsEmpty));
     }
 
     public Task PinAsync(ConversationItem c, bool pinned) =>
