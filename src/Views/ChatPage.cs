@@ -292,6 +292,8 @@ public sealed partial class ChatPage : Page
             await ViewModel.DestroyMessageEverywhereAsync(m);
 
         window.Activate();
+        // The media itself shows in the view-once dialog (ChatPage.15) beside the countdown.
+        await ShowViewOnceDialog(m);
     }
     /// <summary>阅后即焚倒计时：分钟 → "N分钟 / N小时 / N天"。</summary>
     static string FmtLeft(long minutes)
@@ -557,8 +559,8 @@ public sealed partial class ChatPage : Page
         finally { UiHelper.EndPick(); }
     }
 
-    // ---- 自定义 Bot（底栏 「/」）----
-    async void OnBotButtonClick(object sender, RoutedEventArgs e)
+    // ---- 自定义 Bot（底栏 「/」）: the form a bot action asks for, opened from OnBotButtonClick (ChatPage.9) ----
+    async Task OpenBotFormAsync()
     {
         // This action opens the emoticon manager instead of a form.
         if (ViewModel.BotAction == "emoticon-mgr")
@@ -572,8 +574,9 @@ public sealed partial class ChatPage : Page
             Localization.Localize("btnSend"), InputScopeNameValue.Text,
             async f =>
             {
-                // The insight text is added only for a free-text bot with no action id.
-                if (!string.IsNullOrEmpty(actId)) return;
+                // An action bot gets one box per parameter, read back below as "_i"; the insight text is added
+                // only for a free-text bot with no action id.
+                if (!string.IsNullOrEmpty(actId)) { foreach (var p in ViewModel.BotParams) f.Children.Add(new Microsoft.UI.Xaml.Controls.TextBox { Header = p }); return; }
                 var insight = new Microsoft.UI.Xaml.Controls.TextBlock
                 {
                     Text = Localization.Localize("botInsightMagicLoading"),
@@ -613,12 +616,14 @@ public sealed partial class ChatPage : Page
 
     async void OnGroupBots(object sender, RoutedEventArgs e)
     {
-        // A user id that is not numeric returns silently.
-        if (!int.TryParse(_args?.Me.UserId, out var uid)) return;
-        var cats = await Net.GetBotsAsync(uid);
-        if (cats == null) { ViewModel.Toast = "Server unreachable"; return; }
-        var p = new BotsGalleryPage(cats) { InviteGroupId = ViewModel.GroupId, DefaultText = $"{Localization.Localize("groupBotHelloPrefix")}{uid}" };
-        EmbeddedHost.NavigateTo(FindHost(this), "Bots", p);
+        // The group's bots, each with an add or remove button (BotsDialogContext).
+        var me = _args?.Me; if (me == null || string.IsNullOrEmpty(ViewModel.GroupId)) return;
+        List<BridgeApi.GroupBot> bots;
+        try { bots = await BridgeApi.GroupBotsAsync(me.ImToken, me.UserId, ViewModel.GroupId); }
+        catch (Exception ex) { ViewModel.Toast = Localization.FormatText("getBotsFailed", ex.Message); return; }
+        var p = new BotsDialogContext { panel = new StackPanel { Spacing = 8, Width = 360 }, bots = bots, Me = me, Page = this };
+        p.RebuildBotList();
+        await new ContentDialog { XamlRoot = XamlRoot, Title = Localization.Localize("groupBotsTitle"), Content = p.panel, CloseButtonText = Localization.Localize("close") }.ShowAsync();
     }
 
     async void OnGroupPublish(object sender, RoutedEventArgs e)

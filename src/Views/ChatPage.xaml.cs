@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RenteZo.Comms;
 using RenteZo.Data;
 using RenteZo.Media;
 using RenteZo.ViewModels;
@@ -101,7 +100,7 @@ namespace RenteZo.Views
                 {
                     flyout.Hide();
                     if (_menuTarget is not null)
-                        await ViewModel.ReactCommand.ExecuteAsync(_menuTarget.Id + "|" + reaction);
+                        await ViewModel.ReactCommand.ExecuteAsync(_menuTarget.ClientMsgId + "|" + reaction);
                 };
                 flyout.PrimaryCommands.Add(chip);
             }
@@ -137,7 +136,7 @@ namespace RenteZo.Views
             var emoji = fe.Tag?.ToString();
             if (string.IsNullOrEmpty(emoji)) return;
             // Same "id|emoji" payload as the flyout's quick reactions.
-            await ViewModel.ReactCommand.ExecuteAsync(msg.Id + "|" + emoji);
+            await ViewModel.ReactCommand.ExecuteAsync(msg.ClientMsgId + "|" + emoji);
         }
 
         /// <summary>窄屏收紧输入区</summary>
@@ -228,7 +227,7 @@ namespace RenteZo.Views
         private void OnJumpBottom(object sender, RoutedEventArgs e)
         {
             _allowLoadOlder = false;   // 回底不触发上滑载旧
-            ScrollToBottom(hard: true);
+            ScrollToBottom(animated: false);
             _ = EnableLoadOlderAfterSettleAsync();
         }
 
@@ -266,7 +265,7 @@ namespace RenteZo.Views
             {
                 case RetryPayload.KindImage: if (p.TempFile is not null) _ = ViewModel.SendImageAsync(p.TempFile); break;
                 case RetryPayload.KindVoice: if (p.TempFile is not null) _ = ViewModel.SendVoiceAsync(p.TempFile); break;
-                case RetryPayload.KindFile: if (p.Text is not null) _ = ViewModel.SendFileAsync(p.Text); break;
+                case RetryPayload.KindFile: if (p.TempFile is not null) _ = ViewModel.SendFileAsync(p.TempFile); break;
                 default: if (p.Text is not null) ViewModel.SendCommand.Execute(p.Text); break;
             }
         }
@@ -287,10 +286,10 @@ namespace RenteZo.Views
             switch (await StickerPanelControl.EnsureAllowedAsync())
             {
                 case StickerPanelControl.DrmResult.Blocked:
-                    ViewModel.Error = Localization.Localize("featureBlocked");
+                    ViewModel.Toast = Localization.Localize("featureBlocked");
                     return;
                 case StickerPanelControl.DrmResult.NeedsSetup:
-                    ViewModel.Error = Localization.Localize("featureNeedsKeySetup");
+                    ViewModel.Toast = Localization.Localize("featureNeedsKeySetup");
                     return;
             }
 
@@ -298,7 +297,7 @@ namespace RenteZo.Views
             // An empty cache gives an error message instead of an empty panel.
             if (StickerPanelControl.Cached.Count == 0)
             {
-                ViewModel.Error = RenteZo.Data.Localization.Localize("stickerCacheEmpty");
+                ViewModel.Toast = RenteZo.Data.Localization.Localize("stickerCacheEmpty");
                 return;
             }
 
