@@ -9,8 +9,12 @@ public class ConversationListTests
 {
     static IMService Im => IMService.Shared;
 
-    static async Task SendAsync(string text, string to) =>
+    /// <summary>Sends a text; the pause keeps send times apart, so the order by time is the order of sending.</summary>
+    static async Task SendAsync(string text, string to)
+    {
         Assert.Equal(0, (await Im.SendMessageAsync(Im.CreateTextMessage(text), to, "", null)).code);
+        await Task.Delay(5);
+    }
 
     [Fact]
     public Task MessageSent_MovesConversationToTop_WithBriefAndUnread() => UiThread.RunAsync(async () =>
