@@ -32,9 +32,14 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
     public ConversationListViewModel()
     {
         IMService.Shared.ConversationsChanged += OnConversationsChanged;
+        IMService.Shared.ConnStateChanged += OnConnState;
     }
 
-    public void Dispose() => IMService.Shared.ConversationsChanged -= OnConversationsChanged;
+    public void Dispose()
+    {
+        IMService.Shared.ConversationsChanged -= OnConversationsChanged;
+        IMService.Shared.ConnStateChanged -= OnConnState;
+    }
 
     private void OnUi(Action a)
     {
@@ -44,9 +49,16 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
 
     private void OnConversationsChanged(JsonArray changed) => OnUi(() => Merge(changed.OfType<JsonObject>()));
 
+    /// <summary>The shell shows while a saved session still signs in: the list loads once the SDK is connected.</summary>
+    private void OnConnState(ConnState s)
+    {
+        if (s == ConnState.Connected) OnUi(() => _ = LoadAsync());
+    }
+
     [RelayCommand]
     private async Task LoadAsync()
     {
+        if (IMService.Shared.State != ConnState.Connected) return;
         try
         {
             var all = (await IMService.Shared.GetAllConversationListAsync()).OfType<JsonObject>().ToList();
