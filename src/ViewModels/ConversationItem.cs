@@ -20,8 +20,6 @@ public sealed partial class ConversationItem : ObservableObject
 
     public string ConversationId { get; }
 
-    /// <summary>1 = one-to-one, 3 = group (the SDK's conversationType).</summary>
-    [ObservableProperty] private int conversationType;
     [ObservableProperty] private string userId = "";
     [ObservableProperty] private string groupId = "";
 
@@ -56,7 +54,6 @@ public sealed partial class ConversationItem : ObservableObject
     /// <summary>Takes the fields of a conversation JSON (get_all_conversation_list or a change event).</summary>
     public void Update(JsonObject c)
     {
-        ConversationType = (int?)c["conversationType"] ?? 0;
         UserId = (string?)c["userID"] ?? "";
         GroupId = (string?)c["groupID"] ?? "";
         var name = (string?)c["showName"];
