@@ -48,6 +48,18 @@ public sealed partial class MePage : Page
             Avatar.ProfilePicture = UiHelper.Img((string?)info?["faceURL"]);
         }
         catch { }
+        // An empty patch changes nothing and returns what the server holds, so the switches show it.
+        try { ShowPrivacy(await BridgeApi.PrivacySetAsync(s.ImToken, s.UserId, new())); }
+        catch { }
+    }
+
+    private void ShowPrivacy(BridgeApi.Privacy p)
+    {
+        _quiet = true;
+        ShowOnlineSwitch.IsOn = p.ShowOnline;
+        ShowAvatarSwitch.IsOn = p.ShowAvatar;
+        ShowPhoneSwitch.IsOn = p.ShowPhone;
+        _quiet = false;
     }
 
     private async void OnSaveNickname(object sender, RoutedEventArgs e)
@@ -134,11 +146,7 @@ public sealed partial class MePage : Page
         if (_quiet || sender is not ToggleSwitch { Tag: string key } sw || SessionStore.Load() is not { } s) return;
         try
         {
-            var p = await BridgeApi.PrivacySetAsync(s.ImToken, s.UserId, new Dictionary<string, bool> { [key] = sw.IsOn });
-            _quiet = true;
-            ShowOnlineSwitch.IsOn = p.ShowOnline;
-            ShowAvatarSwitch.IsOn = p.ShowAvatar;
-            ShowPhoneSwitch.IsOn = p.ShowPhone;
+            ShowPrivacy(await BridgeApi.PrivacySetAsync(s.ImToken, s.UserId, new Dictionary<string, bool> { [key] = sw.IsOn }));
         }
         catch (Exception ex)
         {
