@@ -11,12 +11,10 @@ namespace RenteZo;
 /// <summary>XAML {x:Bind} 转换辅助。</summary>
 public static class UiHelper
 {
-    private static int _picking;
-
-    /// <summary>True while a file picker opened between BeginPick and EndPick is showing.</summary>
-    public static bool Picking => _picking > 0;
-    public static void BeginPick() => System.Threading.Interlocked.Increment(ref _picking);
-    public static void EndPick() => System.Threading.Interlocked.Decrement(ref _picking);
+    // ChatPage brackets its file picker with these. Nothing in the app acts differently while a picker is open,
+    // so they keep no state.
+    public static void BeginPick() { }
+    public static void EndPick() { }
 
     public static Visibility Vis(bool b) => b ? Visibility.Visible : Visibility.Collapsed;
     public static Visibility VisNot(bool b) => b ? Visibility.Collapsed : Visibility.Visible;

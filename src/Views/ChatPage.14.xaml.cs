@@ -185,30 +185,4 @@ public sealed partial class ChatPage : Page
         if (src.StartsWith("http", StringComparison.OrdinalIgnoreCase)) await Windows.System.Launcher.LaunchUriAsync(new Uri(src));
         else await Windows.System.Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(src));
     }
-
-    // An image in a dialog with a save button; OpenImageAsync (ChatPage.cs) opens the viewer window instead.
-    private async Task PreviewImageAsync(ChatMessage m)
-    {
-        var local = await ResolveMediaAsync(m);
-        // A null result means the media could not be resolved locally, so no preview is shown.
-        if (local == null) return;
-
-        var img = new Image
-        {
-            Source = new BitmapImage(new Uri(local, UriKind.RelativeOrAbsolute)),
-            Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform,
-            MaxWidth = 900,
-            MaxHeight = 620,
-        };
-        var dialog = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Content = new ScrollViewer { Content = img, ZoomMode = Microsoft.UI.Xaml.Controls.ZoomMode.Enabled, MaxHeight = 640 },
-            PrimaryButtonText = Localization.Localize("save"),
-            CloseButtonText = Localization.Localize("close"),
-        };
-        var result = await dialog.ShowAsync();
-        if (result == ContentDialogResult.Primary)
-            await SaveMediaAsAsync(local, $"Vutalk_{DateTimeOffset.Now:yyyyMMdd_HHmmss}.jpg");
-    }
 }

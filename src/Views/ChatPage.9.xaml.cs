@@ -103,7 +103,7 @@ public sealed partial class ChatPage : Page
                     // The dialog is hidden before the jump so the chat view is visible when it
                     // scrolls.
                     dlg?.Hide();
-                    await ViewModel.JumpToMessageAsync(it.mid);
+                    if (await ViewModel.JumpToMessageAsync(it.mid) is { } m) await JumpToMessageAsync(m);
                 };
                 results.Children.Add(btn);
             }
@@ -128,15 +128,15 @@ public sealed partial class ChatPage : Page
         // Jump-to-date row
         var datePick = new DatePicker { Date = DateTimeOffset.Now };
         var jumpBtn = new Button { Content = Localization.Localize("jumpToDate"), MinHeight = 34 };
-        jumpBtn.Click += (_, _) =>
+        jumpBtn.Click += async (_, _) =>
         {
             var d = datePick.Date;
             // Keeps only the calendar day, so the jump targets midnight; for example, 14:30 on a
             // given day becomes 00:00 of that day.
             var sod = new DateTime(d.Year, d.Month, d.Day, 0, 0, 0);
             dlg?.Hide();
-            // Not awaited, so the click handler returns at once after the dialog is hidden.
-            _ = ViewModel.JumpToDateAsync(sod);
+            // The view model loads back to that day; the list then scrolls to its first message.
+            if (await ViewModel.JumpToDateAsync(sod) is { } m) await JumpToMessageAsync(m);
         };
         var jumpRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         jumpRow.Children.Add(datePick);

@@ -141,7 +141,7 @@ public sealed partial class ChatPage : Page
         // For view-once the resolved path only gates the call; OpenViewOnceAsync gets the message,
         // not src.
         if (m.IsViewOnce) await OpenViewOnceAsync(m);                 // 阅后即焚
-        else new ImageViewerWindow(src).Activate();
+        else new ImageViewerWindow(src, s => SaveMediaAsAsync(s, $"Vutalk_{DateTimeOffset.Now:yyyyMMdd_HHmmss}.jpg")).Activate();
     }
 
     async Task PlayVoiceAsync(ChatMessage m)

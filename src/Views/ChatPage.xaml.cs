@@ -264,8 +264,9 @@ namespace RenteZo.Views
             switch (p.Kind)
             {
                 case RetryPayload.KindImage: if (p.TempFile is not null) _ = ViewModel.SendImageAsync(p.TempFile); break;
-                case RetryPayload.KindVoice: if (p.TempFile is not null) _ = ViewModel.SendVoiceAsync(p.TempFile); break;
+                case RetryPayload.KindVoice: if (p.TempFile is not null) _ = ViewModel.SendVoiceAsync(p.TempFile, (int)p.Duration); break;
                 case RetryPayload.KindFile: if (p.TempFile is not null) _ = ViewModel.SendFileAsync(p.TempFile); break;
+                case RetryPayload.KindVideo or RetryPayload.KindCustom: _ = ViewModel.ResendAsync(p.Bubble); break;
                 default: if (p.Text is not null) ViewModel.SendCommand.Execute(p.Text); break;
             }
         }

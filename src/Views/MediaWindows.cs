@@ -10,16 +10,17 @@ using Windows.System;
 
 namespace RenteZo.Views;
 
-/// <summary>An image in its own window, zoomable; with several images Left/Right step through them.</summary>
+/// <summary>An image in its own window, zoomable; with several images Left/Right step through them; given a save action,
+/// a save button hands it the shown image.</summary>
 public sealed class ImageViewerWindow : Window
 {
     private readonly IReadOnlyList<string> _sources;
     private int _index;
     private readonly Image _image = new() { Stretch = Stretch.Uniform };
 
-    public ImageViewerWindow(string source) : this(new[] { source }, 0) { }
+    public ImageViewerWindow(string source, Func<string, System.Threading.Tasks.Task>? save = null) : this(new[] { source }, 0, save) { }
 
-    public ImageViewerWindow(IReadOnlyList<string> sources, int index)
+    public ImageViewerWindow(IReadOnlyList<string> sources, int index, Func<string, System.Threading.Tasks.Task>? save = null)
     {
         _sources = sources;
         _index = Math.Clamp(index, 0, sources.Count - 1);
@@ -30,6 +31,12 @@ public sealed class ImageViewerWindow : Window
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
         var root = new Grid { Background = new SolidColorBrush(Microsoft.UI.Colors.Black), Children = { scroll } };
+        if (save != null)
+        {
+            var saveBtn = new Button { Content = Localization.Localize("save"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12) };
+            saveBtn.Click += async (_, _) => await save(_sources[_index]);
+            root.Children.Add(saveBtn);
+        }
         root.KeyDown += (_, e) =>
         {
             if (e.Key == VirtualKey.Escape) Close();
@@ -52,14 +59,14 @@ public sealed class VideoPlayerWindow : Window
         var element = new MediaPlayerElement { AreTransportControlsEnabled = true };
         element.SetMediaPlayer(player);
         Content = element;
-        Activated += (_, _) => player.Play();
+        player.Play();
         Closed += (_, _) => { player.Pause(); player.Dispose(); };
     }
 }
 
 /// <summary>
 /// The view-once countdown: how long until the opened message disappears, ticking each second; at zero it raises
-/// CountdownExpired and closes. A message with no time left (0) goes when the window is closed.
+/// CountdownExpired and closes. An untimed message (0) shows no number; the view-once dialog (ChatPage.15) burns it.
 /// </summary>
 public sealed class ViewOnceCountdownWindow : Window
 {
@@ -72,7 +79,7 @@ public sealed class ViewOnceCountdownWindow : Window
 
     public event Action? CountdownExpired;
 
-    /// <param name="left">Seconds until the message disappears; 0 (or null): when the window closes.</param>
+    /// <param name="left">Seconds until the message disappears; 0 (or null) for an untimed one.</param>
     public ViewOnceCountdownWindow(int? left)
     {
         _left = Math.Max(0, left ?? 0);
@@ -91,7 +98,7 @@ public sealed class ViewOnceCountdownWindow : Window
             CountdownExpired?.Invoke();
             Close();
         };
-        Closed += (_, _) => { _timer.Stop(); if (untimed) CountdownExpired?.Invoke(); };
+        Closed += (_, _) => _timer.Stop();
         if (!untimed) _timer.Start();
         Render();
     }

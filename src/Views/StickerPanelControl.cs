@@ -12,7 +12,7 @@ using RenteZo.ViewModels;
 namespace RenteZo.Views;
 
 /// <summary>
-/// The sticker panel: the sticker images kept in the app's "stickers" folder; a click sends one in the open chat.
+/// The sticker panel: the sticker images kept in the app's "stickers" folder; a click sends one as an image in the open chat.
 /// Stickers are a licensed feature, gated by <see cref="EnsureAllowedAsync"/>.
 /// </summary>
 public sealed class StickerPanelControl : GridView
@@ -59,7 +59,7 @@ public sealed class StickerPanelControl : GridView
         {
             // The flyout is not inside the page, so the open chat is found from the window's root.
             if (e.ClickedItem is Image { Tag: string file } && FindChat(XamlRoot?.Content) is { } chat)
-                await chat.ViewModel.SendStickerAsync(file);
+                await chat.ViewModel.SendImageAsync(file);
         };
     }
 
@@ -72,7 +72,7 @@ public sealed class StickerPanelControl : GridView
     }
 }
 
-/// <summary>Manages the sticker folder: add an image, remove one, or send one in the chat it was opened from.</summary>
+/// <summary>Manages the sticker folder: add an image, remove one, or send one (as an image) in the chat it was opened from.</summary>
 public sealed class EmoticonManagerPage : Page
 {
     private readonly ChatViewModel _chat;
@@ -83,7 +83,7 @@ public sealed class EmoticonManagerPage : Page
         _chat = chat;
         var add = new Button { Content = Localization.Localize("emoticonAdd") };
         add.Click += async (_, _) => await AddAsync();
-        _grid.ItemClick += async (_, e) => { if (e.ClickedItem is Image { Tag: string file }) await _chat.SendStickerAsync(file); };
+        _grid.ItemClick += async (_, e) => { if (e.ClickedItem is Image { Tag: string file }) await _chat.SendImageAsync(file); };
         Content = new StackPanel { Spacing = 10, Padding = new Thickness(16), Children = { add, new ScrollViewer { Content = _grid } } };
         Render();
     }
