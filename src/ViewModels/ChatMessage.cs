@@ -19,7 +19,7 @@ namespace RenteZo.ViewModels;
 public sealed partial class ChatMessage : ObservableObject
 {
     public const int CtText = 101, CtImage = 102, CtVoice = 103, CtVideo = 104, CtFile = 105,
-        CtAtText = 106, CtCard = 108, CtCustom = 110, CtTyping = 113, CtQuote = 114;
+        CtAtText = 106, CtCard = 108, CtCustom = 110, CtQuote = 114;
 
     /// <summary>Kinds that change another bubble or the chat and never show as a bubble.</summary>
     public static readonly HashSet<string> HiddenKinds = ["edit", "reaction", "signal"];
@@ -73,9 +73,7 @@ public sealed partial class ChatMessage : ObservableObject
     public BridgeApi.Poll? Poll { get; set; }
     public string CardUserId { get; set; } = "";
     public string CardName { get; set; } = "";
-    public string CardFace { get; set; } = "";
     public string Effect { get; set; } = "";
-    public string ViewOnceMedia { get; set; } = "";
     public long ExpireAt { get; set; }
     /// <summary>The clientMsgID an edit or reaction message points at.</summary>
     public string Target { get; set; } = "";
@@ -175,7 +173,6 @@ public sealed partial class ChatMessage : ObservableObject
                 m._kind = "card";
                 m.CardUserId = (string?)o["cardElem"]?["userID"] ?? "";
                 m.CardName = (string?)o["cardElem"]?["nickname"] ?? "";
-                m.CardFace = (string?)o["cardElem"]?["faceURL"] ?? "";
                 break;
             case CtCustom:
                 JsonObject? p = null;
@@ -222,7 +219,6 @@ public sealed partial class ChatMessage : ObservableObject
             case "poll": _kind = "poll"; PollId = (string?)p["pollID"] ?? ""; _text = (string?)p["question"] ?? ""; break;
             case "viewonce":
                 _kind = "viewonce";
-                ViewOnceMedia = (string?)p["mediaType"] ?? "image";
                 ExpireAt = (long?)p["expireAt"] ?? 0;
                 break;
             case "effect": _kind = "effect"; Effect = (string?)p["effect"] ?? ""; break;
@@ -230,7 +226,6 @@ public sealed partial class ChatMessage : ObservableObject
                 _kind = "card";
                 CardUserId = (string?)p["userID"] ?? "";
                 CardName = (string?)p["nickname"] ?? "";
-                CardFace = (string?)p["faceURL"] ?? "";
                 break;
             case "bot":
                 _kind = "text";

@@ -349,9 +349,11 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     {
         var t = (text ?? DraftText ?? "").Trim();
         if (t.Length == 0) return;
+        // Only the composer's draft (text null) goes out as an edit or a reply; a resend or a bot command is plain.
+        var editing = text is null ? _editing : null;
         // Slow mode (the group's ex slowModeSec) spaces out the messages of members who are not admins.
         long wait = _lastSentAt + _slowModeSec * 1000L - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        if (IsGroup && !AmGroupAdmin && _editing is null && wait > 0)
+        if (IsGroup && !AmGroupAdmin && editing is null && wait > 0)
         {
             Toast = Localization.FormatText("slowModeWait", (wait + 999) / 1000);
             return;
@@ -359,15 +361,15 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
         if (text is null) DraftText = "";
         try
         {
-            if (_editing is { } target)
+            if (editing is { } target)
             {
                 CancelEdit();
                 if (t != target.Text)
                     await SendChangeAsync(target, new JsonObject { ["rentezoType"] = "edit", ["target"] = target.ClientMsgId, ["text"] = t });
                 return;
             }
-            var quote = _quoted;
-            CancelQuote();
+            var quote = text is null ? _quoted : null;
+            if (text is null) CancelQuote();
             var retry = new RetryPayload { Kind = RetryPayload.KindText, Text = t };
             if (SecretMode && !IsGroup)
             {
