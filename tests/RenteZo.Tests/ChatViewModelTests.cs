@@ -27,16 +27,6 @@ public class ChatViewModelTests
         return (await TestEnv.SignInAsync(), b);
     }
 
-    internal static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 100; i++)
-        {
-            try { if (done()) return; } catch (InvalidOperationException) { }
-            await Task.Delay(50);
-        }
-        Assert.True(done());
-    }
-
     internal static async Task SendAsync(ChatViewModel vm, string text)
     {
         vm.DraftText = text;
@@ -74,21 +64,24 @@ public class ChatViewModelTests
     }
 
     [Fact]
-    public async Task A_message_of_this_conversation_arrives_live_and_others_do_not()
+    public Task A_message_of_this_conversation_arrives_live_on_the_ui_thread_and_others_do_not() => UiThread.RunAsync(async () =>
     {
         var (a, b) = await PairAsync();
         var gid = (string)(await IMService.Shared.CreateGroupAsync("g", [b]))["groupID"]!;
         var other = (string)(await IMService.Shared.CreateGroupAsync("other", [b]))["groupID"]!;
         using var vm = await OpenAsync(a, "", gid);
         Assert.True(vm.IsGroup);
+        int ui = Environment.CurrentManagedThreadId, changedOn = 0;
+        vm.Messages.CollectionChanged += (_, _) => changedOn = Environment.CurrentManagedThreadId;
 
         await TestEnv.SignInAsync(b);
         await IMService.Shared.SendMessageAsync(IMService.Shared.CreateTextMessage("elsewhere"), "", other, null);
         await IMService.Shared.SendMessageAsync(IMService.Shared.CreateTextMessage("hi from b"), "", gid, null);
-        await Until(() => vm.Messages.Count == 1);
+        await UiThread.Until(() => vm.Messages.Count == 1);
         var m = vm.Messages[0];
         Assert.Equal(("hi from b", b, false), (m.Text, m.SenderId, m.IsMine));
-    }
+        Assert.Equal(ui, changedOn);
+    });
 
     [Fact]
     public async Task Revoke_and_delete_change_the_conversation_for_good()
