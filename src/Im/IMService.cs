@@ -69,8 +69,8 @@ public sealed class IMService
     private static readonly CbSISS s_callback = OnCallResult;
     private static readonly CbSISSI s_sendCallback = OnSendResult;
 
-    private static readonly ConcurrentDictionary<string, TaskCompletionSource<string>> s_pending = new();
-    private static readonly ConcurrentDictionary<string, (TaskCompletionSource<(int, string, string)> Tcs, IProgress<int>? Progress)> s_sending = new();
+    // operationId -> the call's task (and, for send_message, where its progress goes).
+    private static readonly ConcurrentDictionary<string, (TaskCompletionSource<string> Tcs, IProgress<int>? Progress)> s_pending = new();
 
     private readonly object _initGate = new();
     private bool _inited;
@@ -88,11 +88,8 @@ public sealed class IMService
     public event Action<JsonObject>? NewMessage;
     /// <summary>New or changed conversations (conversation JSON items).</summary>
     public event Action<JsonArray>? ConversationsChanged;
-    public event Action<int>? TotalUnreadChanged;
     /// <summary>A message was revoked: {clientMsgID, revokerID, seq, sessionType, ...}.</summary>
     public event Action<JsonObject>? MessageRevoked;
-    /// <summary>A message was deleted (message JSON).</summary>
-    public event Action<JsonObject>? MessageDeleted;
     /// <summary>Read receipts: items {userID, groupID, msgIDList, sessionType, readTime}.</summary>
     public event Action<JsonArray>? ReadReceipts;
     /// <summary>Someone is typing: (userID, msgTip); an empty or "no" tip means stopped.</summary>
@@ -101,23 +98,18 @@ public sealed class IMService
     public event Action<JsonObject>? FriendsChanged;
     /// <summary>A friend application was added, deleted, accepted or rejected (application JSON).</summary>
     public event Action<JsonObject>? FriendApplicationsChanged;
-    /// <summary>Someone was added to or removed from the black list (black JSON).</summary>
-    public event Action<JsonObject>? BlackListChanged;
     /// <summary>A joined group, its info or its members changed (JSON carrying groupID).</summary>
     public event Action<JsonObject>? GroupsChanged;
-    public event Action<JsonObject>? SelfInfoUpdated;
-    /// <summary>A subscribed user's status: {userID, status (1 online), platformIDs}.</summary>
-    public event Action<JsonObject>? UserStatusChanged;
 
     // ===== plumbing =====
 
     private static string NewOp() => Guid.NewGuid().ToString("N");
 
-    private static Task<string> Call(Action<CbSISS, string> start)
+    private static Task<string> Call(Action<CbSISS, string> start, IProgress<int>? progress = null)
     {
         var op = NewOp();
         var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        s_pending[op] = tcs;
+        s_pending[op] = (tcs, progress);
         try { start(s_callback, op); }
         catch (Exception e)
         {
@@ -131,7 +123,10 @@ public sealed class IMService
 
     private static async Task<JsonObject?> CallObject(Action<CbSISS, string> start) => ParseObject(await Call(start));
 
-    private static void OnCallResult(IntPtr operationId, int errCode, IntPtr errMsg, IntPtr data)
+    private static void OnCallResult(IntPtr operationId, int errCode, IntPtr errMsg, IntPtr data) =>
+        OnSendResult(operationId, errCode, errMsg, data, -1);
+
+    private static void OnSendResult(IntPtr operationId, int errCode, IntPtr errMsg, IntPtr data, int progress)
     {
         try
         {
@@ -139,29 +134,16 @@ public sealed class IMService
             string op = OpenIMInterop.Utf8FromNative(operationId);
             string msg = OpenIMInterop.Utf8FromNative(errMsg);
             string payload = OpenIMInterop.Utf8FromNative(data);
-            if (!s_pending.TryRemove(op, out var tcs)) return;
-            if (errCode != 0) tcs.TrySetException(new IMException(errCode, msg));
-            else tcs.TrySetResult(payload);
-        }
-        catch { }
-    }
-
-    private static void OnSendResult(IntPtr operationId, int errCode, IntPtr errMsg, IntPtr data, int progress)
-    {
-        try
-        {
-            string op = OpenIMInterop.Utf8FromNative(operationId);
-            string msg = OpenIMInterop.Utf8FromNative(errMsg);
-            string payload = OpenIMInterop.Utf8FromNative(data);
-            if (!s_sending.TryGetValue(op, out var s)) return;
-            // A progress report carries no data; only the error or the sent message completes the call.
-            if (errCode == 0 && payload.Length == 0)
+            if (!s_pending.TryGetValue(op, out var call)) return;
+            // A progress report of send_message carries no data; only the error or the sent message completes the call.
+            if (progress >= 0 && errCode == 0 && payload.Length == 0)
             {
-                s.Progress?.Report(progress);
+                call.Progress?.Report(progress);
                 return;
             }
-            s_sending.TryRemove(op, out _);
-            s.Tcs.TrySetResult((errCode, msg, payload));
+            s_pending.TryRemove(op, out _);
+            if (errCode != 0) call.Tcs.TrySetException(new IMException(errCode, msg));
+            else call.Tcs.TrySetResult(payload);
         }
         catch { }
     }
@@ -184,16 +166,11 @@ public sealed class IMService
             case >= 5 and <= 15: GroupsChanged?.Invoke(ParseObject(data) ?? new JsonObject()); break;
             case >= 16 and <= 19: FriendApplicationsChanged?.Invoke(ParseObject(data) ?? new JsonObject()); break;
             case >= 20 and <= 22: FriendsChanged?.Invoke(ParseObject(data) ?? new JsonObject()); break;
-            case 23 or 24: BlackListChanged?.Invoke(ParseObject(data) ?? new JsonObject()); break;
             case 29 or 30: ConversationsChanged?.Invoke(ParseArray(data)); break;
-            case 31: if (int.TryParse(data.Trim(), out var n)) TotalUnreadChanged?.Invoke(n); break;
             case 32 or 39 or 56: if (ParseObject(data) is { } m) OnMessage(m); break;
             case 41 or 42: foreach (var o in ParseArray(data).OfType<JsonObject>()) OnMessage(o); break;
             case 33 or 34: ReadReceipts?.Invoke(ParseArray(data)); break;
             case 35: if (ParseObject(data) is { } r) MessageRevoked?.Invoke(r); break;
-            case 40: if (ParseObject(data) is { } d) MessageDeleted?.Invoke(d); break;
-            case 43: if (ParseObject(data) is { } u) SelfInfoUpdated?.Invoke(u); break;
-            case 44: if (ParseObject(data) is { } st) UserStatusChanged?.Invoke(st); break;
             case 55:
                 if (ParseObject(data) is { } inp)
                     Typing?.Invoke((string?)inp["userID"] ?? "", inp["platformIDs"] is JsonArray { Count: > 0 } ? "yes" : "no");
@@ -358,23 +335,15 @@ public sealed class IMService
     /// Sends a message built by a Create* call to a user (recvId) or a group (groupId). Never throws
     /// for an SDK failure: code 0 with data = the sent message JSON, or the SDK's code and message.
     /// </summary>
-    public Task<(int code, string msg, string data)> SendMessageAsync(string msgJson, string recvId, string groupId,
+    public async Task<(int code, string msg, string data)> SendMessageAsync(string msgJson, string recvId, string groupId,
         string? offlinePushInfo, IProgress<int>? progress = null)
     {
-        var op = NewOp();
-        var tcs = new TaskCompletionSource<(int, string, string)>(TaskCreationOptions.RunContinuationsAsynchronously);
-        s_sending[op] = (tcs, progress);
         try
         {
-            OpenIMInterop.send_message(s_sendCallback, op, msgJson, recvId ?? "", groupId ?? "",
-                offlinePushInfo ?? "{}", 0);
+            return (0, "", await Call((_, op) => OpenIMInterop.send_message(s_sendCallback, op, msgJson, recvId ?? "", groupId ?? "",
+                offlinePushInfo ?? "{}", 0), progress));
         }
-        catch (Exception e)
-        {
-            s_sending.TryRemove(op, out _);
-            tcs.TrySetResult((-1, e.Message, ""));
-        }
-        return tcs.Task;
+        catch (Exception e) { return (e is IMException im ? im.Code : -1, e.Message, ""); }
     }
 
     public Task RevokeMessageAsync(string conversationId, string clientMsgId) =>

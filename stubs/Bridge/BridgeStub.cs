@@ -54,7 +54,6 @@ public sealed class BridgeServer : IAsyncDisposable
     // Settings (configuration keys in brackets; tests may change them at any time).
     public int CodeTtlSeconds { get; set; } = 600;
     public int ResendAfterSeconds { get; set; } = 60;
-    public int MaxCodeTries { get; set; } = 5;
     public int PageSize { get; set; } = 10;
     public long MinPartSize { get; set; } = 5 * 1024 * 1024;
     /// <summary>When false, initiate_multipart_upload signs no part and the client must call auth_sign.</summary>
@@ -77,7 +76,7 @@ public sealed class BridgeServer : IAsyncDisposable
     public Dictionary<string, string> PushTokens { get; } = [];
 
     sealed class User { public string UserID = "", Email = "", Password = "", Nickname = "", ImToken = "", ChatToken = ""; }
-    sealed record Code(string Value, string Purpose, DateTime Sent, DateTime Expires) { public int Tries; }
+    sealed record Code(string Value, string Purpose, DateTime Sent, DateTime Expires);
     sealed class Upload { public string Name = "", Hash = ""; public long Size, PartSize; public int PartCount; public Dictionary<int, byte[]> Parts = []; }
 
     readonly Dictionary<string, User> _byEmail = [], _byId = [];
@@ -453,8 +452,6 @@ public sealed class BridgeServer : IAsyncDisposable
         {
             if (_byId.Remove(uid, out var u)) _byEmail.Remove(u.Email);
             _deleted.Add(uid); _keys.Remove(uid); _lastSeen.Remove(uid); _stars.Remove(uid); PushTokens.Remove(uid);
-            foreach (var p in _posts.Where(p => Str(p, "userID") == uid)) p["nickname"] = "";
-            foreach (var s in _schedules.Where(s => Str(s, "userID") == uid && Str(s, "status") == "pending")) s["status"] = "cancelled";
             return [];
         };
         b["/crash/report"] = (_, r) => { CrashReports.Add((JsonObject)r.DeepClone()); return []; };
@@ -470,8 +467,7 @@ public sealed class BridgeServer : IAsyncDisposable
     {
         if (!_codes.TryGetValue(email, out var c) || c.Purpose != purpose) throw new StubError("wrong code", "code_wrong");
         if (DateTime.UtcNow > c.Expires) throw new StubError("code expired", "code_expired");
-        if (c.Tries >= MaxCodeTries) throw new StubError("too many tries", "too_many_tries");
-        if (c.Value != code.Trim()) { c.Tries++; throw new StubError("wrong code", "code_wrong"); }
+        if (c.Value != code.Trim()) throw new StubError("wrong code", "code_wrong");
         _codes.Remove(email);
     }
 

@@ -13,11 +13,12 @@
  * it returns. Functions returning char* hand over a malloc'd UTF-8 string that the caller keeps
  * (OpenIMInterop.Utf8FromNative copies it and frees nothing, as with the real SDK's C strings).
  *
- * Listener event ids follow the SDK's C export layer (0 connecting, 1 connect success, 2 connect failed,
- * 4 token expired, 5-15 group, 16-24 friend, 25-31 conversation, 32-42 message, 43-44 user); error codes
- * follow the OpenIM server (1001 args, 1002 no permission, 1004 not found, 1101 user, 12xx group,
- * 13xx relation, 14xx message, 1501 token) and SDK (10004 not signed in, 10102 repeated sign-in,
- * 10200 file not found, 10204 repeated message).
+ * Only what the app's IMService calls and listens to is done: listener event ids follow the SDK's C export
+ * layer (0 connecting, 1 connect success, 2 connect failed, 4 token expired, 5-15 group, 16-22 friend,
+ * 29-30 conversation, 32-56 message); error codes follow the OpenIM server (1001 args, 1002 no permission,
+ * 1004 not found, 1101 user, 12xx group, 13xx relation, 14xx message, 1501 token) and SDK (10004 not signed
+ * in, 10102 repeated sign-in, 10204 repeated message). Files of messages built from a local path are
+ * "uploaded" by pointing their URL at the file itself.
  *
  * Build: gcc -shared -fPIC -fvisibility=hidden openimsdk.c -lcjson -pthread (see openimsdk.targets).
  */
@@ -46,10 +47,8 @@ enum {
     EV_JOINED_GROUP_ADDED = 5, EV_JOINED_GROUP_DELETED = 6, EV_GROUP_MEMBER_ADDED = 7, EV_GROUP_MEMBER_DELETED = 8,
     EV_GROUP_INFO_CHANGED = 11, EV_GROUP_DISMISSED = 12, EV_GROUP_MEMBER_INFO_CHANGED = 13,
     EV_FRIEND_APPLICATION_ADDED = 16, EV_FRIEND_APPLICATION_ACCEPTED = 18, EV_FRIEND_APPLICATION_REJECTED = 19,
-    EV_FRIEND_ADDED = 20, EV_FRIEND_DELETED = 21, EV_BLACK_ADDED = 23, EV_BLACK_DELETED = 24,
-    EV_SYNC_SERVER_START = 25, EV_SYNC_SERVER_FINISH = 26, EV_NEW_CONVERSATION = 29, EV_CONVERSATION_CHANGED = 30,
-    EV_TOTAL_UNREAD_CHANGED = 31, EV_RECV_NEW_MESSAGE = 32, EV_MESSAGE_REVOKED = 35, EV_MSG_DELETED = 40,
-    EV_RECV_NEW_MESSAGES = 41, EV_SELF_INFO_UPDATED = 43, EV_RECV_ONLINE_ONLY_MESSAGE = 56,
+    EV_FRIEND_ADDED = 20, EV_FRIEND_DELETED = 21, EV_NEW_CONVERSATION = 29, EV_CONVERSATION_CHANGED = 30,
+    EV_RECV_NEW_MESSAGE = 32, EV_MESSAGE_REVOKED = 35, EV_RECV_NEW_MESSAGES = 41, EV_RECV_ONLINE_ONLY_MESSAGE = 56,
 };
 
 /* ---- error codes ---- */
@@ -58,7 +57,7 @@ enum {
     E_GROUP = 1201, E_NOT_IN_GROUP = 1203, E_DISMISSED = 1204,
     E_SELF = 1301, E_BLOCKED = 1302, E_NOT_FRIEND = 1303, E_ALREADY = 1304,
     E_MUTED = 1402, E_GROUP_MUTED = 1403, E_REVOKED = 1404, E_TOKEN = 1501,
-    E_NOT_LOGIN = 10004, E_LOGIN_REPEAT = 10102, E_FILE = 10200, E_MSG_REPEAT = 10204,
+    E_NOT_LOGIN = 10004, E_LOGIN_REPEAT = 10102, E_MSG_REPEAT = 10204,
 };
 
 enum { ROLE_OWNER = 100, ROLE_ADMIN = 60, ROLE_MEMBER = 20 };
@@ -166,15 +165,11 @@ static void fail(CB_S_I_S_S cb, const char *op, int code, const char *fmt, ...)
 }
 
 /* ======================================================================================================
- * JSON helpers. Request fields may come plain or wrapped as {"value": x} (the SDK's optional fields).
+ * JSON helpers.
  * ====================================================================================================== */
 static const cJSON *jv(const cJSON *o, const char *k)
 {
     const cJSON *v = o ? cJSON_GetObjectItemCaseSensitive(o, k) : NULL;
-    if (v && cJSON_IsObject(v)) {
-        const cJSON *w = cJSON_GetObjectItemCaseSensitive(v, "value");
-        if (w) v = w;
-    }
     return v && !cJSON_IsNull(v) ? v : NULL;
 }
 
@@ -244,12 +239,12 @@ static void new_hex_id(char out[33]) { snprintf(out, 33, "%016llx%016llx", (unsi
  * ====================================================================================================== */
 static pthread_mutex_t S = PTHREAD_MUTEX_INITIALIZER;
 
-static CB_I_S conn_cb, group_cb, conv_cb, msg_cb, batch_cb, user_cb, friend_cb, biz_cb;
+static CB_I_S conn_cb, group_cb, conv_cb, msg_cb, batch_cb, friend_cb;
 static bool inited;
 static int platform_id = 3;
 static char *self_id;            /* the signed-in user, NULL when signed out */
 
-static cJSON *users;     /* userID -> {userID, nickname, faceURL, ex, createTime, globalRecvMsgOpt, ...} */
+static cJSON *users;     /* userID -> {userID, nickname, faceURL, ex, createTime} */
 static cJSON *friends;   /* [{ownerUserID, userID, remark, createTime, addSource, operatorUserID, ex}] */
 static cJSON *requests;  /* [{fromUserID, toUserID, handleResult, reqMsg, createTime, handlerUserID, ...}] */
 static cJSON *blacks;    /* [{ownerUserID, userID, createTime, addSource, operatorUserID, ex}] */
@@ -289,9 +284,6 @@ static cJSON *user_touch(const char *uid)
     puts_(u, "faceURL", "");
     puts_(u, "ex", "");
     putn(u, "createTime", (double)now_ms());
-    putn(u, "globalRecvMsgOpt", 0);
-    putn(u, "appMangerLevel", 1);
-    puts_(u, "attachedInfo", "");
     cJSON_AddItemToObject(users, uid, u);
     return u;
 }
@@ -452,13 +444,9 @@ static cJSON *conv_new(const char *owner, const char *cid, int type, const char 
     puts_(c, "groupID", gid);
     putn(c, "recvMsgOpt", 0);
     putn(c, "unreadCount", 0);
-    putn(c, "groupAtType", 0);
     puts_(c, "draftText", "");
     putn(c, "draftTextTime", 0);
     putb(c, "isPinned", false);
-    putb(c, "isPrivateChat", false);
-    putn(c, "burnDuration", 30);
-    puts_(c, "attachedInfo", "");
     puts_(c, "ex", "");
     putb(c, "_hidden", false);
     cJSON_AddItemToObject(c, "_msgs", cJSON_CreateArray());
@@ -539,22 +527,6 @@ static cJSON *conv_out_list(const char *owner, cJSON *c)
     return a;
 }
 
-static int total_unread(const char *owner)
-{
-    int n = 0;
-    const cJSON *c;
-    cJSON_ArrayForEach(c, cJSON_GetObjectItemCaseSensitive(convs, S0(owner)))
-        if (!jb(c, "_hidden")) n += (int)jnum(c, "unreadCount", 0);
-    return n;
-}
-
-static void unread_event(void)
-{
-    char buf[32];
-    snprintf(buf, sizeof buf, "%d", total_unread(self_id));
-    emit(conv_cb, EV_TOTAL_UNREAD_CHANGED, dupz(buf));
-}
-
 static void conv_changed_event(cJSON *c) { emit_json(conv_cb, EV_CONVERSATION_CHANGED, conv_out_list(self_id, c)); }
 
 static double conv_sort_time(const cJSON *c)
@@ -630,73 +602,7 @@ static const char *ext_of(const char *p)
     return d ? d + 1 : "";
 }
 
-static const char *mime_of(const char *p)
-{
-    const char *e = ext_of(p);
-    if (!strcasecmp(e, "png")) return "image/png";
-    if (!strcasecmp(e, "jpg") || !strcasecmp(e, "jpeg")) return "image/jpeg";
-    if (!strcasecmp(e, "gif")) return "image/gif";
-    if (!strcasecmp(e, "webp")) return "image/webp";
-    if (!strcasecmp(e, "bmp")) return "image/bmp";
-    return *e ? e : "";
-}
-
-static unsigned be16(const unsigned char *p) { return (unsigned)p[0] << 8 | p[1]; }
-static unsigned le16(const unsigned char *p) { return (unsigned)p[1] << 8 | p[0]; }
-
-/* Width and height read from a PNG, GIF, BMP or JPEG header; 0 when unknown. */
-static void image_size(const char *path, int *w, int *h)
-{
-    *w = *h = 0;
-    FILE *f = fopen(path, "rb");
-    if (!f) return;
-    static const size_t cap = 1 << 18;
-    unsigned char *b = malloc(cap);
-    size_t n = b ? fread(b, 1, cap, f) : 0;
-    fclose(f);
-    if (n >= 24 && !memcmp(b, "\x89PNG", 4)) {
-        *w = (int)(be16(b + 16) << 16 | be16(b + 18));
-        *h = (int)(be16(b + 20) << 16 | be16(b + 22));
-    } else if (n >= 10 && !memcmp(b, "GIF", 3)) {
-        *w = (int)le16(b + 6); *h = (int)le16(b + 8);
-    } else if (n >= 26 && b[0] == 'B' && b[1] == 'M') {
-        *w = (int)(le16(b + 18) | le16(b + 20) << 16);
-        *h = abs((int)(le16(b + 22) | le16(b + 24) << 16));
-    } else if (n >= 4 && b[0] == 0xFF && b[1] == 0xD8) {
-        size_t i = 2;
-        while (i + 9 < n) {
-            if (b[i] != 0xFF) { i++; continue; }
-            unsigned mk = b[i + 1];
-            if (mk == 0xD8 || mk == 0x01 || (mk >= 0xD0 && mk <= 0xD7) || mk == 0xFF) { i += mk == 0xFF ? 1 : 2; continue; }
-            if (mk >= 0xC0 && mk <= 0xCF && mk != 0xC4 && mk != 0xC8 && mk != 0xCC) {
-                *h = (int)be16(b + i + 5); *w = (int)be16(b + i + 7);
-                break;
-            }
-            i += 2 + be16(b + i + 2);
-        }
-    }
-    free(b);
-}
-
-static cJSON *picture_info(const char *path, long long size)
-{
-    cJSON *p = cJSON_CreateObject();
-    char id[33];
-    new_hex_id(id);
-    int w, h;
-    image_size(path, &w, &h);
-    char uuid[64];
-    snprintf(uuid, sizeof uuid, "%s%s%s", id, *ext_of(path) ? "." : "", ext_of(path));
-    puts_(p, "uuid", uuid);
-    puts_(p, "type", mime_of(path));
-    putn(p, "size", (double)size);
-    putn(p, "width", w);
-    putn(p, "height", h);
-    puts_(p, "url", "");
-    return p;
-}
-
-/* The address an uploaded local file is served from here: the file itself. */
+/* The address a local file is "uploaded" to here: the file itself. */
 static char *file_url(const char *path)
 {
     size_t n = strlen(path) + 16;
@@ -706,64 +612,12 @@ static char *file_url(const char *path)
     return u;
 }
 
-/* The local files a message still has to upload: (object, path key, url key) triples. */
-typedef struct { cJSON *obj; const char *path; const char *url; } Upload;
-
-static int pending_uploads(cJSON *m, Upload *out)
+/* Puts the file's URL under key k of o. */
+static void put_file_url(cJSON *o, const char *k, const char *path)
 {
-    int n = 0;
-    cJSON *e;
-    if ((e = cJSON_GetObjectItemCaseSensitive(m, "pictureElem"))) {
-        const char *src = js(e, "sourcePath");
-        const char *keys[] = { "sourcePicture", "bigPicture", "snapshotPicture" };
-        bool need = false;
-        for (int i = 0; i < 3; i++) {
-            cJSON *p = cJSON_GetObjectItemCaseSensitive(e, keys[i]);
-            if (p && !*js(p, "url")) need = true;
-        }
-        if (need && *src) out[n++] = (Upload){ e, "sourcePath", NULL };
-    }
-    if ((e = cJSON_GetObjectItemCaseSensitive(m, "soundElem")) && *js(e, "soundPath") && !*js(e, "sourceUrl"))
-        out[n++] = (Upload){ e, "soundPath", "sourceUrl" };
-    if ((e = cJSON_GetObjectItemCaseSensitive(m, "videoElem"))) {
-        if (*js(e, "videoPath") && !*js(e, "videoUrl")) out[n++] = (Upload){ e, "videoPath", "videoUrl" };
-        if (*js(e, "snapshotPath") && !*js(e, "snapshotUrl")) out[n++] = (Upload){ e, "snapshotPath", "snapshotUrl" };
-    }
-    if ((e = cJSON_GetObjectItemCaseSensitive(m, "fileElem")) && *js(e, "filePath") && !*js(e, "sourceUrl"))
-        out[n++] = (Upload){ e, "filePath", "sourceUrl" };
-    return n;
-}
-
-/* "Uploads" the message's local files: checks them, sets their URLs and fills progress[] with the share of
-   bytes done after each chunk (the last is 100). Returns the number of progress steps, or -1 with the
-   missing path in *missing. */
-static int upload_files(cJSON *m, int progress[10], const char **missing)
-{
-    Upload up[4];
-    int n = pending_uploads(m, up);
-    long long total = 0;
-    for (int i = 0; i < n; i++) {
-        long long s = file_size(js(up[i].obj, up[i].path));
-        if (s < 0) { *missing = js(up[i].obj, up[i].path); return -1; }
-        total += s;
-    }
-    for (int i = 0; i < n; i++) {
-        char *url = file_url(js(up[i].obj, up[i].path));
-        if (up[i].url) puts_(up[i].obj, up[i].url, url);
-        else {
-            const char *keys[] = { "sourcePicture", "bigPicture", "snapshotPicture" };
-            for (int k = 0; k < 3; k++) {
-                cJSON *p = cJSON_GetObjectItemCaseSensitive(up[i].obj, keys[k]);
-                if (p && !*js(p, "url")) puts_(p, "url", url);
-            }
-        }
-        free(url);
-    }
-    int steps = total > 0 ? (int)(total / 65536 + 1) : 1;
-    if (steps > 10) steps = 10;
-    for (int i = 1; i <= steps; i++)
-        progress[i - 1] = total > 0 ? (int)((total * i / steps) * 100 / total) : 100;
-    return steps;
+    char *u = file_url(path);
+    puts_(o, k, u);
+    free(u);
 }
 
 /* Delivers one message to the signed-in user's message listener (batch listener first, as the SDK does). */
@@ -795,9 +649,8 @@ static void for_each_copy(const char *cid, const char *client_msg_id, CopyFn f, 
 static bool has_kw(const cJSON *m, const char *kw)
 {
     static const char *fields[][2] = {
-        { "textElem", "content" }, { "quoteElem", "text" }, { "atTextElem", "text" }, { "advancedTextElem", "text" },
-        { "fileElem", "fileName" }, { "customElem", "data" }, { "customElem", "description" },
-        { "customElem", "extension" }, { "mergeElem", "title" },
+        { "textElem", "content" }, { "quoteElem", "text" }, { "fileElem", "fileName" },
+        { "customElem", "data" }, { "customElem", "description" }, { "customElem", "extension" },
     };
     for (size_t i = 0; i < sizeof fields / sizeof fields[0]; i++) {
         const cJSON *e = cJSON_GetObjectItemCaseSensitive(m, fields[i][0]);
@@ -813,9 +666,9 @@ EXPORT void set_group_listener(CB_I_S cb) { ENTER(); group_cb = cb; LEAVE(); }
 EXPORT void set_conversation_listener(CB_I_S cb) { ENTER(); conv_cb = cb; LEAVE(); }
 EXPORT void set_advanced_msg_listener(CB_I_S cb) { ENTER(); msg_cb = cb; LEAVE(); }
 EXPORT void set_batch_msg_listener(CB_I_S cb) { ENTER(); batch_cb = cb; LEAVE(); }
-EXPORT void set_user_listener(CB_I_S cb) { ENTER(); user_cb = cb; LEAVE(); }
+EXPORT void set_user_listener(CB_I_S cb) { (void)cb; }   /* no user events are raised */
 EXPORT void set_friend_listener(CB_I_S cb) { ENTER(); friend_cb = cb; LEAVE(); }
-EXPORT void set_custom_business_listener(CB_I_S cb) { ENTER(); biz_cb = cb; LEAVE(); }
+EXPORT void set_custom_business_listener(CB_I_S cb) { (void)cb; }
 
 /* config: {platformID, apiAddr, wsAddr, dataDir, ...}; false when it is not a JSON object. */
 EXPORT bool init_sdk(CB_I_S cb, char *op, char *config)
@@ -868,9 +721,6 @@ EXPORT void login(CB_S_I_S_S cb, char *op, char *uid, char *token)
     user_touch(uid);
     self_id = strdup(uid);
     emit(conn_cb, EV_CONNECT_SUCCESS, NULL);
-    emit(conv_cb, EV_SYNC_SERVER_START, dupz("{\"reinstalled\":false}"));
-    emit(conv_cb, EV_SYNC_SERVER_FINISH, dupz("{\"reinstalled\":false}"));
-    unread_event();
     ok(cb, op, NULL);
     LEAVE();
 }
@@ -960,8 +810,13 @@ EXPORT char *create_image_message_from_full_path(char *op, char *path)
     long long size = file_size(path);
     if (size < 0) return dupz("");
     ENTER();
-    cJSON *m = msg_new(CT_PICTURE), *e = cJSON_CreateObject();
-    cJSON *pic = picture_info(path, size);
+    cJSON *m = msg_new(CT_PICTURE), *e = cJSON_CreateObject(), *pic = cJSON_CreateObject();
+    char id[33];
+    new_hex_id(id);
+    puts_(pic, "uuid", id);
+    puts_(pic, "type", ext_of(path));
+    putn(pic, "size", (double)size);
+    put_file_url(pic, "url", path);
     puts_(e, "sourcePath", path);
     cJSON_AddItemToObject(e, "sourcePicture", cJSON_Duplicate(pic, 1));
     cJSON_AddItemToObject(e, "bigPicture", cJSON_Duplicate(pic, 1));
@@ -982,7 +837,7 @@ EXPORT char *create_sound_message_from_full_path(char *op, char *path, long long
     new_hex_id(id);
     puts_(e, "uuid", id);
     puts_(e, "soundPath", path);
-    puts_(e, "sourceUrl", "");
+    put_file_url(e, "sourceUrl", path);
     putn(e, "dataSize", (double)size);
     putn(e, "duration", (double)duration);
     puts_(e, "soundType", ext_of(path));
@@ -998,24 +853,17 @@ EXPORT char *create_video_message_from_full_path(char *op, char *path, char *vid
     if (size < 0) return dupz("");
     ENTER();
     cJSON *m = msg_new(CT_VIDEO), *e = cJSON_CreateObject();
-    char id[33], sid[33];
+    char id[33];
     new_hex_id(id);
-    new_hex_id(sid);
-    int w = 0, h = 0;
-    if (snap >= 0) image_size(snapshot, &w, &h);
     puts_(e, "videoPath", path);
     puts_(e, "videoUUID", id);
-    puts_(e, "videoUrl", "");
+    put_file_url(e, "videoUrl", path);
     puts_(e, "videoType", *S0(video_type) ? video_type : ext_of(path));
     putn(e, "videoSize", (double)size);
     putn(e, "duration", (double)duration);
     puts_(e, "snapshotPath", snap >= 0 ? snapshot : "");
-    puts_(e, "snapshotUUID", snap >= 0 ? sid : "");
     putn(e, "snapshotSize", snap >= 0 ? (double)snap : 0);
-    puts_(e, "snapshotUrl", "");
-    putn(e, "snapshotWidth", w);
-    putn(e, "snapshotHeight", h);
-    puts_(e, "snapshotType", snap >= 0 ? mime_of(snapshot) : "");
+    if (snap >= 0) put_file_url(e, "snapshotUrl", snapshot); else puts_(e, "snapshotUrl", "");
     cJSON_AddItemToObject(m, "videoElem", e);
     LEAVE();
     return msg_ret(m);
@@ -1032,7 +880,7 @@ EXPORT char *create_file_message_from_full_path(char *op, char *path, char *name
     new_hex_id(id);
     puts_(e, "filePath", path);
     puts_(e, "uuid", id);
-    puts_(e, "sourceUrl", "");
+    put_file_url(e, "sourceUrl", path);
     puts_(e, "fileName", *S0(name) ? name : base_name(path));
     putn(e, "fileSize", (double)size);
     puts_(e, "fileType", ext_of(path));
@@ -1123,8 +971,11 @@ static cJSON *store_copy(const char *owner, const char *cid, const cJSON *m, con
     return c;
 }
 
+/* Stores and delivers the message (the app sends nothing online-only, and its files already have URLs): one
+   progress report (100), then the sent message. */
 EXPORT void send_message(CB_S_I_S_S_I cb, char *op, char *message, char *recv_id, char *group_id, char *offline_push, int online_only)
 {
+    (void)offline_push; (void)online_only;
     ENTER();
     const char *recv = S0(recv_id), *gid = S0(group_id);
     char err[300];
@@ -1142,9 +993,6 @@ EXPORT void send_message(CB_S_I_S_S_I cb, char *op, char *message, char *recv_id
     else conv_id_single(cid, sizeof cid, self_id, recv);
     cJSON *mine = conv_get(self_id, cid);
     if (!code && mine && msg_index(mine, js(m, "clientMsgID")) >= 0) { snprintf(err, sizeof err, "message already sent"); code = E_MSG_REPEAT; }
-    int progress[10], steps = 0;
-    const char *missing = NULL;
-    if (!code && (steps = upload_files(m, progress, &missing)) < 0) { snprintf(err, sizeof err, "file not found: %s", missing); code = E_FILE; }
     if (code) { cJSON_Delete(m); reply_prog(cb, op, code, err, NULL, 0); LEAVE(); return; }
 
     char sid[33];
@@ -1161,36 +1009,27 @@ EXPORT void send_message(CB_S_I_S_S_I cb, char *op, char *message, char *recv_id
     puts_(m, "senderFaceUrl", face_of(self_id));
     putn(m, "status", 2);
     putb(m, "isRead", false);
-    cJSON *push = cJSON_Parse(S0(offline_push));
-    if (cJSON_IsObject(push)) put(m, "offlinePush", push); else cJSON_Delete(push);
+    reply_prog(cb, op, 0, "", NULL, 100);
 
-    for (int i = 0; i < steps; i++) reply_prog(cb, op, 0, "", NULL, progress[i]);
-
-    bool to_me = *gid || strcmp(recv, self_id) == 0;
-    if (online_only) {
-        putn(m, "seq", 0);
-        if (to_me) deliver(m);
-    } else {
-        cJSON *seq = cJSON_GetObjectItemCaseSensitive(seqs, cid);
-        double next = seq ? seq->valuedouble + 1 : 1;
-        if (seq) cJSON_SetNumberValue(seq, next); else cJSON_AddNumberToObject(seqs, cid, next);
-        putn(m, "seq", next);
-        bool created = false, c2;
-        cJSON *my_conv = NULL;
-        if (*gid) {
-            const cJSON *mem;
-            cJSON_ArrayForEach(mem, group_members(gid)) {
-                const char *owner = js(mem, "userID");
-                cJSON *c = store_copy(owner, cid, m, "", gid, &c2);
-                if (is_self(owner)) { my_conv = c; created = c2; }
-            }
-        } else {
-            my_conv = store_copy(self_id, cid, m, recv, "", &created);
-            if (strcmp(recv, self_id) != 0) store_copy(recv, cid, m, self_id, "", &c2);
+    cJSON *seq = cJSON_GetObjectItemCaseSensitive(seqs, cid);
+    double next = seq ? seq->valuedouble + 1 : 1;
+    if (seq) cJSON_SetNumberValue(seq, next); else cJSON_AddNumberToObject(seqs, cid, next);
+    putn(m, "seq", next);
+    bool created = false, c2;
+    cJSON *my_conv = NULL;
+    if (*gid) {
+        const cJSON *mem;
+        cJSON_ArrayForEach(mem, group_members(gid)) {
+            const char *owner = js(mem, "userID");
+            cJSON *c = store_copy(owner, cid, m, "", gid, &c2);
+            if (is_self(owner)) { my_conv = c; created = c2; }
         }
-        if (to_me) deliver(m);
-        emit_json(conv_cb, created ? EV_NEW_CONVERSATION : EV_CONVERSATION_CHANGED, conv_out_list(self_id, my_conv));
+    } else {
+        my_conv = store_copy(self_id, cid, m, recv, "", &created);
+        if (strcmp(recv, self_id) != 0) store_copy(recv, cid, m, self_id, "", &c2);
     }
+    if (*gid || strcmp(recv, self_id) == 0) deliver(m);
+    emit_json(conv_cb, created ? EV_NEW_CONVERSATION : EV_CONVERSATION_CHANGED, conv_out_list(self_id, my_conv));
     reply_prog(cb, op, 0, "", msg_ret(m), 100);
     LEAVE();
 }
@@ -1261,29 +1100,19 @@ EXPORT void revoke_message(CB_S_I_S_S cb, char *op, char *conversation_id, char 
     cJSON *m = cJSON_GetArrayItem(conv_msgs(c), i);
     if ((int)jnum(m, "contentType", 0) == CT_REVOKED) { fail(cb, op, E_REVOKED, "message already revoked"); LEAVE(); return; }
     const char *sender = js(m, "sendID"), *gid = js(m, "groupID");
-    int my_role = 0;
     if (!is_self(sender)) {
         cJSON *me = *gid ? member_get(gid, self_id) : NULL, *them = *gid ? member_get(gid, sender) : NULL;
-        my_role = role_of(me);
-        if (!me || my_role < ROLE_ADMIN || (them && role_of(them) >= my_role)) {
+        if (!me || role_of(me) < ROLE_ADMIN || (them && role_of(them) >= role_of(me))) {
             fail(cb, op, E_PERM, "no permission to revoke this message");
             LEAVE();
             return;
         }
-    } else if (*gid) my_role = role_of(member_get(gid, self_id));
+    }
     cJSON *d = cJSON_CreateObject();
     puts_(d, "revokerID", self_id);
-    putn(d, "revokerRole", my_role);
     puts_(d, "clientMsgID", js(m, "clientMsgID"));
-    puts_(d, "revokerNickname", nick_of(self_id));
-    putn(d, "revokeTime", (double)now_ms());
-    putn(d, "sourceMessageSendTime", jnum(m, "sendTime", 0));
-    puts_(d, "sourceMessageSendID", sender);
-    puts_(d, "sourceMessageSenderNickname", js(m, "senderNickname"));
     putn(d, "sessionType", jnum(m, "sessionType", 0));
     putn(d, "seq", jnum(m, "seq", 0));
-    puts_(d, "ex", "");
-    putb(d, "isAdminRevoke", !is_self(sender));
     char *detail = cJSON_PrintUnformatted(d);
     char *msg_id = strdup(js(m, "clientMsgID"));
     RevokeCtx r = { detail, false };
@@ -1305,7 +1134,7 @@ EXPORT void delete_message(CB_S_I_S_S cb, char *op, char *conversation_id, char 
     if (i < 0) { fail(cb, op, E_NOT_FOUND, "message not found: %s", S0(client_msg_id)); LEAVE(); return; }
     bool was_latest = i == cJSON_GetArraySize(conv_msgs(c)) - 1;
     cJSON *m = cJSON_DetachItemFromArray(conv_msgs(c), i);
-    emit_json(msg_cb, EV_MSG_DELETED, m);
+    cJSON_Delete(m);
     if (was_latest) conv_changed_event(c);
     ok(cb, op, NULL);
     LEAVE();
@@ -1340,7 +1169,7 @@ EXPORT void mark_conversation_message_as_read(CB_S_I_S_S cb, char *op, char *con
     }
     cJSON_Delete(ids);
     putn(c, "unreadCount", 0);
-    if (had) { conv_changed_event(c); unread_event(); }
+    if (had) conv_changed_event(c);
     ok(cb, op, NULL);
     LEAVE();
 }
@@ -1366,10 +1195,9 @@ EXPORT void typing_status_update(CB_S_I_S_S cb, char *op, char *recv_id, char *m
     LEAVE();
 }
 
-/* {conversationID ("" = all), keywordList, keywordListMatchType (0 any, 1 all), senderUserIDList,
-   messageTypeList, searchTimePosition, searchTimePeriod (seconds), pageIndex, count}
-   -> {totalCount, searchResultItems: [{conversationID, conversationType, showName, faceURL, messageCount,
-   messageList (newest first)}]}. */
+/* {conversationID ("" = all), keywordList (any of them), messageTypeList, count} (the other fields IMService
+   sends are their "no filter" values) -> {totalCount, searchResultItems: [{conversationID, conversationType,
+   showName, faceURL, messageCount, messageList (newest first)}]}. */
 EXPORT void search_local_messages(CB_S_I_S_S cb, char *op, char *param)
 {
     ENTER();
@@ -1377,7 +1205,6 @@ EXPORT void search_local_messages(CB_S_I_S_S cb, char *op, char *param)
     cJSON *p = cJSON_Parse(S0(param));
     const cJSON *kws = cJSON_GetObjectItemCaseSensitive(p, "keywordList");
     const cJSON *types = cJSON_GetObjectItemCaseSensitive(p, "messageTypeList");
-    const cJSON *senders = cJSON_GetObjectItemCaseSensitive(p, "senderUserIDList");
     int nkw = cJSON_GetArraySize(kws), ntypes = cJSON_GetArraySize(types);
     if (!cJSON_IsObject(p) || (nkw == 0 && ntypes == 0)) {
         cJSON_Delete(p);
@@ -1385,10 +1212,7 @@ EXPORT void search_local_messages(CB_S_I_S_S cb, char *op, char *param)
         LEAVE();
         return;
     }
-    bool all_kw = (int)jnum(p, "keywordListMatchType", 0) == 1;
-    double pos = jnum(p, "searchTimePosition", 0), period = jnum(p, "searchTimePeriod", 0);
-    int page = (int)jnum(p, "pageIndex", 1), count = (int)jnum(p, "count", 0);
-    if (page < 1) page = 1;
+    int count = (int)jnum(p, "count", 0);
     const char *only = js(p, "conversationID");
 
     /* every hit, newest first */
@@ -1399,26 +1223,17 @@ EXPORT void search_local_messages(CB_S_I_S_S cb, char *op, char *param)
         cJSON *m;
         cJSON_ArrayForEach(m, conv_msgs(c)) {
             int ct = (int)jnum(m, "contentType", 0);
-            double t = jnum(m, "sendTime", 0) / 1000;
             bool match = ct != CT_REVOKED;
             if (match && ntypes) {
                 match = false;
                 const cJSON *ty;
                 cJSON_ArrayForEach(ty, types) if ((int)ty->valuedouble == ct) match = true;
             }
-            if (match && cJSON_GetArraySize(senders)) {
-                match = false;
-                const cJSON *s;
-                cJSON_ArrayForEach(s, senders) if (cJSON_IsString(s) && !strcmp(s->valuestring, js(m, "sendID"))) match = true;
-            }
             if (match && nkw) {
-                int found = 0;
+                match = false;
                 const cJSON *k;
-                cJSON_ArrayForEach(k, kws) if (cJSON_IsString(k) && has_kw(m, k->valuestring)) found++;
-                match = all_kw ? found == nkw : found > 0;
+                cJSON_ArrayForEach(k, kws) if (cJSON_IsString(k) && has_kw(m, k->valuestring)) match = true;
             }
-            if (match && pos > 0 && t > pos) match = false;
-            if (match && period > 0 && t < (pos > 0 ? pos : now_ms() / 1000.0) - period) match = false;
             if (!match) continue;
             cJSON *h = cJSON_CreateObject();
             cJSON_AddItemReferenceToObject(h, "m", m);
@@ -1430,9 +1245,8 @@ EXPORT void search_local_messages(CB_S_I_S_S cb, char *op, char *param)
         }
     }
     int total = cJSON_GetArraySize(hits);
-    int from = count > 0 ? (page - 1) * count : 0, to = count > 0 ? from + count : total;
     cJSON *items = cJSON_CreateArray();
-    for (int i = from; i < to && i < total; i++) {
+    for (int i = 0; i < total && (count <= 0 || i < count); i++) {
         cJSON *h = cJSON_GetArrayItem(hits, i);
         const char *cid = js(h, "cid");
         cJSON *item = NULL, *x;
@@ -1497,7 +1311,7 @@ EXPORT void set_conversation_draft(CB_S_I_S_S cb, char *op, char *conversation_i
     LEAVE();
 }
 
-/* req: the fields to change (isPinned, recvMsgOpt, isPrivateChat, burnDuration, ex, attachedInfo). */
+/* req: the fields to change (isPinned, recvMsgOpt, ex). */
 EXPORT void set_conversation(CB_S_I_S_S cb, char *op, char *conversation_id, char *req)
 {
     ENTER();
@@ -1507,11 +1321,8 @@ EXPORT void set_conversation(CB_S_I_S_S cb, char *op, char *conversation_id, cha
     cJSON *c = conv_resolve(self_id, S0(conversation_id));
     if (!c) { cJSON_Delete(r); fail(cb, op, E_NOT_FOUND, "conversation not found: %s", S0(conversation_id)); LEAVE(); return; }
     if (jv(r, "isPinned")) putb(c, "isPinned", jb(r, "isPinned"));
-    if (jv(r, "isPrivateChat")) putb(c, "isPrivateChat", jb(r, "isPrivateChat"));
     if (jv(r, "recvMsgOpt")) putn(c, "recvMsgOpt", jnum(r, "recvMsgOpt", 0));
-    if (jv(r, "burnDuration")) putn(c, "burnDuration", jnum(r, "burnDuration", 30));
     if (jv(r, "ex")) puts_(c, "ex", js(r, "ex"));
-    if (jv(r, "attachedInfo")) puts_(c, "attachedInfo", js(r, "attachedInfo"));
     cJSON_Delete(r);
     conv_changed_event(c);
     ok(cb, op, NULL);
@@ -1526,7 +1337,6 @@ EXPORT void hide_conversation(CB_S_I_S_S cb, char *op, char *conversation_id)
     cJSON *c = conv_get(self_id, S0(conversation_id));
     if (!c) { fail(cb, op, E_NOT_FOUND, "conversation not found: %s", S0(conversation_id)); LEAVE(); return; }
     putb(c, "_hidden", true);
-    unread_event();
     ok(cb, op, NULL);
     LEAVE();
 }
@@ -1537,7 +1347,6 @@ EXPORT void delete_conversation_and_delete_all_msg(CB_S_I_S_S cb, char *op, char
     NEED_LOGIN(cb, op);
     if (!conv_get(self_id, S0(conversation_id))) { fail(cb, op, E_NOT_FOUND, "conversation not found: %s", S0(conversation_id)); LEAVE(); return; }
     cJSON_DeleteItemFromObjectCaseSensitive(conv_table(self_id), conversation_id);
-    unread_event();
     ok(cb, op, NULL);
     LEAVE();
 }
@@ -1567,7 +1376,7 @@ EXPORT void get_self_user_info(CB_S_I_S_S cb, char *op)
     LEAVE();
 }
 
-/* {nickname, faceURL, ex, globalRecvMsgOpt}: the fields present are changed. */
+/* {nickname, faceURL}: the fields present are changed. */
 EXPORT void set_self_info(CB_S_I_S_S cb, char *op, char *user_info)
 {
     ENTER();
@@ -1577,10 +1386,7 @@ EXPORT void set_self_info(CB_S_I_S_S cb, char *op, char *user_info)
     cJSON *u = user_get(self_id);
     if (jv(r, "nickname")) puts_(u, "nickname", js(r, "nickname"));
     if (jv(r, "faceURL")) puts_(u, "faceURL", js(r, "faceURL"));
-    if (jv(r, "ex")) puts_(u, "ex", js(r, "ex"));
-    if (jv(r, "globalRecvMsgOpt")) putn(u, "globalRecvMsgOpt", jnum(r, "globalRecvMsgOpt", 0));
     cJSON_Delete(r);
-    emit_json(user_cb, EV_SELF_INFO_UPDATED, cJSON_Duplicate(u, 1));
     ok(cb, op, NULL);
     LEAVE();
 }
@@ -1659,25 +1465,17 @@ EXPORT void add_friend(CB_S_I_S_S cb, char *op, char *req)
     LEAVE();
 }
 
-/* req: {handleResults: [..] (empty = all), offset, count}; the applications sent to the user, newest first. */
+/* req: {handleResults: [] (all), offset 0, count}; the applications sent to the user, newest first. */
 EXPORT void get_friend_application_list_as_recipient(CB_S_I_S_S cb, char *op, char *req)
 {
     ENTER();
     NEED_LOGIN(cb, op);
     cJSON *r = cJSON_Parse(S0(req));
-    const cJSON *results = cJSON_GetObjectItemCaseSensitive(r, "handleResults");
-    int offset = (int)jnum(r, "offset", 0), count = (int)jnum(r, "count", 0), seen = 0;
+    int count = (int)jnum(r, "count", 0);
     cJSON *a = cJSON_CreateArray();
     for (int i = cJSON_GetArraySize(requests) - 1; i >= 0; i--) {
         cJSON *q = cJSON_GetArrayItem(requests, i);
         if (!is_self(js(q, "toUserID"))) continue;
-        if (cJSON_GetArraySize(results)) {
-            bool want = false;
-            const cJSON *h;
-            cJSON_ArrayForEach(h, results) if ((int)h->valuedouble == (int)jnum(q, "handleResult", 0)) want = true;
-            if (!want) continue;
-        }
-        if (seen++ < offset) continue;
         if (count > 0 && cJSON_GetArraySize(a) >= count) break;
         cJSON_AddItemToArray(a, request_out(q));
     }
@@ -1748,7 +1546,6 @@ EXPORT void add_black(CB_S_I_S_S cb, char *op, char *black_user_id, char *ex)
         puts_(b, "ex", S0(ex));
         puts_(b, "attachedInfo", "");
         cJSON_AddItemToArray(blacks, b);
-        emit_json(friend_cb, EV_BLACK_ADDED, relation_out(b, "blockUserID"));
     }
     ok(cb, op, NULL);
     LEAVE();
@@ -1760,9 +1557,7 @@ EXPORT void remove_black(CB_S_I_S_S cb, char *op, char *remove_user_id)
     NEED_LOGIN(cb, op);
     int i = rec_index(blacks, "ownerUserID", self_id, "userID", S0(remove_user_id));
     if (i < 0) { fail(cb, op, E_NOT_FOUND, "not in black list: %s", S0(remove_user_id)); LEAVE(); return; }
-    cJSON *b = cJSON_DetachItemFromArray(blacks, i);
-    emit_json(friend_cb, EV_BLACK_DELETED, relation_out(b, "blockUserID"));
-    cJSON_Delete(b);
+    cJSON_DeleteItemFromArray(blacks, i);
     ok(cb, op, NULL);
     LEAVE();
 }
@@ -1782,58 +1577,45 @@ EXPORT void get_black_list(CB_S_I_S_S cb, char *op)
  * Exports: groups
  * ====================================================================================================== */
 
-/* {memberUserIDs, adminUserIDs, ownerUserID (the creator), groupInfo: {groupID?, groupName, notification,
-   introduction, faceURL, ex, groupType, needVerification, ...}} -> the group info. */
+/* {memberUserIDs, adminUserIDs (IMService sends none), ownerUserID (the creator), groupInfo: {groupName,
+   groupType, faceURL}} -> the group info. */
 EXPORT void create_group(CB_S_I_S_S cb, char *op, char *req)
 {
     ENTER();
     NEED_LOGIN(cb, op);
     cJSON *r = cJSON_Parse(S0(req));
-    const cJSON *info = cJSON_GetObjectItemCaseSensitive(r, "groupInfo");
-    const cJSON *mem = cJSON_GetObjectItemCaseSensitive(r, "memberUserIDs"), *adm = cJSON_GetObjectItemCaseSensitive(r, "adminUserIDs");
+    const cJSON *info = cJSON_GetObjectItemCaseSensitive(r, "groupInfo"), *mem = cJSON_GetObjectItemCaseSensitive(r, "memberUserIDs"), *id;
     const char *owner = *js(r, "ownerUserID") ? js(r, "ownerUserID") : self_id;
     int code = 0;
     char err[300] = "";
     if (!cJSON_IsObject(r) || !cJSON_IsObject(info)) { code = E_ARGS; snprintf(err, sizeof err, "groupInfo is missing"); }
     else if (!is_self(owner)) { code = E_PERM; snprintf(err, sizeof err, "the owner must be the creator"); }
-    else if (*js(info, "groupID") && group_get(js(info, "groupID"))) { code = E_ARGS; snprintf(err, sizeof err, "groupID exists: %s", js(info, "groupID")); }
-    const cJSON *lists[2] = { mem, adm }, *id;
-    for (int l = 0; l < 2 && !code; l++)
-        cJSON_ArrayForEach(id, lists[l])
-            if (!code && (!cJSON_IsString(id) || !user_get(id->valuestring))) {
-                code = E_USER;
-                snprintf(err, sizeof err, "user not found: %s", cJSON_IsString(id) ? id->valuestring : "?");
-            }
+    cJSON_ArrayForEach(id, mem)
+        if (!code && (!cJSON_IsString(id) || !user_get(id->valuestring))) {
+            code = E_USER;
+            snprintf(err, sizeof err, "user not found: %s", cJSON_IsString(id) ? id->valuestring : "?");
+        }
     if (code) { fail(cb, op, code, "%s", err); cJSON_Delete(r); LEAVE(); return; }
 
-    char gid[128];
-    if (*js(info, "groupID")) snprintf(gid, sizeof gid, "%.127s", js(info, "groupID"));
-    else do snprintf(gid, sizeof gid, "%010llu", (unsigned long long)(next_rand() % 10000000000ULL)); while (group_get(gid));
+    char gid[16];
+    do snprintf(gid, sizeof gid, "%010llu", (unsigned long long)(next_rand() % 10000000000ULL)); while (group_get(gid));
     cJSON *g = cJSON_CreateObject();
     puts_(g, "groupID", gid);
     puts_(g, "groupName", js(info, "groupName"));
-    puts_(g, "notification", js(info, "notification"));
-    puts_(g, "introduction", js(info, "introduction"));
+    puts_(g, "notification", "");
     puts_(g, "faceURL", js(info, "faceURL"));
     putn(g, "createTime", (double)now_ms());
     putn(g, "status", 0);
     puts_(g, "creatorUserID", self_id);
     putn(g, "groupType", jnum(info, "groupType", 2));
     puts_(g, "ownerUserID", self_id);
-    puts_(g, "ex", js(info, "ex"));
-    puts_(g, "attachedInfo", "");
-    putn(g, "needVerification", jnum(info, "needVerification", 0));
-    putn(g, "lookMemberInfo", jnum(info, "lookMemberInfo", 0));
-    putn(g, "applyMemberFriend", jnum(info, "applyMemberFriend", 0));
-    putn(g, "notificationUpdateTime", *js(info, "notification") ? (double)now_ms() : 0);
-    puts_(g, "notificationUserID", *js(info, "notification") ? self_id : "");
+    puts_(g, "ex", "");
     cJSON_AddItemToObject(groups, gid, g);
     cJSON *arr = cJSON_CreateArray();
     cJSON_AddItemToObject(members, gid, arr);
     cJSON_AddItemToArray(arr, member_new(gid, self_id, ROLE_OWNER, 2, self_id));
-    for (int l = 1; l >= 0; l--)     /* admins first, so a user in both lists is an admin */
-        cJSON_ArrayForEach(id, lists[l])
-            if (!member_get(gid, id->valuestring)) cJSON_AddItemToArray(arr, member_new(gid, id->valuestring, l ? ROLE_ADMIN : ROLE_MEMBER, 2, self_id));
+    cJSON_ArrayForEach(id, mem)
+        if (!member_get(gid, id->valuestring)) cJSON_AddItemToArray(arr, member_new(gid, id->valuestring, ROLE_MEMBER, 2, self_id));
     group_event(EV_JOINED_GROUP_ADDED, group_out(g));
     ok(cb, op, group_out(g));
     cJSON_Delete(r);
@@ -1949,10 +1731,10 @@ EXPORT void kick_group_member(CB_S_I_S_S cb, char *op, char *group_id, char *rea
     LEAVE();
 }
 
-/* filter: 0 all, 1 owner, 2 admins, 3 ordinary members, 4 admins and members, 5 owner and admins.
-   Owner first, then admins, then members, each in joining order. */
+/* filter 0 (all, as IMService asks): owner first, then admins, then members, each in joining order. */
 EXPORT void get_group_member_list(CB_S_I_S_S cb, char *op, char *group_id, int filter, int offset, int count)
 {
+    (void)filter;
     ENTER();
     NEED_LOGIN(cb, op);
     const char *gid = S0(group_id);
@@ -1961,13 +1743,9 @@ EXPORT void get_group_member_list(CB_S_I_S_S cb, char *op, char *group_id, int f
     int seen = 0;
     const int roles[3] = { ROLE_OWNER, ROLE_ADMIN, ROLE_MEMBER };
     for (int r = 0; r < 3; r++) {
-        int role = roles[r];
-        bool want = filter == 0 || (filter == 1 && role == ROLE_OWNER) || (filter == 2 && role == ROLE_ADMIN) ||
-                    (filter == 3 && role == ROLE_MEMBER) || (filter == 4 && role != ROLE_OWNER) || (filter == 5 && role != ROLE_MEMBER);
-        if (!want) continue;
         const cJSON *m;
         cJSON_ArrayForEach(m, group_members(gid)) {
-            if (role_of(m) != role) continue;
+            if (role_of(m) != roles[r]) continue;
             if (seen++ < offset) continue;
             if (count > 0 && cJSON_GetArraySize(a) >= count) break;
             cJSON_AddItemToArray(a, member_out(m));
@@ -1977,8 +1755,7 @@ EXPORT void get_group_member_list(CB_S_I_S_S cb, char *op, char *group_id, int f
     LEAVE();
 }
 
-/* {groupID, groupName, notification, introduction, faceURL, ex, needVerification, lookMemberInfo,
-   applyMemberFriend}: the fields present change; owner or admin only. */
+/* {groupID, groupName | notification | ex}: the field present changes; owner or admin only. */
 EXPORT void set_group_info(CB_S_I_S_S cb, char *op, char *group_info)
 {
     ENTER();
@@ -1989,15 +1766,8 @@ EXPORT void set_group_info(CB_S_I_S_S cb, char *op, char *group_info)
     int code = group_check(gid, &g, &me, &err);
     if (!code && role_of(me) < ROLE_ADMIN) { code = E_PERM; err = "only the owner or an admin can change the group"; }
     if (code) { fail(cb, op, code, "%s: %s", err, gid); cJSON_Delete(r); LEAVE(); return; }
-    static const char *texts[] = { "groupName", "introduction", "faceURL", "ex" };
+    static const char *texts[] = { "groupName", "notification", "ex" };
     for (size_t i = 0; i < sizeof texts / sizeof *texts; i++) if (jv(r, texts[i])) puts_(g, texts[i], js(r, texts[i]));
-    if (jv(r, "notification")) {
-        puts_(g, "notification", js(r, "notification"));
-        putn(g, "notificationUpdateTime", (double)now_ms());
-        puts_(g, "notificationUserID", self_id);
-    }
-    static const char *nums[] = { "needVerification", "lookMemberInfo", "applyMemberFriend" };
-    for (size_t i = 0; i < sizeof nums / sizeof *nums; i++) if (jv(r, nums[i])) putn(g, nums[i], jnum(r, nums[i], 0));
     group_event(EV_GROUP_INFO_CHANGED, group_out(g));
     cJSON_Delete(r);
     ok(cb, op, NULL);
@@ -2052,8 +1822,7 @@ EXPORT void transfer_group_owner(CB_S_I_S_S cb, char *op, char *group_id, char *
     LEAVE();
 }
 
-/* {groupID, userID, roleLevel, nickname, faceURL, ex}: the role only by the owner (20 or 60; 100 goes
-   through transfer); the rest by the member or by someone above them. */
+/* {groupID, userID, roleLevel}: by the owner only, 20 or 60 (100 goes through transfer). */
 EXPORT void set_group_member_info(CB_S_I_S_S cb, char *op, char *info)
 {
     ENTER();
@@ -2063,20 +1832,12 @@ EXPORT void set_group_member_info(CB_S_I_S_S cb, char *op, char *info)
     const char *err, *gid = js(r, "groupID");
     int code = group_check(gid, &g, &me, &err);
     if (!code && !(t = member_get(gid, js(r, "userID")))) { code = E_NOT_IN_GROUP; err = "not in group"; }
-    if (!code && jv(r, "roleLevel")) {
-        int role = (int)jnum(r, "roleLevel", 0);
-        if (role_of(me) != ROLE_OWNER) { code = E_PERM; err = "only the owner can change roles"; }
-        else if (t == me) { code = E_PERM; err = "the owner's role changes through a transfer"; }
-        else if (role != ROLE_ADMIN && role != ROLE_MEMBER) { code = E_ARGS; err = "roleLevel must be 20 or 60"; }
-    }
-    if (!code && t != me && role_of(me) <= role_of(t) && (jv(r, "nickname") || jv(r, "faceURL") || jv(r, "ex"))) {
-        code = E_PERM;
-        err = "no permission to change this member";
-    }
+    int role = (int)jnum(r, "roleLevel", 0);
+    if (!code && role_of(me) != ROLE_OWNER) { code = E_PERM; err = "only the owner can change roles"; }
+    else if (!code && t == me) { code = E_PERM; err = "the owner's role changes through a transfer"; }
+    else if (!code && role != ROLE_ADMIN && role != ROLE_MEMBER) { code = E_ARGS; err = "roleLevel must be 20 or 60"; }
     if (code) { fail(cb, op, code, "%s: %s", err, *gid ? gid : "?"); cJSON_Delete(r); LEAVE(); return; }
-    if (jv(r, "roleLevel")) putn(t, "roleLevel", jnum(r, "roleLevel", ROLE_MEMBER));
-    static const char *texts[] = { "nickname", "faceURL", "ex" };
-    for (size_t i = 0; i < sizeof texts / sizeof *texts; i++) if (jv(r, texts[i])) puts_(t, texts[i], js(r, texts[i]));
+    putn(t, "roleLevel", role);
     puts_(t, "operatorUserID", self_id);
     group_event(EV_GROUP_MEMBER_INFO_CHANGED, member_out(t));
     cJSON_Delete(r);
