@@ -167,7 +167,7 @@ public static class BridgeApi
         return new CallToken(
             RoomId: (string?)d["roomID"] ?? "",
             LkToken: (string?)d["lkToken"] ?? "",
-            WsUrl: (string?)d["wsUrl"] ?? "wss://app.chatbridge.example/msg_gateway",
+            WsUrl: (string?)d["wsUrl"] ?? new Uri(new Uri(BaseUrl.Replace("http", "ws")), "/msg_gateway").ToString(),
             IceServers: servers);
     }
 
