@@ -293,17 +293,11 @@ public sealed class IMService
     public string CreateQuoteMessage(string text, string quotedMessageJson) =>
         OpenIMInterop.Utf8FromNative(OpenIMInterop.create_quote_message(NewOp(), text, quotedMessageJson));
 
-    public string CreateImageMessage(string fullPath) =>
-        OpenIMInterop.Utf8FromNative(OpenIMInterop.create_image_message_from_full_path(NewOp(), fullPath));
-
     public string CreateSoundMessage(string fullPath, long durationMs) =>
         OpenIMInterop.Utf8FromNative(OpenIMInterop.create_sound_message_from_full_path(NewOp(), fullPath, durationMs));
 
     public string CreateVideoMessage(string fullPath, string videoType, long durationMs, string snapshotPath) =>
         OpenIMInterop.Utf8FromNative(OpenIMInterop.create_video_message_from_full_path(NewOp(), fullPath, videoType, durationMs, snapshotPath));
-
-    public string CreateFileMessage(string fullPath, string fileName) =>
-        OpenIMInterop.Utf8FromNative(OpenIMInterop.create_file_message_from_full_path(NewOp(), fullPath, fileName));
 
     /// <summary>An image already uploaded to <paramref name="url"/>; the same picture serves all three sizes.</summary>
     public string CreateImageMessageByUrl(string url, string sourcePath = "", int width = 0, int height = 0, long size = 0, string type = "")

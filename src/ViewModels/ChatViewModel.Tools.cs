@@ -123,11 +123,13 @@ public sealed partial class ChatViewModel
         catch (Exception ex) { Toast = Localization.FormatText("opFailed", ex.Message); }
     }
 
-    async Task<JsonObject> GroupExAsync()
+    /// <summary>The group's ex as a JSON object; null when it holds something else (a channel's marker), which a write would lose.</summary>
+    async Task<JsonObject?> GroupExAsync()
     {
         var g = (await IMService.Shared.GetGroupsInfoAsync(new IdList<string>(GroupId))).FirstOrDefault() as JsonObject;
-        try { return JsonNode.Parse((string?)g?["ex"] ?? "") as JsonObject ?? []; }
-        catch { return []; }
+        var ex = (string?)g?["ex"] ?? "";
+        try { return ex.Length == 0 ? [] : JsonNode.Parse(ex) as JsonObject; }
+        catch { return null; }
     }
 
     /// <summary>Reads the group's ex: its pins and its slow mode.</summary>
@@ -135,7 +137,7 @@ public sealed partial class ChatViewModel
     {
         try
         {
-            var ex = await GroupExAsync();
+            var ex = await GroupExAsync() ?? [];
             _slowModeSec = (int?)ex["slowModeSec"] ?? 0;
             var pins = (ex["pinned"] as JsonArray ?? []).OfType<JsonObject>()
                 .Select(p => new PinnedMessage((string?)p["clientMsgID"] ?? "", (string?)p["author"] ?? "", (string?)p["text"] ?? "")).ToList();
@@ -157,7 +159,7 @@ public sealed partial class ChatViewModel
     /// <summary>Changes the pin list kept in the group's ex and writes it back when it changed.</summary>
     async Task<bool> SetPinAsync(Func<JsonArray, bool> change)
     {
-        var ex = await GroupExAsync();
+        var ex = await GroupExAsync() ?? throw new InvalidOperationException(Localization.Localize("onlyGroupPin"));
         if (ex["pinned"] is not JsonArray pins) ex["pinned"] = pins = [];
         if (!change(pins)) return false;
         await IMService.Shared.SetGroupExAsync(GroupId, ex.ToJsonString());
@@ -200,17 +202,6 @@ public sealed partial class ChatViewModel
         try
         {
             await BridgeApi.ReportAsync(MyToken, MyUserId, "message", "", m.SenderId, GroupId, m.ClientMsgId, Brief(m));
-            Toast = Localization.Localize("reportSubmitted");
-        }
-        catch (Exception ex) { Toast = Localization.FormatText("opFailed", ex.Message); }
-    }
-
-    [RelayCommand]
-    private async Task ReportPeerAsync()
-    {
-        try
-        {
-            await BridgeApi.ReportAsync(MyToken, MyUserId, IsGroup ? "group" : "user", "", IsGroup ? "" : PeerId, GroupId);
             Toast = Localization.Localize("reportSubmitted");
         }
         catch (Exception ex) { Toast = Localization.FormatText("opFailed", ex.Message); }

@@ -28,10 +28,10 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     /// <summary>Edit and reaction messages seen so far, applied to their targets in send order.</summary>
     readonly List<ChatMessage> _effects = [];
     string _oldestId = "";
-    bool _historyEnd, _disposed;
+    bool _historyEnd, _disposed, _composerActive;
     ChatMessage? _quoted, _editing;
-    int _typingGen, _peerTypingGen, _slowModeSec;
-    long _lastSentAt;
+    int _peerTypingGen, _slowModeSec;
+    long _lastSentAt, _typingSentAt;
 
     public ChatViewModel(string peerId, Credentials me, string? groupId, string? conversationId)
     {
@@ -564,36 +564,30 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
 
     // ===== typing, read marks, draft =====
 
-    /// <summary>The composer gained (true) or lost focus: while it has it and holds text, "typing" is renewed.</summary>
+    /// <summary>The composer gained (true) or lost focus: while it has it, what is typed renews "typing" at most every 4 s.</summary>
     public void NotifyTyping(bool active)
     {
         if (IsGroup) return;
-        int gen = ++_typingGen;
-        if (active) _ = TypingLoopAsync(gen);
-        else _ = SendTypingSignalAsync(false);
+        _composerActive = active;
+        _typingSentAt = 0;
+        if (!active) _ = SendTypingSignalAsync(false);
     }
 
-    async Task TypingLoopAsync(int gen)
+    partial void OnDraftTextChanged(string? value)
     {
-        while (gen == _typingGen && !_disposed)
-        {
-            if (!string.IsNullOrEmpty(DraftText)) await SendTypingSignalAsync(true);
-            await Task.Delay(4000);
-        }
+        if (!_composerActive || string.IsNullOrEmpty(value) || Environment.TickCount64 - _typingSentAt < 4000) return;
+        _typingSentAt = Environment.TickCount64;
+        _ = SendTypingSignalAsync(true);
     }
 
-    /// <summary>Tells the peer I am typing or stopped; with a ttl, "stopped" follows after that many seconds.</summary>
+    /// <summary>Tells the peer I am typing or stopped; with a ttl, "stopped" follows after that many seconds, without holding up the caller.</summary>
     public async Task SendTypingSignalAsync(bool typing, int ttlSeconds = 0)
     {
         if (IsGroup) return;
         try
         {
             await IMService.Shared.TypingStatusUpdateAsync(PeerId, typing ? "yes" : "no");
-            if (typing && ttlSeconds > 0)
-            {
-                await Task.Delay(ttlSeconds * 1000);
-                await IMService.Shared.TypingStatusUpdateAsync(PeerId, "no");
-            }
+            if (typing && ttlSeconds > 0) _ = Task.Delay(ttlSeconds * 1000).ContinueWith(_ => SendTypingSignalAsync(false));
         }
         catch { }
     }
@@ -656,7 +650,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        _typingGen++;
+        _composerActive = false;
         var im = IMService.Shared;
         im.NewMessage -= OnNewMessage;
         im.MessageRevoked -= OnRevoked;

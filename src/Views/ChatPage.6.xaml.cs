@@ -17,4 +17,7 @@ public sealed partial class ChatPage : Page
     private void OnQuitGroup(object sender, RoutedEventArgs e) => Quit_Click(sender, e);
     private void OnDismissGroup(object sender, RoutedEventArgs e) => OnDismissGroupClicked(sender, e);
     private void OnBatchDelete(object sender, RoutedEventArgs e) => DeleteSelectedAsync();
+    // A bar closed by hand clears its text, so the same toast or safety code opens it again.
+    private void OnToastClosed(InfoBar sender, InfoBarClosedEventArgs e) => ViewModel.Toast = "";
+    private void OnSafetyCodeClosed(InfoBar sender, InfoBarClosedEventArgs e) => ViewModel.SafetyCode = "";
 }

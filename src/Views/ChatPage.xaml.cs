@@ -283,17 +283,7 @@ namespace RenteZo.Views
         /// <summary>表情图点击:先过授权检查,缓存为空则提示,否则弹出表情面板</summary>
         private async void OnOpenSticker(object sender, RoutedEventArgs e)
         {
-            // Only Blocked and NeedsSetup stop here. Any other result goes on to the cache check.
-            switch (await StickerPanelControl.EnsureAllowedAsync())
-            {
-                case StickerPanelControl.DrmResult.Blocked:
-                    ViewModel.Toast = Localization.Localize("featureBlocked");
-                    return;
-                case StickerPanelControl.DrmResult.NeedsSetup:
-                    ViewModel.Toast = Localization.Localize("featureNeedsKeySetup");
-                    return;
-            }
-
+            if (!await StickerPanelControl.AllowedAsync(ViewModel)) return;
             await StickerPanelControl.EnsureCacheAsync();
             // An empty cache gives an error message instead of an empty panel.
             if (StickerPanelControl.Cached.Count == 0)

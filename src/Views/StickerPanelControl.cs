@@ -20,7 +20,7 @@ public sealed class StickerPanelControl : GridView
     public enum DrmResult { Allowed, Blocked, NeedsSetup }
 
     private static readonly List<string> Cache = new();
-    internal static string Folder => Path.Combine(ApplicationDataCompat.LocalFolderPath, "stickers");
+    private static string Folder => Path.Combine(ApplicationDataCompat.LocalFolderPath, "stickers");
 
     /// <summary>The sticker files found by <see cref="EnsureCacheAsync"/>.</summary>
     public static IReadOnlyList<string> Cached => Cache;
@@ -31,20 +31,30 @@ public sealed class StickerPanelControl : GridView
     /// </summary>
     public static Task<DrmResult> EnsureAllowedAsync() => Task.FromResult(DrmResult.NeedsSetup);
 
-    /// <summary>Reads the sticker folder once; <see cref="ReloadCache"/> reads it again after a change.</summary>
-    public static Task EnsureCacheAsync()
+    /// <summary>Runs the licence check; when it does not allow stickers, the chat's toast says why and the answer is false.</summary>
+    internal static async Task<bool> AllowedAsync(ChatViewModel chat)
     {
-        if (Cache.Count == 0) ReloadCache();
-        return Task.CompletedTask;
+        // Only Blocked and NeedsSetup stop here. Any other result goes on.
+        switch (await EnsureAllowedAsync())
+        {
+            case DrmResult.Blocked:
+                chat.Toast = Localization.Localize("featureBlocked");
+                return false;
+            case DrmResult.NeedsSetup:
+                chat.Toast = Localization.Localize("featureNeedsKeySetup");
+                return false;
+        }
+        return true;
     }
 
-    internal static void ReloadCache()
+    /// <summary>Reads the sticker folder once.</summary>
+    public static Task EnsureCacheAsync()
     {
-        Cache.Clear();
-        if (!Directory.Exists(Folder)) return;
-        Cache.AddRange(Directory.EnumerateFiles(Folder)
-            .Where(f => Path.GetExtension(f).ToLowerInvariant() is ".png" or ".gif" or ".webp" or ".jpg" or ".jpeg")
-            .OrderBy(f => f, StringComparer.Ordinal));
+        if (Cache.Count == 0 && Directory.Exists(Folder))
+            Cache.AddRange(Directory.EnumerateFiles(Folder)
+                .Where(f => Path.GetExtension(f).ToLowerInvariant() is ".png" or ".gif" or ".webp" or ".jpg" or ".jpeg")
+                .OrderBy(f => f, StringComparer.Ordinal));
+        return Task.CompletedTask;
     }
 
     public StickerPanelControl()
@@ -72,52 +82,19 @@ public sealed class StickerPanelControl : GridView
     }
 }
 
-/// <summary>Manages the sticker folder: add an image, remove one, or send one (as an image) in the chat it was opened from.</summary>
+/// <summary>The sticker manager a bot form's "emoticon-mgr" action opens: the sticker panel in its own window, behind the same licence check.</summary>
 public sealed class EmoticonManagerPage : Page
 {
     private readonly ChatViewModel _chat;
-    private readonly GridView _grid = new() { SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true };
 
-    public EmoticonManagerPage(ChatViewModel chat)
-    {
-        _chat = chat;
-        var add = new Button { Content = Localization.Localize("emoticonAdd") };
-        add.Click += async (_, _) => await AddAsync();
-        _grid.ItemClick += async (_, e) => { if (e.ClickedItem is Image { Tag: string file }) await _chat.SendImageAsync(file); };
-        Content = new StackPanel { Spacing = 10, Padding = new Thickness(16), Children = { add, new ScrollViewer { Content = _grid } } };
-        Render();
-    }
+    public EmoticonManagerPage(ChatViewModel chat) => _chat = chat;
 
-    /// <summary>Opens the page in its own window.</summary>
-    public void Show()
+    /// <summary>Opens the page in its own window once the licence check allows it; otherwise the chat shows the check's answer.</summary>
+    public async void Show()
     {
-        var w = new Window { Title = Localization.Localize("emoticonManager"), Content = this };
-        w.Activate();
-    }
-
-    private void Render()
-    {
-        StickerPanelControl.ReloadCache();
-        _grid.Items.Clear();
-        foreach (var file in StickerPanelControl.Cached)
-        {
-            var img = new Image { Source = UiHelper.Img(file), Width = 72, Height = 72, Margin = new Thickness(4), Tag = file };
-            var remove = new MenuFlyoutItem { Text = Localization.Localize("delete") };
-            remove.Click += (_, _) => { try { File.Delete(file); } catch { } Render(); };
-            img.ContextFlyout = new MenuFlyout { Items = { remove } };
-            _grid.Items.Add(img);
-        }
-    }
-
-    private async Task AddAsync()
-    {
-        var picker = new Windows.Storage.Pickers.FileOpenPicker();
-        foreach (var ext in new[] { ".png", ".gif", ".webp", ".jpg", ".jpeg" }) picker.FileTypeFilter.Add(ext);
-        Ee2Tunnel.TryInitializePicker(picker);
-        var file = await picker.PickSingleFileAsync();
-        if (file == null) return;
-        Directory.CreateDirectory(StickerPanelControl.Folder);
-        File.Copy(file.Path, Path.Combine(StickerPanelControl.Folder, Guid.NewGuid().ToString("N") + Path.GetExtension(file.Path)));
-        Render();
+        if (!await StickerPanelControl.AllowedAsync(_chat)) return;
+        await StickerPanelControl.EnsureCacheAsync();
+        Content = new StickerPanelControl();
+        new Window { Title = Localization.Localize("emoticonManager"), Content = this }.Activate();
     }
 }

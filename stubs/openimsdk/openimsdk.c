@@ -688,17 +688,6 @@ EXPORT bool init_sdk(CB_I_S cb, char *op, char *config)
     return good;
 }
 
-EXPORT void un_init_sdk(char *op)
-{
-    (void)op;
-    ENTER();
-    free(self_id);
-    self_id = NULL;
-    inited = false;
-    conn_cb = NULL;
-    LEAVE();
-}
-
 /* Any non-empty token is accepted; an empty one is refused as expired (the events the SDK raises when the
    server rejects a token: connect failed, then token expired). */
 EXPORT void login(CB_S_I_S_S cb, char *op, char *uid, char *token)
@@ -730,17 +719,6 @@ EXPORT void logout(CB_S_I_S_S cb, char *op)
     ENTER();
     free(self_id);
     self_id = NULL;
-    ok(cb, op, NULL);
-    LEAVE();
-}
-
-EXPORT void network_status_changed(CB_S_I_S_S cb, char *op)
-{
-    ENTER();
-    if (self_id) {
-        emit(conn_cb, EV_CONNECTING, NULL);
-        emit(conn_cb, EV_CONNECT_SUCCESS, NULL);
-    }
     ok(cb, op, NULL);
     LEAVE();
 }
@@ -804,28 +782,6 @@ EXPORT char *create_quote_message(char *op, char *text, char *message)
     return msg_ret(m);
 }
 
-EXPORT char *create_image_message_from_full_path(char *op, char *path)
-{
-    (void)op;
-    long long size = file_size(path);
-    if (size < 0) return dupz("");
-    ENTER();
-    cJSON *m = msg_new(CT_PICTURE), *e = cJSON_CreateObject(), *pic = cJSON_CreateObject();
-    char id[33];
-    new_hex_id(id);
-    puts_(pic, "uuid", id);
-    puts_(pic, "type", ext_of(path));
-    putn(pic, "size", (double)size);
-    put_file_url(pic, "url", path);
-    puts_(e, "sourcePath", path);
-    cJSON_AddItemToObject(e, "sourcePicture", cJSON_Duplicate(pic, 1));
-    cJSON_AddItemToObject(e, "bigPicture", cJSON_Duplicate(pic, 1));
-    cJSON_AddItemToObject(e, "snapshotPicture", pic);
-    cJSON_AddItemToObject(m, "pictureElem", e);
-    LEAVE();
-    return msg_ret(m);
-}
-
 EXPORT char *create_sound_message_from_full_path(char *op, char *path, long long duration)
 {
     (void)op;
@@ -865,26 +821,6 @@ EXPORT char *create_video_message_from_full_path(char *op, char *path, char *vid
     putn(e, "snapshotSize", snap >= 0 ? (double)snap : 0);
     if (snap >= 0) put_file_url(e, "snapshotUrl", snapshot); else puts_(e, "snapshotUrl", "");
     cJSON_AddItemToObject(m, "videoElem", e);
-    LEAVE();
-    return msg_ret(m);
-}
-
-EXPORT char *create_file_message_from_full_path(char *op, char *path, char *name)
-{
-    (void)op;
-    long long size = file_size(path);
-    if (size < 0) return dupz("");
-    ENTER();
-    cJSON *m = msg_new(CT_FILE), *e = cJSON_CreateObject();
-    char id[33];
-    new_hex_id(id);
-    puts_(e, "filePath", path);
-    puts_(e, "uuid", id);
-    put_file_url(e, "sourceUrl", path);
-    puts_(e, "fileName", *S0(name) ? name : base_name(path));
-    putn(e, "fileSize", (double)size);
-    puts_(e, "fileType", ext_of(path));
-    cJSON_AddItemToObject(m, "fileElem", e);
     LEAVE();
     return msg_ret(m);
 }

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using RenteZo.Data;
 using RenteZo.Im;
@@ -148,6 +150,46 @@ public class ChatViewModelTests
         }
         using var again = await OpenAsync(a, b);
         Assert.Equal("not sent yet", again.DraftText);
+    }
+
+    /// <summary>A note to self: the stand-in delivers a typing notice to the signed-in user, so it comes back here.</summary>
+    static async Task<(ChatViewModel vm, ConcurrentQueue<string> tips)> NoteToSelfAsync()
+    {
+        var a = await TestEnv.SignInAsync();
+        var tips = new ConcurrentQueue<string>();
+        IMService.Shared.Typing += (uid, tip) => { if (uid == a) tips.Enqueue(tip); };
+        return (await OpenAsync(a, a), tips);
+    }
+
+    [Fact]
+    public async Task Typing_is_signalled_by_what_is_typed_not_by_focus_on_a_restored_draft()
+    {
+        var (vm, tips) = await NoteToSelfAsync();
+        using var _ = vm;
+        vm.DraftText = "restored draft";
+        vm.NotifyTyping(true);
+        await Task.Delay(300);
+        Assert.Empty(tips);
+        vm.DraftText += " and more";
+        await UiThread.Until(() => tips.Count == 1);
+        vm.DraftText += "!";
+        vm.NotifyTyping(false);
+        await UiThread.Until(() => tips.Count == 2);
+        Assert.Equal(new[] { "yes", "no" }, tips);
+    }
+
+    [Fact]
+    public async Task A_timed_typing_signal_returns_at_once_and_stops_after_its_time()
+    {
+        var (vm, tips) = await NoteToSelfAsync();
+        using var _ = vm;
+        var clock = Stopwatch.StartNew();
+        await vm.SendTypingSignalAsync(true, ttlSeconds: 1);
+        Assert.True(clock.ElapsedMilliseconds < 900);
+        Assert.Equal(new[] { "yes" }, tips);
+        await UiThread.Until(() => tips.Count == 2);
+        Assert.True(clock.ElapsedMilliseconds >= 1000);
+        Assert.Equal("no", tips.Last());
     }
 
     [Fact]

@@ -110,6 +110,19 @@ public class ChatViewModelToolsTests
     }
 
     [Fact]
+    public async Task A_pin_in_a_channel_is_refused_and_the_channel_stays_a_channel()
+    {
+        var (a, b) = await PairAsync();
+        var gid = (string)(await IMService.Shared.CreateGroupAsync("Harbor news", [b]))["groupID"]!;
+        await IMService.Shared.SetGroupExAsync(gid, "rentezo:channel");
+        using var vm = await OpenAsync(a, "", gid);
+        await SendAsync(vm, "post");
+        await vm.PinMessageAsync(vm.Messages.Single());
+        Assert.Equal("rentezo:channel", (string?)(await IMService.Shared.GetGroupsInfoAsync([gid])).Single()!["ex"]);
+        Assert.Equal(Localization.FormatText("pinFailed", Localization.Localize("onlyGroupPin")), vm.Toast);
+    }
+
+    [Fact]
     public async Task A_forwarded_message_lands_in_the_other_conversation()
     {
         var (a, b) = await PairAsync();
