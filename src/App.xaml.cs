@@ -13,8 +13,8 @@ public partial class App : Application
     public App()
     {
         InitializeComponent();
-        UnhandledException += (_, e) => _ = BridgeApi.CrashReportAsync("windows", "1.1.0",
-            SessionStore.Load()?.UserId ?? "", e.Exception?.Message ?? e.Message, e.Exception?.StackTrace ?? "");
+        UnhandledException += (_, e) => Task.Run(() => BridgeApi.CrashReportAsync("windows", "1.1.0",
+            SessionStore.Load()?.UserId ?? "", e.Exception?.Message ?? e.Message, e.Exception?.StackTrace ?? "")).Wait(TimeSpan.FromSeconds(3));
     }
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
