@@ -139,6 +139,13 @@ public sealed partial class ConversationListViewModel : ObservableObject, IDispo
         RunAsync(() => IMService.Shared.SetConversationAsync(c.ConversationId,
             new JsonObject { ["ex"] = archived ? ConversationItem.ArchivedEx : "" }));
 
+    public Task MarkReadAsync(ConversationItem c) =>
+        RunAsync(() => IMService.Shared.MarkConversationMessageAsReadAsync(c.ConversationId));
+
+    /// <summary>Hides the conversation (messages kept) until a new message comes.</summary>
+    public Task RemoveAsync(ConversationItem c) =>
+        RunAsync(() => IMService.Shared.HideConversationAsync(c.ConversationId));
+
     /// <summary>Deletes the conversation and all its messages.</summary>
     public async Task DeleteAsync(ConversationItem c)
     {

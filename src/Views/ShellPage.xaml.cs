@@ -104,6 +104,8 @@ public sealed partial class ShellPage : Page
         Add(c.IsPinned ? "convUnpin" : "convPin", () => List.PinAsync(c, !c.IsPinned));
         Add(c.IsMuted ? "convUnmute" : "convMute", () => List.MuteAsync(c, !c.IsMuted));
         Add(c.IsArchived ? "unarchive" : "archive", () => List.ArchiveAsync(c, !c.IsArchived));
+        Add("markRead", () => List.MarkReadAsync(c));
+        Add("removeFromList", () => List.RemoveAsync(c));
         flyout.Items.Add(new MenuFlyoutSeparator());
         Add("deleteConvAndMsgs", async () =>
         {

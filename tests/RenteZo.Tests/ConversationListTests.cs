@@ -80,4 +80,29 @@ public class ConversationListTests
         vm.Folder = 5; // folderArchived
         Assert.Same(toB, Assert.Single(vm.Shown));
     });
+
+    [Fact]
+    public Task MarkedRead_ShowsNoUnread_Removed_LeavesUntilANewMessage() => UiThread.RunAsync(async () =>
+    {
+        var a = await TestEnv.SignInAsync();
+        var b = await TestEnv.SignInAsync();
+        await SendAsync("from b", a);
+        var c = await TestEnv.SignInAsync();
+        await SendAsync("from c", a);
+        await TestEnv.SignInAsync(a);
+        using var vm = new ConversationListViewModel();
+        await vm.LoadCommand.ExecuteAsync(null);
+        var toB = vm.Items.Single(i => i.ConversationId == Conversations.C2CPeer(b));
+        var toC = vm.Items.Single(i => i.ConversationId == Conversations.C2CPeer(c));
+
+        await vm.MarkReadAsync(toB);
+        Assert.Equal(0, toB.UnreadCount);
+        await vm.RemoveAsync(toC);
+        Assert.DoesNotContain(toC, vm.Items);
+        Assert.Equal(0, vm.UnreadTotal);
+
+        await SendAsync("back to c", c);
+        await UiThread.Until(() => vm.Items.Any(i => i.ConversationId == toC.ConversationId));
+        Assert.Equal(0, vm.Items[0].UnreadCount);
+    });
 }
