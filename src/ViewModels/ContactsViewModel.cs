@@ -25,6 +25,7 @@ public sealed partial class ContactsViewModel : ObservableObject, IDisposable
         IMService.Shared.FriendsChanged += OnFriendsChanged;
         IMService.Shared.FriendApplicationsChanged += OnApplicationsChanged;
         IMService.Shared.GroupsChanged += OnGroupsChanged;
+        IMService.Shared.ConnStateChanged += OnConnState;
     }
 
     public void Dispose()
@@ -32,6 +33,7 @@ public sealed partial class ContactsViewModel : ObservableObject, IDisposable
         IMService.Shared.FriendsChanged -= OnFriendsChanged;
         IMService.Shared.FriendApplicationsChanged -= OnApplicationsChanged;
         IMService.Shared.GroupsChanged -= OnGroupsChanged;
+        IMService.Shared.ConnStateChanged -= OnConnState;
     }
 
     // SDK events come from its threads; the lists are reloaded on the thread that made the view model.
@@ -50,9 +52,16 @@ public sealed partial class ContactsViewModel : ObservableObject, IDisposable
     private void OnApplicationsChanged(JsonObject _) => OnUi(LoadApplicationsAsync);
     private void OnGroupsChanged(JsonObject _) => OnUi(LoadGroupsAsync);
 
+    /// <summary>Contacts may open while a saved session still signs in: the lists load once the SDK is connected.</summary>
+    private void OnConnState(ConnState s)
+    {
+        if (s == ConnState.Connected) OnUi(RefreshAsync);
+    }
+
     [RelayCommand]
     private async Task RefreshAsync()
     {
+        if (IMService.Shared.State != ConnState.Connected) return;
         try
         {
             await LoadFriendsAsync();
