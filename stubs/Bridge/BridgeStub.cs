@@ -66,7 +66,7 @@ public sealed class BridgeServer : IAsyncDisposable
     public string? IceCredential { get; set; }   // [Call:IceCredential]
     public List<string> Bots { get; } = ["bot_ai", "bot_manager"];
     /// <summary>The update manifest {version, minVersion, url, notes}; null answers 404.</summary>
-    public JsonObject? Manifest { get; set; }
+    public JsonObject? Manifest { get; set; }    // [Update:Version], [Update:MinVersion], [Update:Url], [Update:Notes]
 
     // What the stand-in recorded, readable by tests.
     public List<JsonObject> Reports { get; } = [];
@@ -109,6 +109,9 @@ public sealed class BridgeServer : IAsyncDisposable
         IceUrls = (cfg["Call:IceUrls"] ?? "stun:127.0.0.1:3478").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         IceUsername = cfg["Call:IceUsername"];
         IceCredential = cfg["Call:IceCredential"];
+        if (cfg.GetSection("Update").Exists())
+            Manifest = new JsonObject { ["version"] = cfg["Update:Version"], ["minVersion"] = cfg["Update:MinVersion"],
+                ["url"] = cfg["Update:Url"], ["notes"] = cfg["Update:Notes"] };
         MapBridge();
         app.MapPost("/bridge/{**path}", BridgeAsync);
         app.MapGet("/bridge/qr", (string? data) => Results.File(PngByteQRCodeHelper.GetQRCode(data ?? "", QRCodeGenerator.ECCLevel.M, 10), "image/png"));
