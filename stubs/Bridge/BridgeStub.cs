@@ -73,7 +73,6 @@ public sealed class BridgeServer : IAsyncDisposable
     public List<JsonObject> CrashReports { get; } = [];
     public List<JsonObject> Burns { get; } = [];
     public List<JsonObject> BotClicks { get; } = [];
-    public Dictionary<string, string> PushTokens { get; } = [];
 
     sealed class User { public string UserID = "", Email = "", Password = "", Nickname = "", ImToken = "", ChatToken = ""; }
     sealed record Code(string Value, string Purpose, DateTime Sent, DateTime Expires);
@@ -417,7 +416,7 @@ public sealed class BridgeServer : IAsyncDisposable
             };
         };
         b["/ai/translate"] = (uid, r) => new JsonObject { ["text"] = $"[{(Str(r, "to") is { Length: > 0 } to ? to : "auto")}] {Str(r, "text")}" };
-        /* ---- keys, presence, push, report, privacy, account, crash ---- */
+        /* ---- keys, presence, report, privacy, account, crash ---- */
         b["/keys/publish"] = (uid, r) =>
         {
             var dev = _keys.TryGetValue(uid, out var d) ? d : _keys[uid] = [];
@@ -442,7 +441,6 @@ public sealed class BridgeServer : IAsyncDisposable
                 if (_lastSeen.TryGetValue(u, out var ms) && (bool?)PrivacyOf(u)["showOnline"] != false) seen[u] = ms;
             return new JsonObject { ["lastSeen"] = seen };
         };
-        b["/push/register"] = (uid, r) => { PushTokens[uid] = Need(r, "deviceToken"); return []; };
         b["/report"] = (uid, r) => { Need(r, "category"); Reports.Add(Record(uid, r)); return []; };
         b["/privacy/set"] = (uid, r) =>
         {
@@ -454,7 +452,7 @@ public sealed class BridgeServer : IAsyncDisposable
         b["/account/delete"] = (uid, r) =>
         {
             if (_byId.Remove(uid, out var u)) _byEmail.Remove(u.Email);
-            _deleted.Add(uid); _keys.Remove(uid); _lastSeen.Remove(uid); _stars.Remove(uid); PushTokens.Remove(uid);
+            _deleted.Add(uid); _keys.Remove(uid); _lastSeen.Remove(uid); _stars.Remove(uid);
             return [];
         };
         b["/crash/report"] = (_, r) => { CrashReports.Add((JsonObject)r.DeepClone()); return []; };
