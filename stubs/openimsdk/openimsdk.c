@@ -1265,7 +1265,7 @@ EXPORT void set_conversation(CB_S_I_S_S cb, char *op, char *conversation_id, cha
     LEAVE();
 }
 
-/* Hidden conversations leave the list (messages kept, unread count reset) until a new message comes in. */
+/* Hidden conversations leave the list (messages kept) until a new message comes in. */
 EXPORT void hide_conversation(CB_S_I_S_S cb, char *op, char *conversation_id)
 {
     ENTER();
@@ -1273,7 +1273,6 @@ EXPORT void hide_conversation(CB_S_I_S_S cb, char *op, char *conversation_id)
     cJSON *c = conv_get(self_id, S0(conversation_id));
     if (!c) { fail(cb, op, E_NOT_FOUND, "conversation not found: %s", S0(conversation_id)); LEAVE(); return; }
     putb(c, "_hidden", true);
-    putn(c, "unreadCount", 0);
     ok(cb, op, NULL);
     LEAVE();
 }

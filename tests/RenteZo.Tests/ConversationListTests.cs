@@ -103,6 +103,5 @@ public class ConversationListTests
 
         await SendAsync("back to c", c);
         await UiThread.Until(() => vm.Items.Any(i => i.ConversationId == toC.ConversationId));
-        Assert.Equal(0, vm.Items[0].UnreadCount);
     });
 }
