@@ -211,8 +211,7 @@ public static class E2E {
             var iv = (string?)mine["iv"] ?? ""; var ct = (string?)mine["ct"] ?? "";
             var st = LoadSess(sessId);
             if (st != null) {                                                                   // 已有会话：试解（正常稳态）；解不开 = 对方可能换钥了，下面重建
-                // Decrypt mutates st, but it is saved only on success, so a failed attempt leaves
-                // the stored session untouched.
+                // A failed Decrypt leaves st as it was, and st is saved only on success.
                 try { var pt = E2E2Core.Decrypt(st, hdr, iv, ct, ad); SaveSess(sessId, st); PtPut(clientMsgId, pt); return pt; } catch { }
             }
             // Tries the cached device key first, then a forced refresh in case the sender

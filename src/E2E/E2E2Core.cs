@@ -107,6 +107,13 @@ public static class E2E2Core
         public int ReceiveCount { get; set; }
         public int PreviousSendCount { get; set; }
         public Dictionary<string, string> Skipped { get; set; } = new(); // "<dh>|<n>" -> mk
+
+        // Decrypt puts a session back with this when a message fails, so nothing of it is spent.
+        internal void CopyFrom(State o)
+        {
+            RootKey = o.RootKey; DhPriv = o.DhPriv; DhPub = o.DhPub; ChainKeySending = o.ChainKeySending; ChainKeyReceiving = o.ChainKeyReceiving;
+            PeerDh = o.PeerDh; SendCount = o.SendCount; ReceiveCount = o.ReceiveCount; PreviousSendCount = o.PreviousSendCount; Skipped = new(o.Skipped);
+        }
     }
 
     /// <summary>发送侧初始化：以对方静态公钥派生发送链。</summary>
@@ -125,7 +132,8 @@ public static class E2E2Core
 
     public static (Header h, string iv, string ct) Encrypt(State state, string plaintext, string ad)
     {
-        var (mk, nextCk) = KdfCk(state.ChainKeySending ?? "");
+        // A receiver state has no sending chain until its first DH step: nothing is encrypted without one.
+        var (mk, nextCk) = KdfCk(state.ChainKeySending ?? throw new InvalidOperationException("no sending chain"));
         state.ChainKeySending = nextCk;
         // The header carries the count before incrementing, so the first message on a chain is
         // number 0.
@@ -160,35 +168,43 @@ public static class E2E2Core
 
     public static string Decrypt(State state, Header h, string ivB64, string ctB64, string ad)
     {
-        var skipKey = $"{h.DhPublic}|{h.MessageNumber}";
-        // This is checked before any ratchet step, so a delayed message from an earlier chain
-        // never advances state. Each stored key is removed on use.
-        if (state.Skipped.TryGetValue(skipKey, out var skipped))
+        // A message that fails (forged, corrupted or replayed) leaves the session as it was: the
+        // ratchet steps and keys taken for it are put back.
+        var before = new State(); before.CopyFrom(state);
+        try
         {
-            state.Skipped.Remove(skipKey);
-            return AesDec(skipped, ivB64, ctB64, ad);
+            var skipKey = $"{h.DhPublic}|{h.MessageNumber}";
+            // This is checked before any ratchet step, so a delayed message from an earlier chain
+            // never advances state. Each stored key is removed on use.
+            if (state.Skipped.TryGetValue(skipKey, out var skipped))
+            {
+                state.Skipped.Remove(skipKey);
+                return AesDec(skipped, ivB64, ctB64, ad);
+            }
+            // A new peer ratchet key starts a DH step. The old receiving chain is first advanced to
+            // the sender's PreviousChainLength, so late messages from it stay decryptable under the
+            // old PeerDh, which is then replaced.
+            if (h.DhPublic != state.PeerDh)
+            {
+                SkipKeys(state, h.PreviousChainLength);
+                var d1 = KdfRk(state.RootKey, Ecdh(Unb64(state.DhPriv), Unb64(state.DhPub), Unb64(h.DhPublic)));
+                state.RootKey = d1.rk; state.ChainKeyReceiving = d1.ck;
+                // PreviousSendCount is saved before SendCount resets, so the next header tells the
+                // peer how long our finished sending chain was.
+                state.PeerDh = h.DhPublic; state.PreviousSendCount = state.SendCount; state.SendCount = 0; state.ReceiveCount = 0;
+                // A fresh local pair is made after the receiving chain is derived. The receiving chain
+                // must use the key pair the peer encrypted to, and the sending chain uses the new one.
+                var (npPriv, npPub) = GenRatchetPair();
+                var d2 = KdfRk(state.RootKey, Ecdh(Unb64(npPriv), Unb64(npPub), Unb64(h.DhPublic)));
+                state.RootKey = d2.rk; state.ChainKeySending = d2.ck; state.DhPriv = npPriv; state.DhPub = npPub;
+            }
+            SkipKeys(state, h.MessageNumber);
+            // No receiving chain (a sender that has heard nothing yet) decrypts nothing.
+            var (mk, nextCk) = KdfCk(state.ChainKeyReceiving ?? throw new CryptographicException("no receiving chain"));
+            state.ChainKeyReceiving = nextCk; state.ReceiveCount++;
+            return AesDec(mk, ivB64, ctB64, ad);
         }
-        // A new peer ratchet key starts a DH step. The old receiving chain is first advanced to
-        // the sender's PreviousChainLength, so late messages from it stay decryptable under the
-        // old PeerDh, which is then replaced.
-        if (h.DhPublic != state.PeerDh)
-        {
-            SkipKeys(state, h.PreviousChainLength);
-            var d1 = KdfRk(state.RootKey, Ecdh(Unb64(state.DhPriv), Unb64(state.DhPub), Unb64(h.DhPublic)));
-            state.RootKey = d1.rk; state.ChainKeyReceiving = d1.ck;
-            // PreviousSendCount is saved before SendCount resets, so the next header tells the
-            // peer how long our finished sending chain was.
-            state.PeerDh = h.DhPublic; state.PreviousSendCount = state.SendCount; state.SendCount = 0; state.ReceiveCount = 0;
-            // A fresh local pair is made after the receiving chain is derived. The receiving chain
-            // must use the key pair the peer encrypted to, and the sending chain uses the new one.
-            var (npPriv, npPub) = GenRatchetPair();
-            var d2 = KdfRk(state.RootKey, Ecdh(Unb64(npPriv), Unb64(npPub), Unb64(h.DhPublic)));
-            state.RootKey = d2.rk; state.ChainKeySending = d2.ck; state.DhPriv = npPriv; state.DhPub = npPub;
-        }
-        SkipKeys(state, h.MessageNumber);
-        var (mk, nextCk) = KdfCk(state.ChainKeyReceiving ?? "");
-        state.ChainKeyReceiving = nextCk; state.ReceiveCount++;
-        return AesDec(mk, ivB64, ctB64, ad);
+        catch { state.CopyFrom(before); throw; }
     }
 
     private static (string iv, string ct) AesEnc(string mkB64, string plaintext, string ad)
