@@ -21,6 +21,7 @@ public static class LocalKv
 {
     static readonly object Gate = new();
     static Dictionary<string, string>? _cache;
+    static bool _read;       // the file has been read into _cache
     static string? _scope;   // user id used in the "u:<id>:" key prefix
 
     /// <summary>Scope subsequent Get/Set/Remove to this Open IM userID.</summary>
@@ -41,14 +42,19 @@ public static class LocalKv
         {
             // Callers already hold Gate. Monitor locks are reentrant, so this nested lock does not
             // block.
-            if (_cache != null) return _cache;
+            if (_read) return _cache!;
             try
             {
-                _cache = File.Exists(FilePath)
+                var stored = File.Exists(FilePath)
                     ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? new()
                     : new();
+                // Values set while the file could not be read go over the ones read now.
+                foreach (var (k, v) in _cache ?? new()) stored[k] = v;
+                _cache = stored; _read = true;
             }
-            catch { _cache = new(); }
+            // A file that cannot be read now (locked, or half written) is not taken as empty: the
+            // next call reads it again.
+            catch { _cache ??= new(); }
             return _cache;
         }
     }

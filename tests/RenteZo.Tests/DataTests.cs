@@ -1,3 +1,4 @@
+using System.Reflection;
 using RenteZo.Data;
 using Xunit;
 
@@ -56,6 +57,30 @@ public class DataTests
             Assert.Equal("1", LocalKv.GetString("d:a"));
         }
         finally { LocalKv.SetScope(null); }
+    }
+
+    [Fact]
+    public void LocalKv_keeps_the_stored_values_when_the_file_could_not_be_read_at_first()
+    {
+        var path = Path.Combine(ApplicationDataCompat.LocalFolderPath, "rentezo_kv.json");
+        static void Unload()
+        {
+            typeof(LocalKv).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+            typeof(LocalKv).GetField("_read", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        }
+        try
+        {
+            LocalKv.SetGlobalString("t:kept", "1");
+            var whole = File.ReadAllText(path);
+            File.WriteAllText(path, whole[..^3]);   // half written when it is first read
+            Unload();
+            Assert.Null(LocalKv.GetGlobalString("t:kept"));
+            File.WriteAllText(path, whole);
+            LocalKv.SetGlobalString("t:new", "2");
+            Unload();
+            Assert.Equal(("1", "2"), (LocalKv.GetGlobalString("t:kept"), LocalKv.GetGlobalString("t:new")));
+        }
+        finally { LocalKv.Remove("t:kept"); LocalKv.Remove("t:new"); }
     }
 
     [Theory]
