@@ -215,13 +215,14 @@ namespace RenteZo.Call
                 PeerId = peerId, PeerName = peerName, PeerFace = peerFace,
                 CallType = callType, Status = CallStatus.Calling
             };
+            var s = _session;
             OpenWindow();
             try
             {
                 var res = await BridgeApi.InviteAsync(me.ImToken, me.UserId);
-                // This handles the case where the caller ended the call while the invite request
-                // was pending.
-                if (_session == null) return;   // 主叫已自挂
+                // This handles the case where the caller ended the call (and maybe started another)
+                // while the invite request was pending.
+                if (_session != s) return;   // 主叫已自挂
                 _session.RoomId = res.RoomId;
                 _session.LkToken = res.LkToken;
                 _session.WsUrl = res.WsUrl;
@@ -236,6 +237,8 @@ namespace RenteZo.Call
                     ["fromFace"] = (string?)self?["faceURL"] ?? "",
                     ["e2ee"] = 1
                 });
+                // Hung up while the invite went out: no ring timer is armed for a call that is over.
+                if (_session != s) return;
                 _window?.OnRingingOut();
                 // The caller gives up after 45 s and sends "timeout". The callee's own ring timer
                 // is 60 s.
@@ -264,11 +267,12 @@ namespace RenteZo.Call
                 PeerId = "", PeerName = string.IsNullOrEmpty(groupName) ? Localization.Localize("groupCall") : groupName,
                 CallType = callType, Status = CallStatus.Calling
             };
+            var s = _session;
             OpenWindow();
             try
             {
                 var res = await BridgeApi.GroupInviteAsync(me.ImToken, me.UserId, groupId);
-                if (_session == null) return;   // 主叫已自挂
+                if (_session != s) return;   // 主叫已自挂
                 _session.RoomId = res.RoomId;
                 _session.LkToken = res.LkToken;
                 _session.WsUrl = res.WsUrl;
@@ -282,6 +286,7 @@ namespace RenteZo.Call
                     ["fromName"] = (string?)self?["nickname"] ?? "",
                     ["fromFace"] = (string?)self?["faceURL"] ?? ""
                 }, groupId: groupId);
+                if (_session != s) return;   // ended, or another call started, while the invite went out
                 // 发起方直接进入通话
                 _session.Status = CallStatus.Active;
                 _session.ActiveAt = DateTimeOffset.UtcNow;
@@ -388,7 +393,8 @@ namespace RenteZo.Call
             try
             {
                 string custom = IMService.Shared.CreateCustomMessage(payload.ToJsonString(), "", "rentezo-call");
-                var (code, _, data) = await IMService.Shared.SendMessageAsync(custom, recvId, groupId, null);
+                var (code, msg, data) = await IMService.Shared.SendMessageAsync(custom, recvId, groupId, null);
+                if (code != 0) throw new InvalidOperationException(msg);
                 string sig = (string?)payload["rentezoSignal"] ?? "";
                 // Only end-type signals that were sent successfully are echoed into the local
                 // message stream.
@@ -399,7 +405,9 @@ namespace RenteZo.Call
                         IMService.Shared.EmitLocal(n);
                 }
             }
-            catch { }
+            // A call-starting signal that does not go out fails its caller, which ends the call;
+            // an end or busy signal is sent without being awaited.
+            catch when ((string?)payload["rentezoSignal"] is not ("invite" or "ginvite" or "accept")) { }
         }
 
         private void OpenWindow()
