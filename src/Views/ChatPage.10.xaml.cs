@@ -88,7 +88,7 @@ public sealed partial class ChatPage : Page
             {
                 var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, fileStream.AsRandomAccessStream());
                 // Every pasted picture is re-encoded as PNG at 96 DPI, whatever its source format.
-                encoder.SetPixelData(decoder.BitmapPixelFormat, BitmapAlphaMode.Premultiplied, decoder.PixelWidth, decoder.PixelHeight, 96, 96, pixels.DetachPixelData());
+                encoder.SetPixelData(decoder.BitmapPixelFormat, decoder.BitmapAlphaMode, decoder.PixelWidth, decoder.PixelHeight, 96, 96, pixels.DetachPixelData());
                 await encoder.FlushAsync();
             }
             await ViewModel.SendImageCommand.ExecuteAsync(tempPath);

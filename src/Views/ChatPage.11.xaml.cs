@@ -155,9 +155,9 @@ public sealed partial class ChatPage : Page
         int slowVal = 0;
         bool muteVal = false;
         // This keeps the whole parsed "ex" object, so saving the slow-mode delay writes back the
-        // other keys unchanged. If "ex" is empty or not a JSON object, only slowModeSec is
-        // written.
-        System.Text.Json.Nodes.JsonObject ex = new();
+        // other keys unchanged. If "ex" is empty, only slowModeSec is written; if it could not be
+        // read, or is not a JSON object, it stays null and slow mode is not offered.
+        System.Text.Json.Nodes.JsonObject? ex = null;
         try
         {
             var arr = await IMService.Shared.GetGroupsInfoAsync(new IdList<string>(ViewModel.GroupId));
@@ -165,7 +165,8 @@ public sealed partial class ChatPage : Page
             // A group status of 3 is read as everyone muted.
             muteVal = (int?)g?["status"] == 3;
             var exStr = (string?)g?["ex"] ?? "";
-            if (exStr.Length > 0 && System.Text.Json.Nodes.JsonNode.Parse(exStr) is System.Text.Json.Nodes.JsonObject o)
+            if (exStr.Length == 0) ex = new();
+            else if (System.Text.Json.Nodes.JsonNode.Parse(exStr) is System.Text.Json.Nodes.JsonObject o)
             {
                 ex = o;
                 slowVal = (int?)o["slowModeSec"] ?? 0;
@@ -173,9 +174,11 @@ public sealed partial class ChatPage : Page
         }
         catch { }
         muteAll.IsOn = muteVal;
-        // Only 10, 30 and 60 have entries; any other stored delay shows as "off".
-        slow.SelectedIndex = slowVal == 10 ? 1 : slowVal == 30 ? 2 : slowVal == 60 ? 3 : 0;
-        muteAll.IsEnabled = slow.IsEnabled = true;
+        // Only 10, 30 and 60 have entries; any other stored delay shows as "off", and is kept
+        // unless another entry is picked.
+        var shownSlow = slow.SelectedIndex = slowVal == 10 ? 1 : slowVal == 30 ? 2 : slowVal == 60 ? 3 : 0;
+        muteAll.IsEnabled = true;
+        slow.IsEnabled = ex != null;
         if (await showFut != ContentDialogResult.Primary) return;
         try
         {
@@ -183,9 +186,9 @@ public sealed partial class ChatPage : Page
             if (muteAll.IsOn != muteVal)
                 await IMService.Shared.MuteGroupAsync(ViewModel.GroupId, muteAll.IsOn);
             int sec = slow.SelectedIndex switch { 1 => 10, 2 => 30, 3 => 60, _ => 0 };
-            if (sec != slowVal)
+            if (slow.SelectedIndex != shownSlow)
             {
-                ex["slowModeSec"] = sec;
+                ex!["slowModeSec"] = sec;
                 await IMService.Shared.SetGroupExAsync(ViewModel.GroupId, ex.ToJsonString());
             }
             ViewModel.Toast = Localization.Localize("groupSettingsSaved");

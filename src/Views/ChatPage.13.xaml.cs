@@ -73,7 +73,9 @@ public sealed partial class ChatPage : Page
 
     private async void OnSendCardClick(object sender, RoutedEventArgs e)
     {
-        var friends = await Im.IMService.Shared.GetFriendListAsync();
+        JsonArray friends;
+        try { friends = await Im.IMService.Shared.GetFriendListAsync(); }
+        catch (Exception ex) { ViewModel.Toast = Localization.FormatText("opFailed", ex.Message); return; }
         var list = friends.OfType<JsonObject>().Select(FriendItem.FromJson).ToList();
         var panel = new StackPanel { Spacing = 2, Width = 360 };
         (string Id, string Nick, string Face)? picked = null;

@@ -106,14 +106,18 @@ namespace RenteZo.Views
                     var del = new Button { Content = Localization.Localize("delete") };
                     del.Click += async (s, e) =>
                     {
+                        // Only one ContentDialog may be open: the list gives way to the confirmation
+                        // (and an error) and opens again after it.
+                        dlg.Hide();
                         var cd = new ContentDialog { XamlRoot = XamlRoot, Title = Localization.Localize("confirmRemoveBotTitle"),
                             Content = Localization.FormatText("confirmRemoveBotBody", name), PrimaryButtonText = Localization.Localize("delete"),
                             CloseButtonText = Localization.Localize("cancel"), DefaultButton = ContentDialogButton.Close };
-                        if (await cd.ShowAsync() != ContentDialogResult.Primary) return;
                         // The server's list replaces the local one only after the call succeeds.
-                        // Render then rebuilds the panel while the dialog stays open.
-                        try { bots = await BridgeApi.GroupBotSetAsync(me.ImToken, me.UserId, ViewModel.GroupId, b.BotID, false); Render(); }
-                        catch (Exception ex) { _ = new ContentDialog { XamlRoot = XamlRoot, Title = Localization.Localize("failed"), Content = ex.Message, CloseButtonText = Localization.Localize("ok") }.ShowAsync(); }
+                        // Render then rebuilds the panel before the list opens again.
+                        if (await cd.ShowAsync() == ContentDialogResult.Primary)
+                            try { bots = await BridgeApi.GroupBotSetAsync(me.ImToken, me.UserId, ViewModel.GroupId, b.BotID, false); Render(); }
+                            catch (Exception ex) { await new ContentDialog { XamlRoot = XamlRoot, Title = Localization.Localize("failed"), Content = ex.Message, CloseButtonText = Localization.Localize("ok") }.ShowAsync(); }
+                        _ = dlg.ShowAsync();
                     };
                     Grid.SetColumn(del, 2); row.Children.Add(del);
                     panel.Children.Add(row);
