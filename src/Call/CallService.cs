@@ -398,7 +398,7 @@ namespace RenteZo.Call
                 string sig = (string?)payload["rentezoSignal"] ?? "";
                 // Only end-type signals that were sent successfully are echoed into the local
                 // message stream.
-                if (code == 0 && (sig == "hangup" || sig == "cancel" || sig == "timeout" || sig == "reject" || sig == "busy"))
+                if (sig == "hangup" || sig == "cancel" || sig == "timeout" || sig == "reject" || sig == "busy")
                 {
                     // 结束类信令发送成功后，把发出的消息在本地插入
                     if (JsonNode.Parse(data) is JsonObject n)
