@@ -26,7 +26,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     readonly SynchronizationContext? _ctx;
     readonly Credentials _me;
     /// <summary>Edit and reaction messages seen so far, applied to their targets in send order.</summary>
-    readonly List<ChatMessage> _effects = [];
+    readonly List<ChatMessage> _changes = [];
     string _oldestId = "";
     bool _historyEnd, _disposed, _composerActive;
     ChatMessage? _quoted, _editing;
@@ -92,7 +92,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
         try
         {
             Messages.Clear();
-            _effects.Clear();
+            _changes.Clear();
             _oldestId = "";
             _historyEnd = false;
             await LoadPageAsync();
@@ -146,12 +146,12 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
         foreach (var o in list)
         {
             var m = await ReadAsync(o);
-            if (m.IsHidden) AddEffect(m);
+            if (m.IsHidden) AddChange(m);
             else if (Find(m.ClientMsgId) is null) bubbles.Add(m);
         }
         for (int i = 0; i < bubbles.Count; i++)
         {
-            ApplyEffects(bubbles[i]);
+            ApplyChanges(bubbles[i]);
             Messages.Insert(i, bubbles[i]);
             _ = PreviewLinkAsync(bubbles[i]);
         }
@@ -196,7 +196,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     async Task ReceiveAsync(JsonObject o)
     {
         var m = await ReadAsync(o);
-        if (m.IsHidden) { AddEffect(m); return; }
+        if (m.IsHidden) { AddChange(m); return; }
         if (Find(m.ClientMsgId) is { } known)
         {
             known.SendTime = m.SendTime;
@@ -205,7 +205,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
             known.Refresh();
             return;
         }
-        ApplyEffects(m);
+        ApplyChanges(m);
         Append(m);
         if (m.Kind == "effect") EffectRequested?.Invoke(m.Effect);
         if (!m.IsMine)
@@ -260,17 +260,17 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
 
     // ===== edits and reactions =====
 
-    void AddEffect(ChatMessage e)
+    void AddChange(ChatMessage e)
     {
-        if (_effects.Any(x => x.ClientMsgId == e.ClientMsgId)) return;
-        _effects.Add(e);
-        if (Find(e.Target) is { } target) ApplyEffects(target);
+        if (_changes.Any(x => x.ClientMsgId == e.ClientMsgId)) return;
+        _changes.Add(e);
+        if (Find(e.Target) is { } target) ApplyChanges(target);
     }
 
     /// <summary>Replays the edits and reactions aimed at a bubble, in send order.</summary>
-    void ApplyEffects(ChatMessage m)
+    void ApplyChanges(ChatMessage m)
     {
-        var mine = _effects.Where(e => e.Target == m.ClientMsgId).OrderBy(e => e.SendTime).ToList();
+        var mine = _changes.Where(e => e.Target == m.ClientMsgId).OrderBy(e => e.SendTime).ToList();
         if (mine.Count == 0) return;
         m.ReactionUsers.Clear();
         foreach (var e in mine)
@@ -309,7 +309,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
                 E2E.E2E.CachePlain(e.ClientMsgId, payload.ToJsonString());
                 e.ApplyPayload(payload, true);
             }
-            AddEffect(e);
+            AddChange(e);
         }
         return true;
     }
