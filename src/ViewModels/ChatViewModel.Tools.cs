@@ -133,7 +133,7 @@ public sealed partial class ChatViewModel
     }
 
     /// <summary>Reads the group's ex: its pins and its slow mode.</summary>
-    async Task LoadPinsAsync()
+    async Task LoadGroupExAsync()
     {
         try
         {
@@ -153,7 +153,7 @@ public sealed partial class ChatViewModel
 
     void OnGroupChanged(JsonObject g)
     {
-        if (IsGroup && (string?)g["groupID"] == GroupId) Post(() => _ = LoadPinsAsync());
+        if (IsGroup && (string?)g["groupID"] == GroupId) Post(() => _ = LoadGroupExAsync());
     }
 
     /// <summary>Changes the pin list kept in the group's ex and writes it back when it changed.</summary>
@@ -163,7 +163,7 @@ public sealed partial class ChatViewModel
         if (ex["pinned"] is not JsonArray pins) ex["pinned"] = pins = [];
         if (!change(pins)) return false;
         await IMService.Shared.SetGroupExAsync(GroupId, ex.ToJsonString());
-        await LoadPinsAsync();
+        await LoadGroupExAsync();
         return true;
     }
 

@@ -104,7 +104,7 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
                 var draft = (string?)conv?["draftText"];
                 if (!string.IsNullOrEmpty(draft)) DraftText = draft;
             }
-            if (IsGroup) await LoadPinsAsync();
+            if (IsGroup) await LoadGroupExAsync();
             else
             {
                 PeerBlocked = (await IMService.Shared.GetBlackListAsync()).OfType<JsonObject>()
