@@ -270,10 +270,10 @@ public sealed partial class ChatViewModel : ObservableObject, IDisposable
     /// <summary>Replays the edits and reactions aimed at a bubble, in send order.</summary>
     void ApplyChanges(ChatMessage m)
     {
-        var mine = _changes.Where(e => e.Target == m.ClientMsgId).OrderBy(e => e.SendTime).ToList();
-        if (mine.Count == 0) return;
+        var aimed = _changes.Where(e => e.Target == m.ClientMsgId).OrderBy(e => e.SendTime).ToList();
+        if (aimed.Count == 0) return;
         m.ReactionUsers.Clear();
-        foreach (var e in mine)
+        foreach (var e in aimed)
         {
             // Only the author of a message may edit it.
             if (e.Kind == "edit" && e.SenderId == m.SenderId)
