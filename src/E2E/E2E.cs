@@ -148,10 +148,10 @@ public static class E2E {
         var myDev = DeviceId();
         var peerDevs = await FetchDevicesAsync(imToken, myUserId, peerId, false);
         if (peerDevs.Count == 0) return null;
-        var bothDevs = (await FetchDevicesAsync(imToken, myUserId, myUserId, false)).Where(d => d.tag != myDev).ToList();   // 自己的其他设备（收件回显）
+        var myOtherDevs = (await FetchDevicesAsync(imToken, myUserId, myUserId, false)).Where(d => d.tag != myDev).ToList();   // 自己的其他设备（收件回显）
         var targets = new List<(string userId, string tag, string pk)>();
         foreach (var d in peerDevs) targets.Add((peerId, d.tag, d.pk));
-        foreach (var d in bothDevs) targets.Add((myUserId, d.tag, d.pk));
+        foreach (var d in myOtherDevs) targets.Add((myUserId, d.tag, d.pk));
         // The single-target v2 format keys its session by peerId alone, matching the
         // LoadSess(peerId) in the v2 branch of DecryptAsync.
         if (targets.Count == 1 && targets[0].userId == peerId) {                  // 对方只有 1 台设备且无自己设备：单消息格式（省位宽）
@@ -236,8 +236,8 @@ public static class E2E {
             if (st != null) {
                 try { var pt = E2E2Core.Decrypt(st, hdr, iv, ct, r.AssociatedData); SaveSess(peerId, st); PtPut(clientMsgId, pt); return pt; } catch { }   // 会话解不开 → 用 root 重建接收端再试
             }
-            var r2 = E2E2Core.InitReceiver(r.SharedSecret, _myPriv!, _myPub!);
-            try { var pt2 = E2E2Core.Decrypt(r2, hdr, iv, ct, r.AssociatedData); SaveSess(peerId, r2); PtPut(clientMsgId, pt2); return pt2; }
+            var st2 = E2E2Core.InitReceiver(r.SharedSecret, _myPriv!, _myPub!);
+            try { var pt = E2E2Core.Decrypt(st2, hdr, iv, ct, r.AssociatedData); SaveSess(peerId, st2); PtPut(clientMsgId, pt); return pt; }
             catch { return null; }
         }
         {                                                                        // v1：旧 deriveKey fixed-IV（仅兼容旧数据）
@@ -312,7 +312,7 @@ public static class E2E {
         if (txt == null) return null;
         // Only a JSON object that has "kind" passes through. Non-JSON text, arrays and objects
         // without "kind" are wrapped as kind "text".
-        try { var o2 = JsonNode.Parse(txt)?.AsObject(); if (o2 != null && o2.ContainsKey("kind")) return o2; } catch { }
+        try { var o = JsonNode.Parse(txt)?.AsObject(); if (o != null && o.ContainsKey("kind")) return o; } catch { }
         return new JsonObject { ["kind"] = "text", ["text"] = txt };
     }
     // 轮换密钥对（"更换密钥"）：丢弃旧 keypair + 所有 DR 会话，重钥 + 上报 + 清设备缓存

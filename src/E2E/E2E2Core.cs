@@ -119,9 +119,9 @@ public static class E2E2Core
     /// <summary>发送侧初始化：以对方静态公钥派生发送链。</summary>
     public static State InitSender(string sk, string peerStaticPubB64)
     {
-        var (smPriv, smPub) = GenRatchetPair();
-        var d = KdfRk(sk, Ecdh(Unb64(smPriv), Unb64(smPub), Unb64(peerStaticPubB64)));
-        return new State { RootKey = d.rk, ChainKeySending = d.ck, ChainKeyReceiving = null, DhPriv = smPriv, DhPub = smPub, PeerDh = peerStaticPubB64, SendCount = 0, ReceiveCount = 0, PreviousSendCount = 0 };
+        var (ratchetPriv, ratchetPub) = GenRatchetPair();
+        var d = KdfRk(sk, Ecdh(Unb64(ratchetPriv), Unb64(ratchetPub), Unb64(peerStaticPubB64)));
+        return new State { RootKey = d.rk, ChainKeySending = d.ck, ChainKeyReceiving = null, DhPriv = ratchetPriv, DhPub = ratchetPub, PeerDh = peerStaticPubB64, SendCount = 0, ReceiveCount = 0, PreviousSendCount = 0 };
     }
 
     /// <summary>
