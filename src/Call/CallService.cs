@@ -166,15 +166,14 @@ namespace RenteZo.Call
                     var s = _session;
                     // Group sessions ignore these signals. Otherwise the signal must match both
                     // the room and the peer.
-                    if (s != null && !s.IsGroup && _session!.RoomId == roomId && s.PeerId == from)
+                    if (s != null && !s.IsGroup && s.RoomId == roomId && s.PeerId == from)
                     {
                         string reasonKey = sig switch {
                             "reject" => "peerRejected", "cancel" => "peerCancelled",
                             "busy" => "peerBusy", "timeout" => "noAnswer",
                             _ => "callEnded"
                         };
-                        string endReason = Localization.Localize(reasonKey);
-                        _window?.ShowEndReason(endReason);
+                        _window?.ShowEndReason(Localization.Localize(reasonKey));
                         // Passing null means no signal is echoed back to the peer that ended the
                         // call.
                         CloseCall(null);
@@ -368,7 +367,7 @@ namespace RenteZo.Call
                 // For example, 2.4 s active gives 2 and 0.3 s gives 1. All other end signals send
                 // 0.
                 long duration = sendSignal == "hangup" && s.ActiveAt != null
-                    ? Math.Max(1, (long)Math.Round((DateTimeOffset.UtcNow - s.ActiveAt!.Value).TotalSeconds))
+                    ? Math.Max(1, (long)Math.Round((DateTimeOffset.UtcNow - s.ActiveAt.Value).TotalSeconds))
                     : 0;
                 _ = SendSignalAsync(s.PeerId, new JsonObject
                 {

@@ -140,8 +140,7 @@ public static class ThemeService
             // starts.
             if (_pendingFade != null && brush.Color != to)
             {
-                var br = brush;
-                _pendingFade.Add((br.Color, to, c => br.Color = c));
+                _pendingFade.Add((brush.Color, to, c => brush.Color = c));
             }
             else brush.Color = to;
         }
