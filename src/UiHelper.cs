@@ -64,7 +64,7 @@ public static class UiHelper
         if (d.Date == now.Date) return Localization.Localize("today");
         if (d.Date == now.Date.AddDays(-1)) return Localization.Localize("yesterday");
         // Any language other than "en" gets the Chinese date patterns.
-        var zh = Localization.Lang != "en";
+        var zh = Localization.Lang != Localization.LangEn;
         // InvariantCulture keeps "MMM" as English month names whatever the system culture is.
         return d.Year == now.Year
             ? d.ToString(zh ? "M月d日" : "MMM d", CultureInfo.InvariantCulture)
@@ -92,7 +92,7 @@ public static class UiHelper
         // ago even across midnight.
         var d = DateTimeOffset.FromUnixTimeMilliseconds(unixMs).ToLocalTime();
         var now = DateTimeOffset.Now;
-        var zh = Localization.Lang != "en";
+        var zh = Localization.Lang != Localization.LangEn;
         return d.Year == now.Year
             ? d.ToString(zh ? "M月d日 HH:mm" : "MMM d, HH:mm", CultureInfo.InvariantCulture)
             : d.ToString(zh ? "yyyy年M月d日" : "MMM d, yyyy", CultureInfo.InvariantCulture);
