@@ -223,7 +223,7 @@ public static class Net
                     if (kv["values"] is JsonArray vs) foreach (var v in vs) q.Set(key, (string?)v ?? "");
                 }
             ub.Query = q.ToString();
-            var off = (long)i * partSize;
+            var off = i * partSize;
             var len = (int)Math.Min(partSize, bytes.LongLength - off);
             using var putReq = new HttpRequestMessage(HttpMethod.Put, ub.Uri);
             // Sends only this part's slice of the shared array, from off for len bytes.
@@ -237,8 +237,8 @@ public static class Net
                         var vals = vs.Select(v => (string?)v ?? "").ToArray();
                         // Content headers such as Content-Type are rejected on the request and go
                         // to the content instead. Values from sign and part are both kept.
-                        if (!putReq.Headers.TryAddWithoutValidation(key, (IEnumerable<string>)vals))
-                            putReq.Content.Headers.TryAddWithoutValidation(key, (IEnumerable<string>)vals);
+                        if (!putReq.Headers.TryAddWithoutValidation(key, vals))
+                            putReq.Content.Headers.TryAddWithoutValidation(key, vals);
                     }
                 }
             using var putResp = await Http.SendAsync(putReq, ct).ConfigureAwait(false);
