@@ -33,7 +33,7 @@ public static class LocalKv
     }
 
     // caller calls with GLOBAL constants; account-scoped keys are prefixed here
-    static string K(string key) => _scope == null ? key : "u:" + _scope + ":" + key;
+    static string ScopedKey(string key) => _scope == null ? key : "u:" + _scope + ":" + key;
 
     static string FilePath => Path.Combine(ApplicationDataCompat.LocalFolderPath, "rentezo_kv.json");
     static Dictionary<string, string> Load()
@@ -69,15 +69,15 @@ public static class LocalKv
     }
     public static string? GetString(string key)
     {
-        lock (Gate) return Load().TryGetValue(K(key), out var v) ? v : null;
+        lock (Gate) return Load().TryGetValue(ScopedKey(key), out var v) ? v : null;
     }
     public static void SetString(string key, string value)
     {
-        lock (Gate) { Load()[K(key)] = value; Flush(); }
+        lock (Gate) { Load()[ScopedKey(key)] = value; Flush(); }
     }
     public static void Remove(string key)
     {
-        lock (Gate) { Load().Remove(K(key)); Flush(); }
+        lock (Gate) { Load().Remove(ScopedKey(key)); Flush(); }
     }
     // unprefixed access for items that are device-global
     public static string? GetGlobalString(string key)
@@ -92,7 +92,7 @@ public static class LocalKv
     {
         lock (Gate)
         {
-            var full = K(prefix);
+            var full = ScopedKey(prefix);
             // Example: scope "42" and prefix "d:" give full "u:42:d:" and cut 5, so "u:42:" is
             // stripped from each returned key.
             var cut = full.Length - prefix.Length; // length of the account scope segment
