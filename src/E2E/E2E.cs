@@ -242,11 +242,11 @@ public static class E2E {
         }
         {                                                                        // v1：旧 deriveKey fixed-IV（仅兼容旧数据）
             var r = await RootAsync(imToken, myUserId, peerId); if (r == null) return null;
-            var (a1, a2) = SplitPubForV1(Unb64(_myPub!));
-            var (b1, b2) = SplitPubForV1(Unb64(r.PeerB64));
-            var prv = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, D = Unb64(_myPriv!), Q = new ECPoint { X = a1, Y = a2 } };
+            var (myX, myY) = SplitPubForV1(Unb64(_myPub!));
+            var (peerX, peerY) = SplitPubForV1(Unb64(r.PeerB64));
+            var prv = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, D = Unb64(_myPriv!), Q = new ECPoint { X = myX, Y = myY } };
             using var mine = ECDiffieHellman.Create(prv);
-            var pub = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = b1, Y = b2 } };
+            var pub = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = peerX, Y = peerY } };
             using var theirs = ECDiffieHellman.Create(pub);
             var shared = mine.DeriveRawSecretAgreement(theirs.PublicKey);
             // Ordinal sort makes both sides build the same string: ids "u2" and "u1" give "u1:u2"
@@ -331,11 +331,11 @@ public static class E2E {
         try {
             await EnsureKeysAsync(imToken, myUserId);
             var peerB64 = await PeerKeyAsync(imToken, myUserId, peerId); if (peerB64 == null) return null;
-            var (a1, a2) = SplitPubForV1(Unb64(_myPub!));
-            var (b1, b2) = SplitPubForV1(Unb64(peerB64));
-            var prv = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, D = Unb64(_myPriv!), Q = new ECPoint { X = a1, Y = a2 } };
+            var (myX, myY) = SplitPubForV1(Unb64(_myPub!));
+            var (peerX, peerY) = SplitPubForV1(Unb64(peerB64));
+            var prv = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, D = Unb64(_myPriv!), Q = new ECPoint { X = myX, Y = myY } };
             using var mine = ECDiffieHellman.Create(prv);
-            var pub = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = b1, Y = b2 } };
+            var pub = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = peerX, Y = peerY } };
             using var theirs = ECDiffieHellman.Create(pub);
             var shared = mine.DeriveRawSecretAgreement(theirs.PublicKey);
             var salt = string.Join(":", new[] { myUserId, peerId }.OrderBy(x => x, StringComparer.Ordinal));
