@@ -5,6 +5,7 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using RenteZo.Data;
 using RenteZo.Im;
+using RenteZo.ViewModels;
 using RenteZo.Views;
 
 namespace RenteZo.Call
@@ -62,7 +63,7 @@ namespace RenteZo.Call
         // 监听 contentType 110 的自定义消息，customElem.data 承载信令 JSON 载荷
         private void OnNewMessage(JsonObject m)
         {
-            if ((int?)m["contentType"] != 110) return;
+            if ((int?)m["contentType"] != ChatMessage.CtCustom) return;
             string raw = m["customElem"]?["data"]?.ToString() ?? "";
             if (string.IsNullOrEmpty(raw)) return;
             JsonObject? payload;

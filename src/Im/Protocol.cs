@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using RenteZo.Data;
+using RenteZo.ViewModels;
 
 /// <summary>A one-item list, for the SDK calls that take several ids.</summary>
 public sealed class IdList<T>(T item) : IEnumerable<T>
@@ -36,16 +37,16 @@ public static class Protocol
     {
         switch ((int?)msg["contentType"] ?? 0)
         {
-            case 101: return (string?)msg["textElem"]?["content"] ?? "";
-            case 102: return Localization.Localize("previewImage");
-            case 103: return Localization.Localize("previewVoice");
-            case 104: return Localization.Localize("previewVideo");
-            case 105:
+            case ChatMessage.CtText: return (string?)msg["textElem"]?["content"] ?? "";
+            case ChatMessage.CtImage: return Localization.Localize("previewImage");
+            case ChatMessage.CtVoice: return Localization.Localize("previewVoice");
+            case ChatMessage.CtVideo: return Localization.Localize("previewVideo");
+            case ChatMessage.CtFile:
                 var name = (string?)msg["fileElem"]?["fileName"];
                 return string.IsNullOrEmpty(name) ? Localization.Localize("previewFile") : Localization.FormatText("previewFileNamed", name);
-            case 110: return BriefOfCustom((string?)msg["customElem"]?["data"] ?? "");
+            case ChatMessage.CtCustom: return BriefOfCustom((string?)msg["customElem"]?["data"] ?? "");
             case 111 or 2101: return Localization.Localize("msgRevoked");
-            case 114:
+            case ChatMessage.CtQuote:
                 var text = (string?)msg["quoteElem"]?["text"];
                 return string.IsNullOrEmpty(text) ? Localization.Localize("previewQuote") : text;
             default: return Localization.Localize("previewMsg");
