@@ -292,7 +292,7 @@ public sealed partial class ChatPage : Page
             await ViewModel.DestroyMessageEverywhereAsync(m);
 
         window.Activate();
-        // The media itself shows in the view-once dialog (ChatPage.15) beside the countdown.
+        // The media itself shows in the view-once dialog (ChatPage.PollAndViewOnce.cs) beside the countdown.
         await ShowViewOnceDialog(m);
     }
     /// <summary>阅后即焚倒计时：分钟 → "N分钟 / N小时 / N天"。</summary>
@@ -559,7 +559,7 @@ public sealed partial class ChatPage : Page
         finally { UiHelper.EndPick(); }
     }
 
-    // ---- 自定义 Bot（底栏 「/」）: the form a bot action asks for, opened from OnBotButtonClick (ChatPage.9) ----
+    // ---- 自定义 Bot（底栏 「/」）: the form a bot action asks for, opened from OnBotButtonClick (ChatPage.SummaryAndSearch.cs) ----
     async Task OpenBotFormAsync()
     {
         // This action opens the emoticon manager instead of a form.

@@ -66,7 +66,7 @@ public sealed class VideoPlayerWindow : Window
 
 /// <summary>
 /// The view-once countdown: how long until the opened message disappears, ticking each second; at zero it raises
-/// CountdownExpired and closes. An untimed message (0) shows no number; the view-once dialog (ChatPage.15) burns it.
+/// CountdownExpired and closes. An untimed message (0) shows no number; the view-once dialog (ChatPage.PollAndViewOnce.cs) burns it.
 /// </summary>
 public sealed class ViewOnceCountdownWindow : Window
 {

@@ -5,7 +5,7 @@ namespace RenteZo.Views;
 
 public sealed partial class ChatPage : Page
 {
-    // The XAML's handlers, each joined to the piece method that is its body.
+    // The XAML's handlers, each joined to the method that is its body.
     private void OnAiSummary(object sender, RoutedEventArgs e) => ShowSummaryAsync();
     private void OnChatSearch(object sender, RoutedEventArgs e) => ShowSearchAsync();
     private void OnSharedMedia(object sender, RoutedEventArgs e) => SharedMedia_Click(sender, e);

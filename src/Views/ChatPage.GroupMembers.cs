@@ -196,7 +196,7 @@ public sealed partial class ChatPage : Page
         catch (Exception ex2) { ViewModel.Toast = Localization.FormatText("saveFailed", ex2.Message); }
     }
 
-    // A member row's menu item, run through MemberListItem's (piece 8) toast and header reload.
+    // A member row's menu item, run through MemberListItem's toast and header reload.
     private void AddMenuItem(MenuFlyout menu, string text, Func<Task> action, string done)
     {
         var ctx = new MemberMenuContext { menu = menu };
