@@ -39,7 +39,7 @@ public sealed partial class ChatPage : Page
             // Set before the first await; setting it after an await would be too late to stop the
             // default text paste. Non-bitmap pastes return above and paste as usual.
             e.Handled = true;                                       // 图片不当文本贴进输入框
-            var png = Ee2PngInterop.ClipboardImageToPngBytes();
+            var png = ClipboardPng.ClipboardImageToPngBytes();
             if (png == null || png.Length == 0) return;
             var suffix = await ViewModel.UploadImageBytesToCloudAsync(png, "chat-paste.png");
             // The image is sent only when the upload returned a suffix; a failed upload sends

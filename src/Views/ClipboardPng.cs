@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 namespace RenteZo.Views;
 
 /// <summary>The clipboard's image (a device-independent bitmap, CF_DIB) as PNG bytes, read through Win32.</summary>
-public static class Ee2PngInterop
+public static class ClipboardPng
 {
     const uint CF_DIB = 8;
     const uint BI_RGB = 0, BI_BITFIELDS = 3;
