@@ -321,7 +321,7 @@ public sealed partial class ChatPage : Page
             // ".bin".
             if (string.IsNullOrEmpty(ext)) ext = ".bin";
             picker.FileTypeChoices.Add("文件", new System.Collections.Generic.List<string> { ext });
-            RunOnUiThread(() => RenteZo.Views.Ee2Tunnel.TryInitializePicker(picker));
+            RunOnUiThread(() => RenteZo.Views.PickerWindow.TryInitializePicker(picker));
             var file = await picker.PickSaveFileAsync();
             if (file == null) { RunOnUiThread(() => ViewModel.Toast = Localization.Localize("saveAsCancel")); return; }
             if (src.StartsWith("http", StringComparison.OrdinalIgnoreCase))
@@ -552,7 +552,7 @@ public sealed partial class ChatPage : Page
         // The open picker throws on an empty filter list, so null or empty means all files.
         if (exts == null || exts.Length == 0) picker.FileTypeFilter.Add("*");
         else foreach (var x in exts) picker.FileTypeFilter.Add(x);
-        Ee2Tunnel.TryInitializePicker(picker);
+        PickerWindow.TryInitializePicker(picker);
         var file = await picker.PickSingleFileAsync();
         return file?.Path;
         }
