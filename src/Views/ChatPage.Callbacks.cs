@@ -140,12 +140,12 @@ public sealed partial class ChatPage : Page
 
     private sealed class EffectOption
     {
-        public string fxCopy = null!;
+        public string effect = null!;
         public EffectPickerHolder State = null!;
 
         internal void OnStringPicked(object sender, RoutedEventArgs e)
         {
-            State.picked = fxCopy;
+            State.picked = effect;
             State.dialog.Hide();
         }
     }

@@ -51,7 +51,7 @@ public sealed partial class ChatPage : Page {
             }
             // At most 50 rows are built from the fetched hits.
             foreach (var o in all.Take(50)) {
-                var hit = new SearchHitContext { scope = this };
+                var hit = new SearchHitContext { search = this };
                 string brief = (string?)o["textElem"]?["content"]
                              ?? (string?)o["quoteElem"]?["text"]
                              ?? Im.Protocol.BriefOf(o);
@@ -72,15 +72,15 @@ public sealed partial class ChatPage : Page {
 
     private sealed class SearchHitContext {
         public string hitId = "";
-        public MessageSearchDialog scope = null!;
+        public MessageSearchDialog search = null!;
 
         internal void OnHitClick(object sender, RoutedEventArgs args) {
-            scope.Dialog?.Hide();
+            search.Dialog?.Hide();
             // Only messages already loaded in the view model can be jumped to. Anything else only
             // shows a toast.
-            var m = scope.Page.ViewModel.Messages.FirstOrDefault(MatchesHit);
-            if (m != null) { _ = scope.Page.JumpToMessageAsync(m); return; }
-            scope.Page.ViewModel.Toast = Localization.Localize("msgNotLoaded");
+            var m = search.Page.ViewModel.Messages.FirstOrDefault(MatchesHit);
+            if (m != null) { _ = search.Page.JumpToMessageAsync(m); return; }
+            search.Page.ViewModel.Toast = Localization.Localize("msgNotLoaded");
         }
 
         internal bool MatchesHit(ViewModels.ChatMessage x) => x.ClientMsgId == hitId;
@@ -129,7 +129,7 @@ public sealed partial class ChatPage : Page {
     }
 
     // ---------- 群成员 ----------
-    private sealed class MemberListItem {
+    private sealed class MemberListContext {
         public ContentDialog dialog = null!;
         public ChatPage Page = null!;
         public HashSet<string> memberIds = null!;
@@ -148,7 +148,7 @@ public sealed partial class ChatPage : Page {
         public string uid = "";
         public string nick = "";
         public string face = "";
-        public MemberListItem Owner = null!;
+        public MemberListContext Owner = null!;
 
         internal async void OnProfileTapped(object sender, TappedRoutedEventArgs te) {
             // Handled stops the tap from reaching the parent row.
@@ -194,7 +194,7 @@ public sealed partial class ChatPage : Page {
     private sealed class ActionContext {
         public Func<Task> action = null!;
         public string done = "";
-        public MemberListItem Owner = null!;
+        public MemberListContext Owner = null!;
 
         /// <summary>
         /// async void has no caller to observe errors, so every failure becomes a toast. The done

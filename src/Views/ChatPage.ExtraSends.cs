@@ -87,16 +87,16 @@ public sealed partial class ChatPage : Page
         foreach (var f in list)
         {
             var nick = f.Nickname;
-            var btnFace = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), BorderThickness = new Thickness(0), Padding = new Thickness(8, 6, 8, 6) };
+            var btn = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), BorderThickness = new Thickness(0), Padding = new Thickness(8, 6, 8, 6) };
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             row.Children.Add(new PersonPicture { Width = 32, Height = 32, DisplayName = nick, ProfilePicture = UiHelper.Img(f.FaceUrl) });
             row.Children.Add(new TextBlock { Text = nick, FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center });
-            btnFace.Content = row;
+            btn.Content = row;
             var id = f.UserId; var nm = f.Nickname; var face = f.FaceUrl;
             // Picking a friend closes the dialog through Hide, so ShowAsync returns None. The
             // choice is carried in picked, not in the dialog result.
-            btnFace.Click += (_, _) => { picked = (id, nm, face); dialog.Hide(); };
-            panel.Children.Add(btnFace);
+            btn.Click += (_, _) => { picked = (id, nm, face); dialog.Hide(); };
+            panel.Children.Add(btn);
         }
         await dialog.ShowAsync();
         // Still null when the dialog was closed with the cancel button, so nothing is sent.
@@ -124,11 +124,11 @@ public sealed partial class ChatPage : Page
             ("balloons", Localization.Localize("fxBalloons")),
             ("money", Localization.Localize("fxMoney")),
         };
-        foreach (var (fxCopy, label) in effects)
+        foreach (var (effect, label) in effects)
         {
             var btn = new Button { Content = label, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), BorderThickness = new Thickness(0), Padding = new Thickness(8, 8, 8, 8) };
             // The dialog result is None here too, so picked records which effect was chosen.
-            btn.Click += (_, _) => { picked = fxCopy; dialog.Hide(); };
+            btn.Click += (_, _) => { picked = effect; dialog.Hide(); };
             panel.Children.Add(btn);
         }
         await dialog.ShowAsync();

@@ -44,7 +44,7 @@ namespace RenteZo.Views
             // The box starts disabled so nothing typed before the fetch finishes gets overwritten
             // when the current notice is loaded into it.
             var box = new TextBox { PlaceholderText = Localization.Localize("announcementPlaceholder"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120, Width = 380, IsEnabled = false };
-            var ai = new ContentDialog
+            var editDlg = new ContentDialog
             {
                 XamlRoot = XamlRoot,
                 Title = Localization.Localize("groupNotice"),
@@ -53,7 +53,7 @@ namespace RenteZo.Views
                 CloseButtonText = Localization.Localize("cancel"),
                 DefaultButton = ContentDialogButton.Primary,
             };
-            var task = ai.ShowAsync();
+            var task = editDlg.ShowAsync();
             try
             {
                 var info = await IMService.Shared.GetGroupsInfoAsync(new IdList<string>(ViewModel.GroupId));

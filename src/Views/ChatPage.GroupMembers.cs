@@ -76,14 +76,14 @@ public sealed partial class ChatPage : Page
                     AddMenuItem(menu, Localization.Localize("mute10min"), () => IMService.Shared.MuteGroupMemberAsync(ViewModel.GroupId, uid, 600), Localization.Localize("muted10min"));
                 if (_amGroupOwner)
                 {
-                    var itx = new MenuFlyoutItem { Text = Localization.Localize("transferOwner") };
-                    itx.Click += async (_, __) =>
+                    var transferItem = new MenuFlyoutItem { Text = Localization.Localize("transferOwner") };
+                    transferItem.Click += async (_, __) =>
                     {
                         // After a transfer the header is reloaded to show the new ownership.
                         try { await IMService.Shared.TransferGroupOwnerAsync(ViewModel.GroupId, uid); ViewModel.Toast = Localization.Localize("transferred"); LoadGroupHeaderAsync(); }
                         catch (Exception ex) { ViewModel.Toast = ex.Message; }
                     };
-                    menu.Items.Add(itx);
+                    menu.Items.Add(transferItem);
                 }
                 menu.Items.Add(new MenuFlyoutSeparator());
                 AddMenuItem(menu, Localization.Localize("kickMember"), () => IMService.Shared.KickGroupMemberAsync(ViewModel.GroupId, uid), Localization.Localize("kicked"));
@@ -106,7 +106,7 @@ public sealed partial class ChatPage : Page
             ItemsSource = friends,
             ItemTemplate = (DataTemplate)Resources["InvitePickTemplate"],
         };
-        var dlg2 = new ContentDialog
+        var inviteDlg = new ContentDialog
         {
             XamlRoot = XamlRoot,
             Title = Localization.Localize("inviteFriendsTitle"),
@@ -115,7 +115,7 @@ public sealed partial class ChatPage : Page
             CloseButtonText = Localization.Localize("cancel"),
             DefaultButton = ContentDialogButton.Primary,
         };
-        if (await dlg2.ShowAsync() != ContentDialogResult.Primary) return;
+        if (await inviteDlg.ShowAsync() != ContentDialogResult.Primary) return;
         var ids = pick.SelectedItems.OfType<FriendItem>().Select(f => f.UserId).ToList();
         // Confirming with nothing selected sends no invite.
         if (ids.Count == 0) return;
@@ -150,7 +150,7 @@ public sealed partial class ChatPage : Page
             CloseButtonText = Localization.Localize("cancel"),
             DefaultButton = ContentDialogButton.Primary,
         };
-        var showFut = dlg.ShowAsync();
+        var showTask = dlg.ShowAsync();
         // 加载当前状态
         int slowVal = 0;
         bool muteVal = false;
@@ -179,7 +179,7 @@ public sealed partial class ChatPage : Page
         var shownSlow = slow.SelectedIndex = slowVal == 10 ? 1 : slowVal == 30 ? 2 : slowVal == 60 ? 3 : 0;
         muteAll.IsEnabled = true;
         slow.IsEnabled = ex != null;
-        if (await showFut != ContentDialogResult.Primary) return;
+        if (await showTask != ContentDialogResult.Primary) return;
         try
         {
             // The server is called only for values that changed from what was loaded.
@@ -196,11 +196,11 @@ public sealed partial class ChatPage : Page
         catch (Exception ex2) { ViewModel.Toast = Localization.FormatText("saveFailed", ex2.Message); }
     }
 
-    // A member row's menu item, run through MemberListItem's toast and header reload.
+    // A member row's menu item, run through MemberListContext's toast and header reload.
     private void AddMenuItem(MenuFlyout menu, string text, Func<Task> action, string done)
     {
         var ctx = new MemberMenuContext { menu = menu };
-        new MemberListItem { Page = this }.AddMenuItem(text, action, done, ref ctx);
+        new MemberListContext { Page = this }.AddMenuItem(text, action, done, ref ctx);
     }
 
     // The member list is a ContentDialog and only one may be open, so it closes before the card opens.

@@ -55,7 +55,7 @@ public sealed partial class ChatPage : Page
                 ToolTipService.SetToolTip(u, Localization.Localize("convUnpin"));
                 var id = p.ClientMsgId;
                 // Rebuilding after the unpin removes this row from the panel.
-                u.Click += async (_, _2) => { await ViewModel.UnpinAsync(id); RebuildPinnedPanel(); };
+                u.Click += async (_, _) => { await ViewModel.UnpinAsync(id); RebuildPinnedPanel(); };
                 Grid.SetColumn(u, 1);
                 row.Children.Add(u);
             }

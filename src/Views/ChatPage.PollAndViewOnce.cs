@@ -113,10 +113,10 @@ namespace RenteZo.Views
 
         private async Task ShowViewOnceDialog(ChatMessage m)
         {
-            var envJ = ViewModel.SecretEnvelopeOf(m);
-            var mtBox = (string?)envJ?["mediaType"];
+            var envelope = ViewModel.SecretEnvelopeOf(m);
+            var mtBox = (string?)envelope?["mediaType"];
             var mediaType = mtBox ?? "";
-            long expireAt = (long?)envJ?["expireAt"] ?? 0;
+            long expireAt = (long?)envelope?["expireAt"] ?? 0;
             // If the envelope gives no mediaType, read mediaType and expireAt from the raw
             // customElem data instead; any parse failure falls back to an image.
             if (string.IsNullOrEmpty(mediaType))

@@ -17,7 +17,7 @@ public sealed partial class ChatPage : Page
 {
     // MARK: - file save
 
-    private async Task saveToPicturesAsync(string suggestedName, string src)
+    private async Task SaveImageAsAsync(string suggestedName, string src)
     {
         try
         {
@@ -66,9 +66,9 @@ public sealed partial class ChatPage : Page
         };
 
         // The returned first item is the conversation id and the second is the shown name.
-        void AddContactButton(string nm, string face, string uid, string gid)
+        void AddContactButton(string name, string face, string uid, string gid)
         {
-            var aid = !string.IsNullOrEmpty(gid) ? Conversations.GroupId(gid) :
+            var convId = !string.IsNullOrEmpty(gid) ? Conversations.GroupId(gid) :
                 Conversations.C2CPeer(!string.IsNullOrEmpty(uid) ? uid : "");
             // The transparent brush makes the whole padded row hit-testable, so a tap anywhere on
             // it picks the contact.
@@ -76,14 +76,14 @@ public sealed partial class ChatPage : Page
             var bd = new Border { CornerRadius = new Microsoft.UI.Xaml.CornerRadius(18) };
             var sp = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 10 };
             sp.Children.Add(new Avatar(24) { FaceUrl = face, Size = 24 });
-            sp.Children.Add(new TextBlock { Text = nm, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center });
+            sp.Children.Add(new TextBlock { Text = name, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center });
             bd.Child = sp;
             root.Children.Add(bd);
             root.Tapped += (_, _) =>
             {
                 // Set before Hide so ShowAsync returns with a choice; closing with Cancel leaves
                 // it null.
-                picked = (aid, nm);
+                picked = (convId, name);
                 dialog.Hide();
             };
             panel.Children.Add(root);

@@ -282,7 +282,7 @@ public sealed partial class ChatPage : Page
         {
             TitleText  = Localization.Localize("viewOnceCountdownWindowTitle"),
             PromptText = Localization.Localize("viewOncePrompt"),
-            UnitText   = Localization.Localize("unitDays"),
+            DaysUnitText = Localization.Localize("unitDays"),
             HoursUnitText = Localization.Localize("countdownUnitHours"),
             MinutesUnitText = Localization.Localize("countdownUnitMinutes"),
         };

@@ -11,7 +11,7 @@ public sealed record SlashCommandItem(string Cmd, string Hint)
 
 public sealed partial class ChatPage
 {
-    /// <summary>The member-row menu that MemberListItem.AddMenuItem fills.</summary>
+    /// <summary>The member-row menu that MemberListContext.AddMenuItem fills.</summary>
     private struct MemberMenuContext
     {
         public MenuFlyout menu;

@@ -105,7 +105,7 @@ public sealed class ViewOnceCountdownWindow : Window
 
     public string TitleText { get => _title.Text; set { _title.Text = value; Title = value; } }
     public string PromptText { get => _prompt.Text; set => _prompt.Text = value; }
-    public string UnitText { get => _days; set { _days = value; Render(); } }
+    public string DaysUnitText { get => _days; set { _days = value; Render(); } }
     public string HoursUnitText { get => _hours; set { _hours = value; Render(); } }
     public string MinutesUnitText { get => _minutes; set { _minutes = value; Render(); } }
 
