@@ -92,10 +92,9 @@ public sealed partial class ChatPage : Page
             row.Children.Add(new PersonPicture { Width = 32, Height = 32, DisplayName = nick, ProfilePicture = UiHelper.Img(f.FaceUrl) });
             row.Children.Add(new TextBlock { Text = nick, FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center });
             btn.Content = row;
-            var id = f.UserId; var nm = f.Nickname; var face = f.FaceUrl;
             // Picking a friend closes the dialog through Hide, so ShowAsync returns None. The
             // choice is carried in picked, not in the dialog result.
-            btn.Click += (_, _) => { picked = (id, nm, face); dialog.Hide(); };
+            btn.Click += (_, _) => { picked = (f.UserId, nick, f.FaceUrl); dialog.Hide(); };
             panel.Children.Add(btn);
         }
         await dialog.ShowAsync();

@@ -114,8 +114,7 @@ namespace RenteZo.Views
         private async Task ShowViewOnceDialog(ChatMessage m)
         {
             var envelope = ViewModel.SecretEnvelopeOf(m);
-            var mtBox = (string?)envelope?["mediaType"];
-            var mediaType = mtBox ?? "";
+            var mediaType = (string?)envelope?["mediaType"] ?? "";
             long expireAt = (long?)envelope?["expireAt"] ?? 0;
             // If the envelope gives no mediaType, read mediaType and expireAt from the raw
             // customElem data instead; any parse failure falls back to an image.

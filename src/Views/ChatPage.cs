@@ -402,7 +402,7 @@ public sealed partial class ChatPage : Page
     // ---- ④ 消息右键菜单（复制 / 撤回 / 删除）----
     void OnMessageRightTapped(object sender, RightTappedRoutedEventArgs e)
     {
-        var m = (((RoutedEventArgs)e).OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
+        var m = (e.OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
         if (m == null) return;
         // The menu item handlers below act on this stored message, the last one right-clicked.
         _menuTarget = m;
@@ -411,10 +411,10 @@ public sealed partial class ChatPage : Page
         // Revoke: your own messages, or any message in a group when you are owner or admin.
         bool canRevoke = m.IsMine || (ViewModel.IsGroup && (_amGroupOwner || _amGroupAdmin));
         if (_menuRevokeItem != null) _menuRevokeItem.Visibility = UiHelper.Vis(canRevoke && !m.IsRevoked);
-        _msgFlyout.ShowAt((FrameworkElement)((RoutedEventArgs)e).OriginalSource,
+        _msgFlyout.ShowAt((FrameworkElement)e.OriginalSource,
             new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions
             {
-                Position = e.GetPosition((UIElement)((RoutedEventArgs)e).OriginalSource),
+                Position = e.GetPosition((UIElement)e.OriginalSource),
                 ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Standard
             });
     }
@@ -449,12 +449,12 @@ public sealed partial class ChatPage : Page
     // 双击消息气泡 = 把它当引用（quote）回复（#9）
     void OnMessageDoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
     {
-        var m = (((RoutedEventArgs)e).OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
+        var m = (e.OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
         if (m == null) return;
         if (_selMode || m.IsRevoked) return;
         // A double tap on selectable text is left alone so double-click word selection keeps
         // working.
-        if ((((RoutedEventArgs)e).OriginalSource as Microsoft.UI.Xaml.Controls.TextBlock)?.IsTextSelectionEnabled == true) return;
+        if ((e.OriginalSource as Microsoft.UI.Xaml.Controls.TextBlock)?.IsTextSelectionEnabled == true) return;
         ViewModel.StartQuote(m);
         DraftBox.Focus(FocusState.Programmatic);
     }
