@@ -86,9 +86,9 @@ public sealed partial class ChatPage : Page
         List<JsonObject> files = [];
         try
         {
-            var imageRows = await IMService.Shared.SearchLocalMessagesAsync(ViewModel.ConversationId, "", 60, new IdList<int>(102));
+            var imageRows = await IMService.Shared.SearchLocalMessagesAsync(ViewModel.ConversationId, "", 60, new IdList<int>(ChatMessage.CtImage));
             images = OrderMessagesNewestFirst(imageRows);
-            var fileRows = await IMService.Shared.SearchLocalMessagesAsync(ViewModel.ConversationId, "", 60, new IdList<int>(105));
+            var fileRows = await IMService.Shared.SearchLocalMessagesAsync(ViewModel.ConversationId, "", 60, new IdList<int>(ChatMessage.CtFile));
             files = OrderMessagesNewestFirst(fileRows);
         }
         catch

@@ -61,12 +61,12 @@ public sealed partial class ChatPage : Page
         // msgType codes (default chat): 101 text,102 image,103 voice,104 video,105 file,114 rich(link/min-program).
         var typeDefs = new (string name, int[] codes, bool hasLink)[]
         {
-            (Localization.Localize("searchTypeAll"), new[] { 101, 114 }, false),
-            (Localization.Localize("photo"), new[] { 102 }, false),
-            (Localization.Localize("video"), new[] { 104 }, false),
-            (Localization.Localize("file"), new[] { 105 }, false),
-            (Localization.Localize("searchTypeVoice"), new[] { 103 }, false),
-            (Localization.Localize("searchTypeLink"), new[] { 101, 114 }, true),
+            (Localization.Localize("searchTypeAll"), new[] { ChatMessage.CtText, ChatMessage.CtQuote }, false),
+            (Localization.Localize("photo"), new[] { ChatMessage.CtImage }, false),
+            (Localization.Localize("video"), new[] { ChatMessage.CtVideo }, false),
+            (Localization.Localize("file"), new[] { ChatMessage.CtFile }, false),
+            (Localization.Localize("searchTypeVoice"), new[] { ChatMessage.CtVoice }, false),
+            (Localization.Localize("searchTypeLink"), new[] { ChatMessage.CtText, ChatMessage.CtQuote }, true),
         };
         var typeCombo = new ComboBox
         {
