@@ -39,7 +39,7 @@ public sealed partial class ChatPage : Page
             // Set before the first await; setting it after an await would be too late to stop the
             // default text paste. Non-bitmap pastes return above and paste as usual.
             e.Handled = true;                                       // 图片不当文本贴进输入框
-            var png = Ee2PngInterop.ClipboardImageToPngBytes();
+            var png = ClipboardPng.ClipboardImageToPngBytes();
             if (png == null || png.Length == 0) return;
             var suffix = await ViewModel.UploadImageBytesToCloudAsync(png, "chat-paste.png");
             // The image is sent only when the upload returned a suffix; a failed upload sends
@@ -282,7 +282,7 @@ public sealed partial class ChatPage : Page
         {
             TitleText  = Localization.Localize("viewOnceCountdownWindowTitle"),
             PromptText = Localization.Localize("viewOncePrompt"),
-            UnitText   = Localization.Localize("unitDays"),
+            DaysUnitText = Localization.Localize("unitDays"),
             HoursUnitText = Localization.Localize("countdownUnitHours"),
             MinutesUnitText = Localization.Localize("countdownUnitMinutes"),
         };
@@ -292,7 +292,7 @@ public sealed partial class ChatPage : Page
             await ViewModel.DestroyMessageEverywhereAsync(m);
 
         window.Activate();
-        // The media itself shows in the view-once dialog (ChatPage.15) beside the countdown.
+        // The media itself shows in the view-once dialog (ChatPage.PollAndViewOnce.cs) beside the countdown.
         await ShowViewOnceDialog(m);
     }
     /// <summary>阅后即焚倒计时：分钟 → "N分钟 / N小时 / N天"。</summary>
@@ -321,7 +321,7 @@ public sealed partial class ChatPage : Page
             // ".bin".
             if (string.IsNullOrEmpty(ext)) ext = ".bin";
             picker.FileTypeChoices.Add("文件", new System.Collections.Generic.List<string> { ext });
-            RunOnUiThread(() => RenteZo.Views.Ee2Tunnel.TryInitializePicker(picker));
+            RunOnUiThread(() => RenteZo.Views.PickerWindow.TryInitializePicker(picker));
             var file = await picker.PickSaveFileAsync();
             if (file == null) { RunOnUiThread(() => ViewModel.Toast = Localization.Localize("saveAsCancel")); return; }
             if (src.StartsWith("http", StringComparison.OrdinalIgnoreCase))
@@ -402,7 +402,7 @@ public sealed partial class ChatPage : Page
     // ---- ④ 消息右键菜单（复制 / 撤回 / 删除）----
     void OnMessageRightTapped(object sender, RightTappedRoutedEventArgs e)
     {
-        var m = (((RoutedEventArgs)e).OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
+        var m = (e.OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
         if (m == null) return;
         // The menu item handlers below act on this stored message, the last one right-clicked.
         _menuTarget = m;
@@ -411,10 +411,10 @@ public sealed partial class ChatPage : Page
         // Revoke: your own messages, or any message in a group when you are owner or admin.
         bool canRevoke = m.IsMine || (ViewModel.IsGroup && (_amGroupOwner || _amGroupAdmin));
         if (_menuRevokeItem != null) _menuRevokeItem.Visibility = UiHelper.Vis(canRevoke && !m.IsRevoked);
-        _msgFlyout.ShowAt((FrameworkElement)((RoutedEventArgs)e).OriginalSource,
+        _msgFlyout.ShowAt((FrameworkElement)e.OriginalSource,
             new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions
             {
-                Position = e.GetPosition((UIElement)((RoutedEventArgs)e).OriginalSource),
+                Position = e.GetPosition((UIElement)e.OriginalSource),
                 ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Standard
             });
     }
@@ -449,12 +449,12 @@ public sealed partial class ChatPage : Page
     // 双击消息气泡 = 把它当引用（quote）回复（#9）
     void OnMessageDoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
     {
-        var m = (((RoutedEventArgs)e).OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
+        var m = (e.OriginalSource as FrameworkElement)?.DataContext as ChatMessage;
         if (m == null) return;
         if (_selMode || m.IsRevoked) return;
         // A double tap on selectable text is left alone so double-click word selection keeps
         // working.
-        if ((((RoutedEventArgs)e).OriginalSource as Microsoft.UI.Xaml.Controls.TextBlock)?.IsTextSelectionEnabled == true) return;
+        if ((e.OriginalSource as Microsoft.UI.Xaml.Controls.TextBlock)?.IsTextSelectionEnabled == true) return;
         ViewModel.StartQuote(m);
         DraftBox.Focus(FocusState.Programmatic);
     }
@@ -552,14 +552,14 @@ public sealed partial class ChatPage : Page
         // The open picker throws on an empty filter list, so null or empty means all files.
         if (exts == null || exts.Length == 0) picker.FileTypeFilter.Add("*");
         else foreach (var x in exts) picker.FileTypeFilter.Add(x);
-        Ee2Tunnel.TryInitializePicker(picker);
+        PickerWindow.TryInitializePicker(picker);
         var file = await picker.PickSingleFileAsync();
         return file?.Path;
         }
         finally { UiHelper.EndPick(); }
     }
 
-    // ---- 自定义 Bot（底栏 「/」）: the form a bot action asks for, opened from OnBotButtonClick (ChatPage.9) ----
+    // ---- 自定义 Bot（底栏 「/」）: the form a bot action asks for, opened from OnBotButtonClick (ChatPage.SummaryAndSearch.cs) ----
     async Task OpenBotFormAsync()
     {
         // This action opens the emoticon manager instead of a form.

@@ -66,7 +66,7 @@ public sealed class VideoPlayerWindow : Window
 
 /// <summary>
 /// The view-once countdown: how long until the opened message disappears, ticking each second; at zero it raises
-/// CountdownExpired and closes. An untimed message (0) shows no number; the view-once dialog (ChatPage.15) burns it.
+/// CountdownExpired and closes. An untimed message (0) shows no number; the view-once dialog (ChatPage.PollAndViewOnce.cs) burns it.
 /// </summary>
 public sealed class ViewOnceCountdownWindow : Window
 {
@@ -105,7 +105,7 @@ public sealed class ViewOnceCountdownWindow : Window
 
     public string TitleText { get => _title.Text; set { _title.Text = value; Title = value; } }
     public string PromptText { get => _prompt.Text; set => _prompt.Text = value; }
-    public string UnitText { get => _days; set { _days = value; Render(); } }
+    public string DaysUnitText { get => _days; set { _days = value; Render(); } }
     public string HoursUnitText { get => _hours; set { _hours = value; Render(); } }
     public string MinutesUnitText { get => _minutes; set { _minutes = value; Render(); } }
 

@@ -113,10 +113,9 @@ namespace RenteZo.Views
 
         private async Task ShowViewOnceDialog(ChatMessage m)
         {
-            var envJ = ViewModel.SecretEnvelopeOf(m);
-            var mtBox = (string?)envJ?["mediaType"];
-            var mediaType = mtBox ?? "";
-            long expireAt = (long?)envJ?["expireAt"] ?? 0;
+            var envelope = ViewModel.SecretEnvelopeOf(m);
+            var mediaType = (string?)envelope?["mediaType"] ?? "";
+            long expireAt = (long?)envelope?["expireAt"] ?? 0;
             // If the envelope gives no mediaType, read mediaType and expireAt from the raw
             // customElem data instead; any parse failure falls back to an image.
             if (string.IsNullOrEmpty(mediaType))
