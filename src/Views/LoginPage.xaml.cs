@@ -41,10 +41,10 @@ namespace RenteZo.Views
             Button current;
             switch (Localization.Lang)
             {
-                case "en":
+                case Localization.LangEn:
                     current = LangEnBtn;
                     break;
-                case "zh-HK":
+                case Localization.LangZhHk:
                     current = LangHkBtn;
                     break;
                 // Any language other than "en" or "zh-HK" highlights the Simplified Chinese
